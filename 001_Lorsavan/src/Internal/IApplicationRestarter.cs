@@ -1,0 +1,10 @@
+namespace Lorsavan.Internal
+{
+    /// <summary>
+    /// Internal restart handler that ApplicationRestarter.Restart forwards to when one exists.
+    /// </summary>
+    internal interface IApplicationRestarter
+    {
+        void Restart();
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace ObraLia
+{
+    [Serializable]
+    public abstract class CommonResponse
+    {
+        public bool success;
+    }
+}

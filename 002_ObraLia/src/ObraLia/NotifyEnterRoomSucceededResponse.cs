@@ -1,0 +1,9 @@
+using System;
+
+namespace ObraLia
+{
+    [Serializable]
+    public class NotifyEnterRoomSucceededResponse : CommonResponse
+    {
+    }
+}
