@@ -4,7 +4,7 @@ namespace Lorsavan
 {
     public static class ApplicationRestarter
     {
-        private static readonly IApplicationRestarter m_restarter;
+        private static readonly IApplicationRestarter m_restarter = new ProcessRestarter();
 
         public static void Restart()
         {

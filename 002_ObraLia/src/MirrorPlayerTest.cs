@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
-using Yoka2Common;
 
 public class MirrorPlayerTest : NetworkBehaviour
 {

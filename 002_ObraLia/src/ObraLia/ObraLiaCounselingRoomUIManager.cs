@@ -132,9 +132,9 @@ namespace ObraLia
             Debug.Log("Leave button is clicked. Showing confirmation dialog.");
             ObraLiaGameManager.Instance.ShowDialog(
                 message: "本当に通話を\n終了してよいですか",
-                showCancelButton: true,
-                okAction: AcceptLeaveRoom,
-                buttonText: "OK"
+                yesAndNo: true,
+                acceptCallback: AcceptLeaveRoom,
+                okButtonText: "OK"
             );
         }
 

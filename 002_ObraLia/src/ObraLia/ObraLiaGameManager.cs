@@ -207,12 +207,11 @@ namespace ObraLia
                 if (res == null)
                 {
                     Debug.LogWarning("ログインAPIの返却値がnull ログイン失敗扱い");
-                    // A null response with NoError is reported as a missing signal rather than a
-                    // fatal error.
-                    var loginFedSigFailedType = errorType == ErrorType.NoError
-                        ? LoginResultEnum.Failed_NoSignalWhenLoginFed
-                        : LoginResultEnum.Failed_Fatal;
-                    callback(loginFedSigFailedType, null);
+                    // No connection shows its own dialog; any other failed request is an unknown failure.
+                    var loginFedSigFailedType = errorType == ErrorType.NoInternetConnection
+                        ? LoginResultEnum.Failed_NoInternetConnection
+                        : LoginResultEnum.Failed_Unknown;
+                    callback(loginFedSigFailedType, errorType.ToString());
                     return;
                 }
 

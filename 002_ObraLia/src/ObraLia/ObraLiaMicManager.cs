@@ -14,6 +14,7 @@ namespace ObraLia
     /// </summary>
     public class ObraLiaMicManager : MonoBehaviour
     {
+        public enum ELipSyncSource { UTage_LipSync = 1, Oculus = 2 }
         static uLipSyncMicrophone _uLipSyncMicrophone = null;
         static uLipSyncMicrophone uLipSyncMicrophone
         {
