@@ -131,7 +131,7 @@ namespace Host.Scenes
 
         static GameObject PagePrefab() => Prefab("Page", g =>
         {
-            Rect(g, 410, 100);
+            Size(g, 410, 100);
             g.AddComponent<HorizontalLayoutGroup>();
         });
 

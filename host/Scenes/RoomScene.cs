@@ -165,9 +165,9 @@ namespace Host.Scenes
             var sel = g.AddComponent<ObraLiaItemSelectionUIManager>();
             var thumbs = g.AddComponent<ObraLiaThumbnailSelectionManager>();
             var scroll = UI<ScrollRect>("Scroll", g.transform);
-            var viewport = Rect(UI("Viewport", scroll.transform), 410, 100);
+            var viewport = Size(UI("Viewport", scroll.transform), 410, 100);
             var content = UI("Content", viewport, typeof(HorizontalLayoutGroup));
-            Rect(content, 410, 100);
+            Size(content, 410, 100);
             content.GetComponent<HorizontalLayoutGroup>().spacing = 10;
             scroll.viewport = viewport;
             scroll.content = content.GetComponent<RectTransform>();

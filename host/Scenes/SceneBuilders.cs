@@ -197,7 +197,7 @@ namespace Host.Scenes
             return s;
         }
 
-        static RectTransform Rect(GameObject g, float w, float h)
+        static RectTransform Size(GameObject g, float w, float h)
         {
             var r = g.GetComponent<RectTransform>() ?? g.AddComponent<RectTransform>();
             r.sizeDelta = new Vector2(w, h);
