@@ -165,19 +165,22 @@ namespace Host
             do Engine.RunFrame(); while (sw.Elapsed.TotalSeconds < seconds && !Engine.QuitRequested);
         }
 
+        // A segment `Name[N]` picks the Nth (0-based) of the siblings named Name; a plain name tries each in turn.
         public static GameObject Find(string path)
         {
             var names = path.Trim('/').Split('/');
-            foreach (var root in Show.Roots())
-                if (root.name == names[0] && Descend(root.transform, names, 1) is Transform t) return t.gameObject;
-            throw new HostError("no object " + path);
+            return Descend(Show.Roots().Select(r => r.transform).ToList(), names, 0)?.gameObject ?? throw new HostError("no object " + path);
         }
 
-        static Transform Descend(Transform t, string[] names, int i)
+        static Transform Descend(List<Transform> siblings, string[] names, int i)
         {
-            if (i == names.Length) return t;
-            for (int k = 0; k < t.childCount; k++)
-                if (t.GetChild(k).name == names[i] && Descend(t.GetChild(k), names, i + 1) is Transform f) return f;
+            var m = System.Text.RegularExpressions.Regex.Match(names[i], @"^(.*)\[(\d+)\]$");
+            var same = siblings.Where(s => s.name == names[i]).ToList();
+            if (same.Count == 0 && m.Success)
+                same = siblings.Where(s => s.name == m.Groups[1].Value).Skip(int.Parse(m.Groups[2].Value)).Take(1).ToList();
+            foreach (var s in same)
+                if (i + 1 == names.Length) return s;
+                else if (Descend(Enumerable.Range(0, s.childCount).Select(s.GetChild).ToList(), names, i + 1) is Transform f) return f;
             return null;
         }
 

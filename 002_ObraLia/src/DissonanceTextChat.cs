@@ -105,6 +105,6 @@ public class DissonanceTextChat : MonoBehaviour
     void OnMessageReceived(TextMessage messageInfo)
     {
         Debug.LogFormat("Received message from {0}: {1}", messageInfo.Sender, messageInfo.Message);
-        OnTextMessageReceived?.Invoke(messageInfo.Sender, messageInfo.RecipientType == ChannelType.Room, messageInfo.Recipient, messageInfo.Message);
+        OnTextMessageReceived?.Invoke(messageInfo.Sender, messageInfo.RecipientType == ChannelType.Player, messageInfo.Recipient, messageInfo.Message);
     }
 }

@@ -109,8 +109,12 @@ namespace Host.Scenes
 
             // Render texture sizes per quality option (buttons in the tracking panel, dropdowns in the settings panels).
             var pm = Go("PerformanceManager").AddComponent<ObraLiaMobilePerformanceManager>();
-            Set(pm, "mobileMyselfRT", new RenderTexture(1024, 1024, 24) { name = "MobileMyselfRT" });
-            Set(pm, "mobileOtherAvatarRT", new RenderTexture(960, 540, 24) { name = "MobileOtherAvatarRT" });
+            var myselfRT = new RenderTexture(1024, 1024, 24) { name = "MobileMyselfRT" };
+            var othersRT = new RenderTexture(960, 540, 24) { name = "MobileOtherAvatarRT" };
+            Set(pm, "mobileMyselfRT", myselfRT);
+            Set(pm, "mobileOtherAvatarRT", othersRT);
+            UI<RawImage>("MyselfView", canvas).texture = myselfRT; // the views that show the render textures
+            UI<RawImage>("OthersView", canvas).texture = othersRT;
             Set(pm, "highButton", Btn("High", perf, "高"));
             Set(pm, "middleButton", Btn("Middle", perf, "中"));
             Set(pm, "lowBotton", Btn("Low", perf, "低"));

@@ -100,7 +100,10 @@ namespace Host.Scenes
             Set(oam, "pelvisIKTarget", Go("PelvisIKTarget", t).transform);
             var move = Go("VerticalMove", t);
             Set(oam, "avatarVerticalMove", move.transform);
-            Set(oam, "verticalMoveNetworkTransform", move.AddComponent<NetworkTransform>());
+            // The local player moves it (OnlineAvatarManager.Update), so its owner sends it.
+            var moveSync = move.AddComponent<NetworkTransform>();
+            moveSync.syncDirection = SyncDirection.ClientToServer;
+            Set(oam, "verticalMoveNetworkTransform", moveSync);
             var avatars = new List<GameObject>();
             for (int i = 0; i < AvatarNames.Length; i++)
             {

@@ -91,6 +91,7 @@ namespace Dissonance
             var wanted = string.IsNullOrEmpty(MicrophoneName) ? devices.FirstOrDefault() : MicrophoneName;
             captureDevice = wanted != null && devices.Contains(wanted) ? wanted : null;
             if (captureDevice == null) Debug.LogError("Dissonance: no microphone named '" + MicrophoneName + "'");
+            else Debug.Log("Dissonance: capturing from " + captureDevice);
         }
 
         public VoicePlayerState FindPlayer(string playerId)

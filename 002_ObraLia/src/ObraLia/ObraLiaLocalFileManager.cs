@@ -82,7 +82,8 @@ namespace ObraLia
             if (Directory.Exists(streamingAssetsPath))
             {
                 var sortedFiles = Directory.GetFiles(streamingAssetsPath)
-                                           .Where(path => extensionList.Contains(Path.GetExtension(path).ToLower()));
+                                           .Where(path => extensionList.Contains(Path.GetExtension(path).ToLower()))
+                                           .OrderBy(path => path, StringComparer.OrdinalIgnoreCase); // same order as AddBackgroundImage's index
 
                 foreach (string filePath in sortedFiles)
                 {
@@ -120,7 +121,7 @@ namespace ObraLia
             string[] extensions = { ".jpg", ".jpeg", ".png" };
             string[] filePaths = Directory.GetFiles(streamingAssetsPath)
                                           .Where(path => extensions.Contains(Path.GetExtension(path).ToLower()))
-                                          .ToArray();
+                                          .OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray();
 
             // 指定されたインデックスが配列の範囲内かチェック
             if (index < 0 || index >= filePaths.Length)

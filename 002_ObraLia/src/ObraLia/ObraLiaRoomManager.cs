@@ -735,6 +735,7 @@ namespace ObraLia
                 if (_tryingToJoinRoomCo != null)
                 {
                     Debug.Log("入室試行ループ中");
+                    StartCoroutine(NotifyEnterRoomFailed(joinRoomFailedReason));
                     return;
                 }
 

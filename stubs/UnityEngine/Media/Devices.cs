@@ -167,6 +167,6 @@ namespace UnityEngine.Android
         static readonly HashSet<string> granted = new HashSet<string>();
 
         public static bool HasUserAuthorizedPermission(string permission) => granted.Contains(permission);
-        public static void RequestUserPermission(string permission) => granted.Add(permission);
+        public static void RequestUserPermission(string permission) { granted.Add(permission); Debug.Log("[Permission] granted " + permission); }
     }
 }

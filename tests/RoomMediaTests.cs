@@ -1,0 +1,323 @@
+// Issue 6: background in the room (J13), avatars in the room (J14), facial expressions (J15), and the rules under them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Mirror;
+using ObraLia;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+    public class RoomMediaTests
+    {
+        // A host fed step by step: each step waits for the line it needs, so the two hosts keep their order under load.
+        sealed class Live : IDisposable
+        {
+            readonly Process p;
+            readonly StringBuilder sb = new StringBuilder();
+            public Live(StubServer s, string data = null)
+            {
+                p = HostRun.Start(HostRun.Dll("host", "Host"), $"--data \"{data ?? HostRun.TempDir()}\"", s.Env, null);
+                p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                Wait("Match Up: connected", 0);
+            }
+            public string Out { get { lock (sb) return sb.ToString(); } }
+            // Runs the commands, then waits until UNTIL is printed after them; returns what they printed.
+            public string Do(string commands, string until)
+            {
+                int from = Out.Length;
+                p.StandardInput.Write(commands.TrimEnd('\n') + "\n");
+                p.StandardInput.Flush();
+                return Wait(until, from);
+            }
+            public string Wait(string text, int from)
+            {
+                var sw = Stopwatch.StartNew();
+                while (Out.IndexOf(text, from, StringComparison.Ordinal) < 0)
+                {
+                    if (sw.Elapsed.TotalSeconds > 60 || p.HasExited) throw new TimeoutException($"no [{text}] in:\n{Out[from..]}");
+                    Thread.Sleep(50);
+                }
+                return Out[from..];
+            }
+            public string Show() { var s = Do("show", "[show] end"); return s[s.IndexOf("[show] scene")..]; }
+            public void Dispose() { try { p.StandardInput.WriteLine("quit"); if (!p.WaitForExit(10000)) p.Kill(true); } catch (Exception) { } }
+        }
+
+        const string L = "Canvas/Prepare/Login/", A = "Canvas/Prepare/AvatarSelect/", B = "Canvas/Prepare/BackgroundSelect/",
+            E = "Canvas/Prepare/EnterRoom/", P0 = "\"Avatar/VRMRoot/Players/Player [connId=0]\"";
+
+        static string Thumb(string screen, int i) => $"click {screen}Scroll/Viewport/Content/Page(Clone)[0]/Thumbnail(Clone)[{i}]\n";
+
+        static void Login(Live h, string id, string pass) =>
+            h.Do($"type {L}IdInput {id}\ntype {L}PasswordInput {pass}\nclick {L}LoginButton", "フェーズ更新 -> [AvatarSelection]");
+
+        // From the avatar screen into the room: avatar and (counselor) background thumbnails, nickname.
+        static void Enter(Live h, string nick, int avatar = -1, int background = -1)
+        {
+            bool counselor = nick == "Teacher";
+            h.Do("wait 0.3\n" + (avatar < 0 ? "" : Thumb(A, avatar)) + $"click {A}DecideButton", counselor ? "[BackgroundSelection]" : "[EnterRoom]");
+            if (counselor) h.Do("wait 0.3\n" + (background < 0 ? "" : Thumb(B, background)) + $"click {B}DecideButton", "[EnterRoom]");
+            h.Do($"wait 0.3\ntype {E}NicknameInput {nick}\nclick {E}EnterButton", $"ニックネームを決定 -> [{nick}]");
+        }
+
+        static void NoFaults(params Live[] hosts)
+        {
+            foreach (var h in hosts) Assert.DoesNotMatch(@"Exception|\[Error\]|\[Host\] (error|ignored)", h.Out);
+        }
+
+        // A PNG of noise; PADDING bytes of a private ancillary chunk (skipped by decoders) make the file big.
+        static byte[] Png(int w, int h, int padding = 0)
+        {
+            var t = new Texture2D(w, h);
+            new System.Random(w).NextBytes(t.Pixels);
+            var png = t.EncodeToPNG();
+            if (padding == 0) return png;
+            var r = new byte[png.Length + padding + 12];
+            png.AsSpan(0, png.Length - 12).CopyTo(r); // the chunk goes before IEND
+            png.AsSpan(png.Length - 12).CopyTo(r.AsSpan(r.Length - 12));
+            var chunk = r.AsSpan(png.Length - 12, padding + 12);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(chunk, padding);
+            Encoding.ASCII.GetBytes("prVt").CopyTo(chunk[4..]);
+            uint crc = 0xFFFFFFFF;
+            foreach (var x in chunk[4..^4]) { crc ^= x; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1))); }
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(chunk[^4..], ~crc);
+            return r;
+        }
+
+        [Fact]
+        public void J13_PresetBackground_ReachesJoiningClient()
+        {
+            using var server = new StubServer();
+            using var c = new Live(server);
+            using var u = new Live(server);
+            Login(c, "counselor1", "pass1");
+            Enter(c, "Teacher", background: 2);
+            Login(u, "client1", "pass2");
+            Enter(u, "Kid");
+            u.Wait("SetBackground index=2", 0);
+            var us = u.Show();
+            Assert.Contains("入室してきたプレイヤーconnection(1)に対しRpcSetBackgroundを送信", c.Out);
+            Assert.Contains("Background/Image [image bg_sea]", us);
+            Assert.Contains("Canvas/Room/Preview/PreviewBackground [image bg_sea]", us);
+            Assert.DoesNotContain("SetBackground index", c.Out); // the host's own player gets no index
+            NoFaults(c, u);
+        }
+
+        [Fact]
+        public void J13_LocalImageBackground_SentInChunks_WithProgress_AndResizedShare()
+        {
+            using var server = new StubServer();
+            string dataC = HostRun.TempDir(), big = Path.Combine(HostRun.TempDir(), "big.png");
+            Directory.CreateDirectory(Path.Combine(dataC, "StreamingAssets", "background"));
+            var room = Png(120, 80);
+            File.WriteAllBytes(Path.Combine(dataC, "StreamingAssets", "background", "room.png"), room);
+            File.WriteAllBytes(big, Png(200, 150, 11 << 20)); // 11 MiB of padding: over the 10 MiB limit
+            using var c = new Live(server, dataC);
+            using var u = new Live(server);
+            Login(c, "counselor1", "pass1");
+            Enter(c, "Teacher", background: 3);
+            c.Do($"set {P0} ObraLiaImageSharingManager callingRpcInterval 0.5", "> set");
+            Login(u, "client1", "pass2");
+            Enter(u, "Kid");
+            u.Wait("UpdateReceiveProgress progress=0.", 0);
+            var receiving = u.Show();
+            c.Wait("UpdateSendProgress ID=1 progress=0.", 0);
+            var sending = c.Show();
+            u.Wait("EndOfImageBytes", 0);
+            u.Do("wait 1.5", "> wait");
+            var us = u.Show();
+
+            int chunks = (room.Length + 8999) / 9000;
+            Assert.Equal(chunks, Regex.Matches(c.Out, @"SendImageBytes \d+/" + room.Length + @" \(\d+%\) to player connection\(1\)").Count);
+            Assert.Contains($"SendImageBytes {9000 * (chunks - 1)}/{room.Length}", c.Out);
+            Assert.Contains("Send Progress with ID 1 completed.", c.Out);
+            Assert.Matches(@"ImageSharing/ImageSharingProgress\(Clone\)/Bar \[image progress_bar fill 0\.\d+\]", sending);
+            Assert.Contains("ImageSharing/ImageSharingProgress(Clone)/Label [\"背景画像を送信中\"]", sending);
+            Assert.Matches(@"ImageSharing/ImageSharingProgress\(Clone\)/Bar \[image progress_bar fill 0\.\d+\]", receiving);
+            Assert.Contains("ImageSharing/ImageSharingProgress(Clone)/Label [\"背景画像を受信中\"]", receiving);
+            Assert.Equal(chunks, Regex.Matches(u.Out, @"ReceiveImageBytes [\d.]+%").Count);
+            Assert.Contains("ConvertBytesToSprite", u.Out);
+            Assert.Contains("Background/Image [image 120x80]", us);
+            Assert.Contains("Canvas/Room/Preview/PreviewBackground [image 120x80]", us);
+            Assert.DoesNotContain("ImageSharingProgress", us); // removed a second after the end
+
+            // The editor menu shares a file over 10 MiB with everyone: one pass at full size brings it under the limit.
+            int from = u.Out.Length;
+            var menu = c.Do($"set {P0} ObraLiaImageSharingManager callingRpcInterval 0.1\nset {P0} ObraLiaImageSharingManager bytesPerRpcCall 60000\n"
+                + $"set {P0} ObraLiaImageSharingManager originalImagePath {big}\nmenu {P0} StartImageSharingToAllPlayers", "EndOfImageBytes");
+            u.Wait("EndOfImageBytes", from);
+            Assert.Matches(@"Starting image resize\. Original size: 11\.\d\d MB", menu);
+            Assert.Single(Regex.Matches(menu, "After resize iteration"));
+            Assert.Matches(@"Finished image resize\. New size: 0\.\d\d MB", menu);
+            Assert.Contains("Background/Image [image 200x150]", u.Show());
+            Assert.Contains("Background/Image [image 200x150]", c.Show()); // the host's own client too
+            NoFaults(c, u);
+        }
+
+        [Fact]
+        public void J14_ChosenAvatarsShownOnOthers_OfflineAvatarBackOnLeaving()
+        {
+            using var server = new StubServer();
+            using var c = new Live(server);
+            using var u = new Live(server);
+            Login(c, "counselor1", "pass1");
+            Enter(c, "Teacher", avatar: 2);
+            Login(u, "client1", "pass2");
+            var hidden = u.Do("wait 0.3\n" + Thumb(A, 3) + "show", "[show] end"); // InitAvatar hides the renderers for 60 frames
+            var shown = u.Do("wait 1.5\nshow", "[show] end");
+            Enter(u, "Kid");
+            u.Wait("Teacherのアバターを特定", 0);
+            // The height calibration's offset moves the client's vertical mover, which its NetworkTransform sends on.
+            u.Do("wait 0.5\nset Avatar/VRMRoot/IKRig/HeadIKTarget/HeadTarget HeadTargetLimitAndCopy VertPosOffset 0.05", "> set");
+            var cs = c.Do("wait 0.5\nshow", "[show] end");
+            var us = u.Show();
+            var left = u.Do("click Canvas/Room/LeaveButton\nclick Canvas/Dialog/Base/Group2/OK\nwait 1.5\nshow", "[show] end"); File.WriteAllText("/tmp/p6/left.txt", u.Out);
+
+            Assert.Contains("Avatar/VRMRoot/OfflineAvatar/Avatar_Sora(Clone)", hidden);
+            Assert.DoesNotContain("Avatar_Sora(Clone)/Body", hidden);
+            Assert.Contains("Avatar/VRMRoot/OfflineAvatar/Avatar_Sora(Clone)/Body", shown);
+            Assert.Contains("Players/Player [connId=0]/VerticalMove/Avatar_Hina/Body", cs);
+            Assert.Contains("Players/Player [connId=1]/VerticalMove/Avatar_Sora/Body", cs);
+            Assert.Matches(@"Players/Player \[connId=1\]/VerticalMove \[at \(-?0, 0\.05, -0\.5\)", cs);
+            Assert.Matches(@"Players/Player\(Clone\)\[\d\]/VerticalMove/Avatar_Hina \[head target ", us);
+            Assert.Matches(@"Players/Player\(Clone\)\[\d\]/VerticalMove/Avatar_Sora \[head target ", us);
+            Assert.Equal(2, Regex.Matches(us, @"VerticalMove/Avatar_\w+ \[").Count); // one avatar per player
+            Assert.DoesNotContain("[connId=1]/VerticalMove/Avatar_Hina", cs);
+            Assert.DoesNotContain("Avatar/VRMRoot/OfflineAvatar/Avatar_", cs);
+            Assert.Contains("Avatar/VRMRoot/OfflineAvatar/Avatar_Sora(Clone)", left);
+            Assert.DoesNotContain("Players/Player", left);
+            NoFaults(c, u);
+        }
+
+        [Fact]
+        public void J15_FacialExpressions_CrossFade_Zoom_BackToNeutral()
+        {
+            using var server = new StubServer();
+            using var c = new Live(server);
+            Login(c, "counselor1", "pass1");
+            Enter(c, "Teacher", avatar: 1);
+            const string Av = "Avatar/VRMRoot/Players/Player [connId=0]/VerticalMove/Avatar_Ren";
+            var before = c.Do($"wait 1\ncall \"{Av}\" VRMBlendShapeProxy SetValue Blink 0.6\nshow", "[show] end");
+            var joy = c.Do("click Canvas/Room/Facial/Joy\nwait 0.6\nshow", "[show] end");
+            var neutral = c.Do("wait 0.1", "表情をJoy　-> Neutralへ変更") + c.Do("wait 0.5\nshow", "[show] end");
+            var keyed = c.Do("key Alpha4\nkey LeftShift+Alpha5\nwait 0.6\nshow", "[show] end");
+            var back = c.Do("wait 0.1", "表情をAngry　-> Neutralへ変更") + c.Do("wait 0.5\nshow", "[show] end");
+
+            Assert.Matches(Regex.Escape(Av) + @" \[.*blendshapes Blink=0\.6\]", before);
+            Assert.Contains("MyAvatarCamera [ortho size 0.4]", before);
+            Assert.Contains("表情変更入力を検出 [Joy(index=3)]", joy);
+            Assert.Matches(Regex.Escape(Av) + @" \[.*blendshapes Joy=1\]", joy); // the stray Blink reset, Neutral faded out
+            Assert.Contains("MyAvatarCamera [ortho size 0.3]", joy);
+            Assert.Contains("カメラズーム解除", neutral);
+            Assert.Matches(Regex.Escape(Av) + @" \[.*blendshapes Neutral=1\]", neutral);
+            Assert.Contains("MyAvatarCamera [ortho size 0.4]", neutral);
+            Assert.DoesNotContain("[Sorrow(", keyed); // no Shift, no expression
+            Assert.Contains("表情変更入力を検出 [Angry(index=0)]", keyed);
+            Assert.Matches(Regex.Escape(Av) + @" \[.*blendshapes Angry=1\]", keyed);
+            Assert.Matches(Regex.Escape(Av) + @" \[.*blendshapes Neutral=1\]", back);
+            NoFaults(c);
+        }
+
+        static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .First(m => m.Name == method && m.GetParameters().Length == args.Length && (args.Length == 0 || m.GetParameters()[0].ParameterType.IsInstanceOfType(args[0])))
+                .Invoke(target, args);
+
+        static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        [Fact]
+        public void ChunkSplit_ReassemblyWithProgress_DecodesRealSize()
+        {
+            var sharing = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
+            var bgGo = Engine.CreatePrefab("bg");
+            var bg = bgGo.AddComponent<ObraLiaBackgroundManager>();
+            var image = Engine.CreatePrefab("Image").AddComponent<Image>();
+            image.gameObject.AddComponent<AspectRatioFitter>();
+            typeof(ObraLiaBackgroundManager).GetField("backgroundImage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(bg, image);
+            var progress = new List<float>();
+            sharing.OnImageReceived += progress.Add;
+            var png = Png(120, 80); // 38 KB: chunks of 9000 bytes, the last one shorter
+            var saved = ObraLiaBackgroundManager.instance;
+            ObraLiaBackgroundManager.instance = bg;
+            try
+            {
+                // Not networked here, so the Rpcs run on this copy: each step sends one chunk and waits callingRpcInterval.
+                var steps = (IEnumerator)Call(sharing, "SendImageBytesToAllPlayers", png);
+                int n = 0;
+                while (n < (png.Length + 8999) / 9000 && steps.MoveNext())
+                {
+                    Assert.IsType<WaitForSeconds>(steps.Current);
+                    Assert.Equal(9000 * n / (float)png.Length, Field<float>(sharing, "progress"));
+                    n++;
+                }
+                Assert.Equal(png, Field<List<byte>>(sharing, "receivedBytes"));
+                Assert.False(steps.MoveNext());
+                Assert.Equal(1f, Field<float>(sharing, "progress"));
+            }
+            finally { ObraLiaBackgroundManager.instance = saved; }
+            var expected = Enumerable.Range(1, 5).Select(i => Math.Min(9000f * i, png.Length) / png.Length).Append(1f);
+            Assert.Equal(expected, progress);
+            Assert.Empty(Field<List<byte>>(sharing, "receivedBytes"));
+            Assert.Equal(new Rect(0, 0, 120, 80), image.sprite.rect);
+        }
+
+        [Fact]
+        public void ReceivedImageMessages_SizeChecks()
+        {
+            var m = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
+            var progress = new List<float>();
+            m.OnImageReceived += progress.Add;
+            NetworkConnection a = new NetworkConnectionToClient(), b = new NetworkConnectionToClient();
+            List<byte> Buffer() => Field<List<byte>>(m, "receivedBytes");
+            void Start(NetworkConnection c, int total) => Call(m, "OnStartImageBytes", c, new StartImageBytesMessage { totalBytes = total });
+            void Chunk(NetworkConnection c, int length) => Call(m, "OnReceiveImageBytes", c, new ReceiveImageBytesMessage { chunk = length < 0 ? null : new byte[length] });
+
+            Start(a, 10 * 1024 * 1024 + 1); // over 10 MiB: refused, no sender
+            Start(b, -1);
+            Chunk(a, 5);
+            Assert.Empty(Buffer());
+            Start(a, 10 * 1024 * 1024); // the limit itself is accepted
+            Chunk(a, 4);
+            Assert.Equal(4, Buffer().Count);
+            Start(a, 20);
+            Chunk(b, 5);  // another connection
+            Chunk(a, -1); // no chunk
+            Chunk(a, 12);
+            Chunk(a, 9);  // past the declared size: the transfer is dropped
+            Assert.Empty(Buffer());
+            Chunk(a, 1);  // and its sender forgotten
+            Assert.Empty(Buffer());
+            Start(a, 20);
+            Chunk(a, 12);
+            Chunk(a, 8);
+            Call(m, "OnEndOfImageBytes", b, new EndOfImageBytesMessage());
+            Assert.Equal(20, Buffer().Count);
+            Call(m, "OnEndOfImageBytes", a, new EndOfImageBytesMessage());
+            Assert.Empty(Buffer());
+            Assert.Equal(new[] { 4f / (10 * 1024 * 1024), 0.6f, 0.6f, 1f, 1f }, progress);
+        }
+
+        [Fact]
+        public void Resize_OverHundredMiB_StartsAtTenPercent_StopsUnderLimit()
+        {
+            var m = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
+            var resized = (byte[])Call(m, "ResizeImageToMaxSize", Png(300, 200, 101 << 20));
+            var t = new Texture2D(2, 2);
+            Assert.True(t.LoadImage(resized));
+            Assert.Equal((30, 20), (t.width, t.height)); // one pass at 10%, already under 10 MiB
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System.Reflection;
+using System.Text.RegularExpressions;
+using ObraLia;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    // J1 Boot and J2 Restart, each run by the built host on a fresh data folder.
+    public class StartTests
+    {
+        static int Count(string s, string part) => Regex.Matches(s, Regex.Escape(part)).Count;
+
+        // Boot picks the scene from the platform.
+        [Theory]
+        [InlineData("", "Desktop")]
+        [InlineData("--platform Android", "Mobile")]
+        public void BootLoadsSceneOfPlatformWithLoginScreen(string args, string scene)
+        {
+            var o = HostRun.Host(HostRun.TempDir(), "wait 0.5\nshow\nquit", args + " --version 2.3.4");
+            Assert.Contains($"[Log] シーン[{scene}をロード", o);
+            Assert.Contains($"[show] scene {scene} ", o);
+            Assert.Contains("Canvas/Prepare/Login/LoginButton [button]", o);
+            Assert.Contains("Canvas/Prepare/Login/Version [\"v2.3.4\"]", o);
+        }
+
+        // A simulated platform wins only in debug mode and when set; otherwise the platform (here a desktop) decides.
+        [Theory]
+        [InlineData(true, PlatformEnum.Mobile, PlatformEnum.Mobile)]
+        [InlineData(false, PlatformEnum.Mobile, PlatformEnum.Desktop)]
+        [InlineData(true, PlatformEnum.Undefined, PlatformEnum.Desktop)]
+        public void ConfigPlatformHonoursDebugSimulation(bool debug, PlatformEnum simulate, PlatformEnum expected)
+        {
+            var config = ScriptableObject.CreateInstance<ObraLiaConfig>();
+            typeof(ObraLiaConfig).GetField("debugMode", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(config, debug);
+            typeof(ObraLiaConfig).GetField("simulatePlatform", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(config, simulate);
+            Assert.Equal(expected, config.Platform);
+        }
+
+        // First start: cover, version saved, restart; resume restarts the restarted app; the third run hides the cover.
+        // Each `wait 20` is cut short by the restart (the new process reads the next line).
+        [Fact]
+        public void FirstStartAndResumeRestartTheApp()
+        {
+            var o = HostRun.Host(HostRun.TempDir(), "wait 0.3\nshow\nwait 20\nwait 1\nresume\nwait 20\nwait 10\nshow\nquit",
+                "--platform Android", timeoutSeconds: 90);
+            var shows = Regex.Matches(o, @"\[show\] scene Mobile[^\n]*\n(.*?)\[show\] end", RegexOptions.Singleline);
+            Assert.Equal(2, shows.Count);
+            Assert.Contains("Canvas/RestartCover", shows[0].Groups[1].Value);
+            Assert.DoesNotContain("Canvas/RestartCover", shows[1].Groups[1].Value);
+            Assert.Contains("Canvas/Prepare/Login/LoginButton [button]", shows[1].Groups[1].Value);
+            Assert.Matches(@"(?s)current=1\.0\.0 saved=Default.*Startのアプリ再起動.*Application.version=1.0.0を保存.*"
+                + @"バックグラウンドから復帰時のアプリ再起動.*シーン\[Mobileをロード.*current=1\.0\.0 saved=1\.0\.0.*再起動は不要", o);
+            Assert.Equal(2, Count(o, "再起動は不要"));
+            Assert.Equal(3, Count(o, "シーン[Mobileをロード"));
+            Assert.Equal(1, Count(o, "[Host] quit"));
+        }
+    }
+}

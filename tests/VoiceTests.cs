@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Dissonance;
+using ObraLia;
+using UnityEngine;
+using UnityEngine.UI;
+using VRM;
+using Xunit;
+
+namespace Tests
+{
+    // J12 voice, J18 lip sync, J11's DissonanceTextChat.
+    public class VoiceTests
+    {
+        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+        // A host fed step by step, each step waiting for the log line it needs (the runs keep their order under load).
+        sealed class Live : IDisposable
+        {
+            readonly Process p;
+            readonly StringBuilder sb = new StringBuilder();
+            int at;
+            // Starts on the login screen, then runs BEFORE.
+            public Live(StubServer s, string before = "")
+            {
+                p = HostRun.Start(HostRun.Dll("host", "Host"), $"--data \"{HostRun.TempDir()}\"", s.Env, null);
+                p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
+                p.BeginOutputReadLine();
+                Until("フェーズ更新 -> [Login]");
+                Do(before);
+            }
+            public string Out { get { lock (sb) return sb.ToString(); } }
+            public void Do(string script) { p.StandardInput.Write(script.TrimEnd('\n') + "\n"); p.StandardInput.Flush(); }
+            // Waits for TEXT after the last match; returns the output between them.
+            public string Until(string text)
+            {
+                var sw = Stopwatch.StartNew();
+                int i, from = at;
+                while ((i = Out.IndexOf(text, from, StringComparison.Ordinal)) < 0)
+                {
+                    if (sw.Elapsed.TotalSeconds > 60 || p.HasExited) throw new TimeoutException($"no [{text}] in:\n{Out[from..]}");
+                    Thread.Sleep(50);
+                }
+                at = i + text.Length;
+                return Out[from..at];
+            }
+            public string Show(string before = "wait 0.5") { Do(before + "\nshow"); return Until("[show] end"); }
+            // Login, avatar (and background) choice and entry, until InitializeAfterAvatarSync has set the Dissonance id.
+            public Live Enter(string id, string pass, string nick)
+            {
+                Do($"wait 0.5\ntype Canvas/Prepare/Login/IdInput {id}\ntype Canvas/Prepare/Login/PasswordInput {pass}\nclick Canvas/Prepare/Login/LoginButton");
+                Until("[AvatarSelection]");
+                Do("wait 0.3\nclick Canvas/Prepare/AvatarSelect/DecideButton\nwait 0.3\nclick Canvas/Prepare/BackgroundSelect/DecideButton");
+                Until("[EnterRoom]");
+                Do($"wait 0.3\ntype Canvas/Prepare/EnterRoom/NicknameInput {nick}\nclick Canvas/Prepare/EnterRoom/EnterButton");
+                Until("dissonanceIdを設定");
+                return this;
+            }
+            public void Dispose() { try { Do("quit"); if (!p.WaitForExit(10000)) p.Kill(true); } catch (Exception) { } }
+        }
+
+        static void Set(object o, string field, object value) => o.GetType().GetField(field, Any).SetValue(o, value);
+        static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
+
+        [Fact]
+        public void J12_MuteMeterAndSpeakingPlates()
+        {
+            using var server = new StubServer();
+            var simple = Task.Run(() => HostRun.Host(HostRun.TempDir(), "wait 0.5\ngui ミュート：オフ\nwait 0.2\nshow\nquit", "--scene Simple"));
+            using var c = new Live(server).Enter("counselor1", "pass1", "Coun");
+            c.Do("mic 0.1 A");
+            using var u = new Live(server, "mic 0.3 E").Enter("client1", "pass2", "Cli");
+            u.Until("ユーザー名表示UIの名前を設定 -> [Coun]");
+            c.Until("ユーザー名表示UIの名前を設定 -> [Cli]");
+            // Both speak: the counselor's meter is half full at 0.1, the client's full at 0.3; each sees the other's plate animate.
+            var c0 = c.Show("wait 1");
+            var u0 = u.Show();
+            Assert.Contains("Canvas/Room/Volume [image mic_normal fill 0.5]", c0);
+            Assert.Contains("Canvas/Room/VolumeBackground [image volume_background]", c0);
+            Assert.Contains("Canvas/Room/Volume [image mic_normal]", u0);
+            Assert.Matches(@"NamePlate\(Clone\)/Voice \[image voice_speaking\d\]", c0);
+            Assert.Matches(@"NamePlate\(Clone\)/Voice \[image voice_speaking\d\]", u0);
+            // The counselor mutes: mute icon, full meter, background hidden; the client's plate for it falls silent.
+            var c1 = c.Show("click Canvas/Room/MuteButton\nwait 0.3");
+            var u1 = u.Show("wait 1.5");
+            Assert.Contains("Canvas/Room/Volume [image mic_mute]", c1);
+            Assert.Contains("Canvas/Room/VolumeBackground\n", c1);
+            Assert.Contains("NamePlate(Clone)/Voice [image voice_silent]", u1);
+            // Entry re-opened the capture after InitializeAfterAvatarSync (RestartMic).
+            Assert.True(c.Out.IndexOf("Dissonance: capturing", c.Out.IndexOf("dissonanceIdを設定")) > 0);
+            // MuteController's OnGUI button (Simple scene) flips its label with the mute state.
+            Assert.Contains("gui Button: ミュート：オン", simple.Result);
+        }
+
+        [Fact]
+        public void J18_AudioLipSyncDrivesVowelPresets()
+        {
+            using var server = new StubServer();
+            using var c = new Live(server, "wait 0.5\ntype Canvas/Prepare/Login/IdInput counselor1\ntype Canvas/Prepare/Login/PasswordInput pass1\nclick Canvas/Prepare/Login/LoginButton");
+            c.Until("[AvatarSelection]");
+            // The robot avatar, audio lip sync chosen in the settings: its vowel presets follow the mic before the room...
+            var s0 = c.Show("wait 0.3\nclick Canvas/Prepare/AvatarSelect/Scroll/Viewport/Content/Page(Clone)[0]/Thumbnail(Clone)[4]\n" +
+                "click Canvas/Prepare/AvatarSelect/DecideButton\nclick Canvas/Prepare/SettingButton\nwait 0.3\n" +
+                "select Canvas/Prepare/Settings/LipSync 0\nselect Canvas/Prepare/Settings/LipSync 1\nmic 0.4 A");
+            Assert.Matches(@"OfflineAvatar/Avatar_Robo\(Clone\) \[[^\n]*blendshapes A=0\.4\b", s0);
+            c.Do("click Canvas/Prepare/BackgroundSelect/DecideButton\ntype Canvas/Prepare/EnterRoom/NicknameInput Coun\nclick Canvas/Prepare/EnterRoom/EnterButton");
+            c.Until("dissonanceIdを設定");
+            // ... and in the room.
+            var s1 = c.Show("mic 0.3 O\nwait 0.3");
+            Assert.Matches(@"VerticalMove/Avatar_Robo \[[^\n]*blendshapes O=0\.3\b", s1);
+            // Image lip sync chosen: the vowel presets no longer follow the mic.
+            var s2 = c.Show("click Canvas/Room/SettingButton\nwait 0.2\nselect Canvas/Room/Settings/LipSync 0\nmic 0.5 U");
+            Assert.Matches(@"VerticalMove/Avatar_Robo \[[^\n]*blendshapes O=0\.3\b", s2);
+            Assert.DoesNotContain("U=0.5", s2);
+        }
+
+        [Fact]
+        public void J11_DissonanceTextChat()
+        {
+            using var server = new StubServer();
+            const string send = "call Dissonance DissonanceTextChat SendTextMessage ";
+            using var c = new Live(server).Enter("counselor1", "pass1", "Coun");
+            var id = Regex.Match(c.Out, @"dissonanceIdを設定->\[(\w+)\]").Groups[1].Value;
+            using var u = new Live(server, "call Dissonance DissonanceComms set_LocalPlayerName cli7").Enter("client1", "pass2", "Cli");
+            c.Until("PlayerDissonanceId changed from  to cli7");
+            c.Do($"{send}Global hello-all\n{send}cli7 psst\n{send}\"\" empty\n{send}cli7 \"\"\n{send}nobody lost");
+            var sent = c.Until("[nobody]が見つからない");
+            u.Until($"Received message from {id}: psst");
+            u.Do($"{send}Global hi-from-u");
+            c.Until("Received message from cli7: hi-from-u");
+            u.Show("wait 1");
+            Assert.Contains("Sent message to Global: hello-all", sent);
+            Assert.Contains("Sent message to cli7: psst", sent);
+            Assert.Equal(2, Regex.Matches(sent, "送信先または本文が未設定").Count);
+            Assert.Contains($"Received message from {id}: hello-all", u.Out);
+            Assert.DoesNotContain("lost", u.Out);
+            Assert.DoesNotContain("Received message from cli7", u.Out); // no echo to the sender
+        }
+
+        // Mute display and level meter: sprite, background, colour; fill = amplitude x 5 (clamped), full while muted.
+        [Theory]
+        [InlineData(false, 0f, 0f)]
+        [InlineData(false, 0.1f, 0.5f)]
+        [InlineData(false, 0.6f, 1f)]
+        [InlineData(true, 0.1f, 1f)]
+        public void MuteDisplayAndMeterScale(bool muted, float amplitude, float fill)
+        {
+            var go = new GameObject("voice");
+            go.SetActive(false);
+            var ui = go.AddComponent<ObraLiaVoiceChatUIManager>();
+            var vol = go.AddComponent<Image>();
+            var bg = new GameObject("bg").AddComponent<Image>();
+            Sprite normal = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero), mute = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+            Set(ui, "volumeIndicator", vol);
+            Set(ui, "volumeIndicatorBackground", bg);
+            Set(ui, "micNormalSprite", normal);
+            Set(ui, "micMuteSprite", mute);
+            Set(ui, "_myVoicePlayerStete", new VoicePlayerState("me", true) { Amplitude = amplitude });
+            Set(ui, "isMuted", muted);
+            Call(ui, "UpdateMicIndicatorMute");
+            Call(ui, "UpdateIndicator");
+            Assert.Same(muted ? mute : normal, vol.sprite);
+            Assert.Equal(!muted, bg.enabled);
+            Assert.Equal(muted ? Color.white : new Color(0, 0xe3 / 255f, 0x7b / 255f), vol.color);
+            Assert.Equal(fill, vol.fillAmount, 3);
+            UnityEngine.Object.DestroyImmediate(go);
+            UnityEngine.Object.DestroyImmediate(bg.gameObject);
+        }
+
+        // Whisper vs room: "Global" is public, a known Dissonance id a whisper, anything else refused;
+        // sent and received messages are reported with the same private flag.
+        [Fact]
+        public void TextChatRouting()
+        {
+            var go = new GameObject("text");
+            go.SetActive(false);
+            var chat = go.AddComponent<DissonanceTextChat>();
+            Set(chat, "dissonanceComms", go.AddComponent<DissonanceComms>());
+            var me = go.AddComponent<ObraLiaPlayerManagerMirror>();
+            var them = new GameObject("them");
+            them.SetActive(false);
+            var other = them.AddComponent<ObraLiaPlayerManagerMirror>();
+            me.dissonanceId = "me";
+            other.dissonanceId = "them";
+            var reported = new List<string>();
+            chat.OnTextMessageReceived += (s, p, r, m) => reported.Add($"{s} {p} {r} {m}");
+            var oldLocal = ObraLiaPlayerManagerMirror.LocalPlayer;
+            ObraLiaPlayerManagerMirror.LocalPlayer = me;
+            ObraLiaPlayerManagerMirror.PlayerList.Add(other);
+            try
+            {
+                foreach (var (to, text) in new[] { ("Global", "hi"), ("them", "psst"), ("", "x"), ("them", ""), ("nobody", "x") })
+                    chat.SendTextMessage(to, text);
+                Call(chat, "OnMessageReceived", new TextMessage("them", ChannelType.Player, "me", "p"));
+                Call(chat, "OnMessageReceived", new TextMessage("them", ChannelType.Room, "Global", "r"));
+            }
+            finally
+            {
+                ObraLiaPlayerManagerMirror.LocalPlayer = oldLocal;
+                ObraLiaPlayerManagerMirror.PlayerList.Remove(other);
+            }
+            Assert.Equal(new[] { "me False Global hi", "me True them psst", "them True me p", "them False Global r" }, reported);
+        }
+
+        // Robot lip sync: the referenced component's A/I/U/E/O weights go to the same VRM presets; other names are skipped.
+        [Theory]
+        [InlineData("A", BlendShapePreset.A)]
+        [InlineData("I", BlendShapePreset.I)]
+        [InlineData("U", BlendShapePreset.U)]
+        [InlineData("E", BlendShapePreset.E)]
+        [InlineData("O", BlendShapePreset.O)]
+        [InlineData("a", BlendShapePreset.Unknown)]
+        public void RobotPhonemeToPreset(string phoneme, BlendShapePreset preset)
+        {
+            var go = new GameObject("robot");
+            go.SetActive(false);
+            var proxy = go.AddComponent<VRMBlendShapeProxy>();
+            var source = go.AddComponent<uLipSync.uLipSyncBlendShape>();
+            var robot = go.AddComponent<ObraLiaRobotLipSyncController>();
+            Set(robot, "uLipSyncBlendShape", source);
+            Set(robot, "blendShapeProxy", proxy);
+            var vowels = new[] { BlendShapePreset.A, BlendShapePreset.I, BlendShapePreset.U, BlendShapePreset.E, BlendShapePreset.O };
+            foreach (var v in vowels) proxy.SetValue(v, 0.5f);
+            source.blendShapes.Add(new uLipSync.uLipSyncBlendShape.BlendShapeInfo { phoneme = phoneme, weight = 0.8f });
+            Call(robot, "OnApplyBlendShapes");
+            foreach (var v in vowels) Assert.Equal(v == preset ? 0.8f : 0.5f, proxy.GetValue(v));
+            UnityEngine.Object.DestroyImmediate(go);
+        }
+    }
+}
