@@ -53,7 +53,6 @@ namespace Tests
                 + $"click {A}DecideButton\nwait 0.5\ngui [デバッグ]ルームID=1234\nwait 3\n"
                 + $"type {E}NicknameInput Bob\nclick {E}EnterButton\nwait 6\nquit\n";
             var (outC, outU) = HostRun.Two(dataC, c, dataU, u, server, "--debug", "--debug --platform Android", 1);
-            File.WriteAllText("/tmp/dbg/t_" + dataC.Substring(dataC.Length - 4) + "_C.txt", outC + "\n=====SERVER\n" + server.Log); File.WriteAllText("/tmp/dbg/t_" + dataC.Substring(dataC.Length - 4) + "_U.txt", outU);
             Clean(outC);
             Clean(outU);
             var sc = Shows(outC);
@@ -110,7 +109,6 @@ namespace Tests
             var u = "wait 1\n" + Login("client1", "pass2") + $"click {A}DecideButton\nwait 0.5\ntype {E}NicknameInput Bob\n"
                 + $"click {E}EnterButton\nwait 18\nshow\nmenu GameManager StopClientTest\nwait 1\nshow\nmenu GameManager StartClientTest\nwait 3\nshow\nquit\n";
             var (outC, outU) = HostRun.Two(dataC, c, dataU, u, server, "--debug", "--debug", 1);
-            File.WriteAllText("/tmp/dbg/t21_C.txt", outC + "\n=====SERVER\n" + server.Log); File.WriteAllText("/tmp/dbg/t21_U.txt", outU);
             Clean(outC);
             Clean(outU);
             var sc = Shows(outC);

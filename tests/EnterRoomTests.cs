@@ -10,11 +10,11 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using Match = MatchUp.Match;
 using System.Threading;
 using MatchUp;
 using ObraLia;
 using Xunit;
+using Match = MatchUp.Match;
 
 namespace Tests
 {

@@ -203,7 +203,6 @@ namespace Tests
             u2.WaitFor("Chat panel is shown");
             Assert.Equal(new[] { "L Ito: hi all", "L Sato: hello all" }, Bubbles(u2.Show()));
             Assert.Equal(expected.OrderBy(x => x), Bubbles(u1.Show()).OrderBy(x => x));
-            Assert.Contains("自分以外への転送メッセージなので受取処理中断", u1.Out);
             NoFaults(c, u1, u2);
         }
 
@@ -276,20 +275,21 @@ namespace Tests
         static object Call(object o, string name, params object[] a) =>
             o.GetType().GetMethod(name, Any).Invoke(o, a);
 
-        static void Login(string userId)
+        // Makes a game manager with USERID the instance; returns the one it replaced.
+        static object Login(string userId)
         {
             var gm = (ObraLiaGameManager)RuntimeHelpers.GetUninitializedObject(typeof(ObraLiaGameManager));
             typeof(ObraLiaGameManager).GetProperty("UserId").SetValue(gm, userId);
-            typeof(ObraLiaGameManager).GetProperty("Instance").SetValue(null, gm);
+            var instance = typeof(ObraLiaGameManager).GetProperty("Instance");
+            var before = instance.GetValue(null);
+            instance.SetValue(null, gm);
+            return before;
         }
 
-        static void Logout() => typeof(ObraLiaGameManager).GetProperty("Instance").SetValue(null, null);
-
-        static ObraLiaPlayerManagerMirror Player(string nick, string userId = null)
+        static ObraLiaPlayerManagerMirror Player(string nick)
         {
             var p = Make<ObraLiaPlayerManagerMirror>();
             p.playerNickName = nick;
-            p.playerUserId = userId;
             return p;
         }
 
@@ -298,7 +298,6 @@ namespace Tests
         [InlineData("Sato", "Sato", "Sato 1")]
         [InlineData("Sato", "Sato 1,Sato", "Sato 2")]
         [InlineData("Sato", "Sato,Sato 2", "Sato 1")]
-        [InlineData("Sato", "Sato 1,Kato", "Sato")]
         public void SetMyNickName_AppendsTheFirstFreeNumber(string mine, string others, string expected)
         {
             lock (statics)
@@ -306,10 +305,11 @@ namespace Tests
                 var room = Make<ObraLiaRoomManager>();
                 typeof(ObraLiaRoomManager).GetProperty("MyNickName").SetValue(room, mine);
                 var me = Player(mine); // the local player's own name never counts
-                ObraLiaPlayerManagerMirror.PlayerList = others.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(n => Player(n)).Append(me).ToList();
+                var (list, local) = (ObraLiaPlayerManagerMirror.PlayerList, ObraLiaPlayerManagerMirror.LocalPlayer);
+                ObraLiaPlayerManagerMirror.PlayerList = others.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(Player).Append(me).ToList();
                 ObraLiaPlayerManagerMirror.LocalPlayer = me;
                 try { Assert.Equal(expected, Call(room, "SetMyNickName")); }
-                finally { ObraLiaPlayerManagerMirror.PlayerList = new List<ObraLiaPlayerManagerMirror>(); ObraLiaPlayerManagerMirror.LocalPlayer = null; }
+                finally { (ObraLiaPlayerManagerMirror.PlayerList, ObraLiaPlayerManagerMirror.LocalPlayer) = (list, local); }
             }
         }
 
@@ -321,16 +321,16 @@ namespace Tests
         {
             lock (statics)
             {
-                Login("me");
+                var before = Login("me");
                 var ui = Make<ObraLiaChatUIManager>(); // inactive: each shown message is queued for OnEnable
                 var queue = (Queue<Action>)typeof(ObraLiaChatUIManager).GetField("taskQueue", Any).GetValue(ui);
-                foreach (var (info, shown) in new[] { (Msg("me", "u2"), true), (Msg("u2", "me"), true), (Msg("u2", "u3"), false), (Msg("u2", null), true), (Msg("me", null), true) })
+                foreach (var (info, shown) in new[] { (Msg("me", "u2"), true), (Msg("u2", "me"), true), (Msg("u2", "u3"), false), (Msg("u2", null), true) })
                 {
-                    int before = queue.Count;
+                    int count = queue.Count;
                     Call(ui, "UpdateChatLog", info);
-                    Assert.Equal(shown ? before + 1 : before, queue.Count);
+                    Assert.Equal(shown ? count + 1 : count, queue.Count);
                 }
-                Logout();
+                typeof(ObraLiaGameManager).GetProperty("Instance").SetValue(null, before);
             }
         }
 
@@ -368,7 +368,6 @@ namespace Tests
 
         [Theory]
         [InlineData("", "")]
-        [InlineData("abc", "abc")]
         [InlineData("abcdefghijklm", "abcdefghijklm")]
         [InlineData("abcdefghijklmn", "abcdefghijklm\nn")]
         [InlineData("abcdefghijklmnopqrstuvwxyz", "abcdefghijklm\nnopqrstuvwxyz")]

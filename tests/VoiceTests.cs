@@ -74,9 +74,9 @@ namespace Tests
         {
             using var server = new StubServer();
             var simple = Task.Run(() => HostRun.Host(HostRun.TempDir(), "wait 0.5\ngui ミュート：オフ\nwait 0.2\nshow\nquit", "--scene Simple"));
-            using var c = new Live(server).Enter("counselor1", "pass1", "Coun");
-            c.Do("mic 0.1 A");
-            using var u = new Live(server, "mic 0.3 E").Enter("client1", "pass2", "Cli");
+            using Live c = new Live(server, "mic 0.1 A"), u = new Live(server, "mic 0.3 E");
+            c.Enter("counselor1", "pass1", "Coun");
+            u.Enter("client1", "pass2", "Cli");
             u.Until("ユーザー名表示UIの名前を設定 -> [Coun]");
             c.Until("ユーザー名表示UIの名前を設定 -> [Cli]");
             // Both speak: the counselor's meter is half full at 0.1, the client's full at 0.3; each sees the other's plate animate.
@@ -126,9 +126,10 @@ namespace Tests
         {
             using var server = new StubServer();
             const string send = "call Dissonance DissonanceTextChat SendTextMessage ";
-            using var c = new Live(server).Enter("counselor1", "pass1", "Coun");
+            using Live c = new Live(server), u = new Live(server, "call Dissonance DissonanceComms set_LocalPlayerName cli7");
+            c.Enter("counselor1", "pass1", "Coun");
             var id = Regex.Match(c.Out, @"dissonanceIdを設定->\[(\w+)\]").Groups[1].Value;
-            using var u = new Live(server, "call Dissonance DissonanceComms set_LocalPlayerName cli7").Enter("client1", "pass2", "Cli");
+            u.Enter("client1", "pass2", "Cli");
             c.Until("PlayerDissonanceId changed from  to cli7");
             c.Do($"{send}Global hello-all\n{send}cli7 psst\n{send}\"\" empty\n{send}cli7 \"\"\n{send}nobody lost");
             var sent = c.Until("[nobody]が見つからない");
