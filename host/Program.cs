@@ -38,10 +38,17 @@ namespace Host
             AppDomain.CurrentDomain.ProcessExit += (_, _) => PlayerPrefs.Save();
             Scenes.SceneBuilders.DebugMode = debug;
             Scenes.SceneBuilders.RegisterAll();
+            var stdin = Console.OpenStandardInput();
+            var read = Task.Run(() => ReadLine(stdin));
+            // Leading `set Config ...` lines already given apply before the start scene loads, as the config asset's do.
+            while (read.Wait(500) && read.Result != null && read.Result.StartsWith("set Config "))
+            {
+                Console.WriteLine("> " + read.Result);
+                Commands.Run(read.Result.Trim());
+                read = Task.Run(() => ReadLine(stdin));
+            }
             Engine.LoadScene(scene);
 
-            var stdin = Console.OpenStandardInput();
-            Task<string> read = null;
             bool eof = false;
             while (!Engine.QuitRequested)
             {

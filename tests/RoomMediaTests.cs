@@ -21,7 +21,7 @@ namespace Tests
         // A host fed step by step, each step waiting for the line it needs, so two hosts keep their order under load.
         sealed class Live : IDisposable
         {
-            readonly Process p;
+            readonly System.Diagnostics.Process p;
             readonly StringBuilder sb = new StringBuilder();
             public Live(StubServer s, string data = null)
             {

@@ -1,7 +1,4 @@
-using System.Reflection;
 using System.Text.RegularExpressions;
-using ObraLia;
-using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -11,30 +8,19 @@ namespace Tests
     {
         static int Count(string s, string part) => Regex.Matches(s, Regex.Escape(part)).Count;
 
-        // Boot picks the scene from the platform.
+        // Boot picks the scene from the platform; a simulated platform wins only in debug mode.
         [Theory]
-        [InlineData("", "Desktop")]
-        [InlineData("--platform Android", "Mobile")]
-        public void BootLoadsSceneOfPlatformWithLoginScreen(string args, string scene)
+        [InlineData("", "", "Desktop")]
+        [InlineData("--platform Android", "", "Mobile")]
+        [InlineData("--debug", "set Config simulatePlatform Mobile\n", "Mobile")]
+        [InlineData("", "set Config simulatePlatform Mobile\n", "Desktop")]
+        public void BootLoadsSceneOfPlatformWithLoginScreen(string args, string pre, string scene)
         {
-            var o = HostRun.Host(HostRun.TempDir(), "wait 0.5\nshow\nquit", args + " --version 2.3.4");
+            var o = HostRun.Host(HostRun.TempDir(), pre + "wait 0.5\nshow\nquit", args + " --version 2.3.4");
             Assert.Contains($"[Log] シーン[{scene}をロード", o);
             Assert.Contains($"[show] scene {scene} ", o);
             Assert.Contains("Canvas/Prepare/Login/LoginButton [button]", o);
             Assert.Contains("Canvas/Prepare/Login/Version [\"v2.3.4\"]", o);
-        }
-
-        // A simulated platform wins only in debug mode and when set; otherwise the platform (here a desktop) decides.
-        [Theory]
-        [InlineData(true, PlatformEnum.Mobile, PlatformEnum.Mobile)]
-        [InlineData(false, PlatformEnum.Mobile, PlatformEnum.Desktop)]
-        [InlineData(true, PlatformEnum.Undefined, PlatformEnum.Desktop)]
-        public void ConfigPlatformHonoursDebugSimulation(bool debug, PlatformEnum simulate, PlatformEnum expected)
-        {
-            var config = ScriptableObject.CreateInstance<ObraLiaConfig>();
-            typeof(ObraLiaConfig).GetField("debugMode", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(config, debug);
-            typeof(ObraLiaConfig).GetField("simulatePlatform", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(config, simulate);
-            Assert.Equal(expected, config.Platform);
         }
 
         // First start: cover, version saved, restart; resume restarts the restarted app; the third run hides the cover.

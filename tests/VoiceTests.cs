@@ -128,7 +128,7 @@ namespace Tests
             const string send = "call Dissonance DissonanceTextChat SendTextMessage ";
             using Live c = new Live(server), u = new Live(server, "call Dissonance DissonanceComms set_LocalPlayerName cli7");
             c.Enter("counselor1", "pass1", "Coun");
-            var id = Regex.Match(c.Out, @"dissonanceIdを設定->\[(\w+)\]").Groups[1].Value;
+            var id = Regex.Match(c.Until("PlayerDissonanceId changed from  to ") + c.Until("\n"), @"changed from  to (\w+)").Groups[1].Value;
             u.Enter("client1", "pass2", "Cli");
             c.Until("PlayerDissonanceId changed from  to cli7");
             c.Do($"{send}Global hello-all\n{send}cli7 psst\n{send}\"\" empty\n{send}cli7 \"\"\n{send}nobody lost");

@@ -93,7 +93,13 @@ namespace Mirror
             if (r.kind == 0)
             {
                 if (r.auth && !ni.isOwned) { Debug.LogWarning($"Command {r.mi.Name} called on {__instance.name} without authority."); return false; }
-                if (ni.isServer) return true;
+                if (ni.isServer)
+                {
+                    // The host's own Command goes through its local connection, handled in the next frame as Mirror does.
+                    var a = (object[])__args.Clone();
+                    Engine.Post(() => { if (__instance != null) Call(__instance, r, a); });
+                    return false;
+                }
                 if (!NetworkClient.isConnected) { Debug.LogWarning($"Command {r.mi.Name} called without an active client."); return false; }
                 NetworkClient.Send(Line(new Msg { k = "cmd", n = ni.netId, c = c, m = key, p = Args(r, __args, 0) }));
                 return false;
@@ -147,6 +153,11 @@ namespace Mirror
             if (from == 1) args[0] = first;
             using (var doc = JsonDocument.Parse(payload))
                 for (int i = from; i < args.Length; i++) args[i] = doc.RootElement[i - from].Deserialize(r.ps[i].ParameterType, Json);
+            Call(b, r, args);
+        }
+
+        static void Call(NetworkBehaviour b, Rpc r, object[] args)
+        {
             allowKey = Key(r.mi); allowTarget = b;
             try { r.mi.Invoke(b, args); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
