@@ -97,7 +97,7 @@ namespace Host
                 case "send":
                     (a, rest) = Cut(rest);
                     (b, c) = Cut(rest);
-                    if (c.Length > 0) Find(a).SendMessage(b, c); else Find(a).SendMessage(b);
+                    Find(a).SendMessage(b, c);
                     break;
                 case "menu":
                     (a, b) = Cut(rest);
@@ -119,7 +119,8 @@ namespace Host
                     w = Words(rest);
                     object target = w.Count == 3 && w[0] == "Config" ? Scenes.SceneBuilders.Config
                         : w.Count == 4 ? Comp(Find(w[0]), w[1]) : throw new HostError("set PATH COMPONENT FIELD VALUE");
-                    SetField(target, w[^2], w[^1]);
+                    var field = Field(target.GetType(), w[^2]) ?? throw new HostError($"no field {w[^2]} on {target.GetType().Name}");
+                    field.SetValue(target, Convert(w[^1], field.FieldType));
                     break;
                 case "file": SFB.StandaloneFileBrowser.nextAnswer = rest.Length > 0 ? rest : null; break;
                 case "mic":
@@ -204,28 +205,10 @@ namespace Host
             return null;
         }
 
-        // FIELD may be a dotted path into nested serialized classes, e.g. roomConfig.maxPlayerCount.
-        static void SetField(object target, string path, string value)
-        {
-            var parts = path.Split('.');
-            for (int i = 0; i < parts.Length; i++)
-            {
-                var f = Field(target.GetType(), parts[i]) ?? throw new HostError($"no field {parts[i]} on {target.GetType().Name}");
-                if (i < parts.Length - 1) target = f.GetValue(target) ?? throw new HostError(parts[i] + " is null");
-                else f.SetValue(target, Convert(value, f.FieldType));
-            }
-        }
-
         static object Convert(string s, Type t)
         {
             if (t == typeof(string)) return s;
             if (t.IsEnum) return Enum.Parse(t, s, true);
-            if (typeof(UnityEngine.Object).IsAssignableFrom(t))
-            {
-                if (s == "null") return null;
-                var go = Find(s);
-                return t == typeof(GameObject) ? go : go.GetComponents<Component>().FirstOrDefault(t.IsInstanceOfType);
-            }
             return System.Convert.ChangeType(s, t, Inv);
         }
     }

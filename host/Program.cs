@@ -35,7 +35,6 @@ namespace Host
             Directory.CreateDirectory(Engine.DataFolder);
             File.WriteAllText(Path.Combine(Engine.DataFolder, "host.pid"), Environment.ProcessId.ToString());
             Engine.Platform = Enum.Parse<RuntimePlatform>(platform, true);
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => PlayerPrefs.Save();
             Scenes.SceneBuilders.DebugMode = debug;
             Scenes.SceneBuilders.RegisterAll();
             var stdin = Console.OpenStandardInput();

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using ObraLia;
 using UnityEngine;
 using Xunit;
+using static Tests.HostRun;
 
 namespace Tests
 {
@@ -16,9 +17,6 @@ namespace Tests
 
         static string Login(string id, string pwd) =>
             $"type {L}IdInput {id}\ntype {L}PasswordInput {pwd}\nclick {L}LoginButton\nwait 3\n";
-
-        static string[] Shows(string output) =>
-            Regex.Matches(output, @"\[show\] scene.*?\[show\] end", RegexOptions.Singleline).Select(m => m.Value).ToArray();
 
         static void Clean(string output)
         {

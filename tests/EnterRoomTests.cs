@@ -8,12 +8,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using MatchUp;
 using ObraLia;
 using Xunit;
+using static Tests.HostRun;
 using Match = MatchUp.Match;
 
 namespace Tests
@@ -33,24 +33,12 @@ namespace Tests
         const string Enter = "click " + E + "EnterButton";
         static readonly string Counselor = Ready("counselor1", "pass1", "Sato", null) + Enter, Client = Ready("client1", "pass2", "Tanaka", "Hello") + Enter;
 
-        // A host fed step by step, so two devices keep their order whatever the load.
-        sealed class Live : IDisposable
+        // A host given SCRIPT at once.
+        static Live Start(StubServer s, string script)
         {
-            readonly Process p;
-            readonly StringBuilder sb = new StringBuilder();
-            public Live(StubServer s, string script)
-            {
-                p = HostRun.Start(HostRun.Dll("host", "Host"), $"--data \"{HostRun.TempDir()}\"", s.Env, null);
-                p.OutputDataReceived += (_, e) => { lock (sb) sb.AppendLine(e.Data); };
-                p.ErrorDataReceived += (_, e) => { lock (sb) sb.AppendLine("[stderr] " + e.Data); };
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                Do(script);
-            }
-            public string Out { get { lock (sb) return sb.ToString(); } }
-            public void Do(string script) { p.StandardInput.Write(script + "\n"); p.StandardInput.Flush(); }
-            public string Show() { int from = Out.Length; Do("wait 1\nshow"); Until(() => Out.IndexOf("[show] end", from) > 0, Out); return Out[Out.IndexOf("[show] scene", from)..]; }
-            public void Dispose() { try { Do("quit"); if (!p.WaitForExit(10000)) p.Kill(true); } catch (Exception) { } }
+            var h = new Live(s);
+            h.Do(script);
+            return h;
         }
 
         static void Until(Func<bool> done, string context, int seconds = 90)
@@ -77,8 +65,6 @@ namespace Tests
             return p;
         }
 
-        static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
-
         // Another device's matchmaker connection speaking the MatchUp wire protocol (its matches live while it stays connected).
         sealed class Peer : IDisposable
         {
@@ -95,7 +81,7 @@ namespace Tests
         public void J7_CounselorHostsPublishesAndRefreshesMatch()
         {
             using var server = new StubServer();
-            using var c = new Live(server, Counselor);
+            using var c = Start(server, Counselor);
             const string set = "set GameManager ObraLiaRoomManager ";
             Until(() => c.Out.Contains("現在のマッチ情報がnullでなくなった"), c.Out);
             c.Do(set + "matchExsitanceCheckTimer 27");
@@ -126,11 +112,11 @@ namespace Tests
             peer.Create(Room("9999", dead, At(1)));                    // another room, newer
             peer.Create(Room("1234", dead, At(1), drop: "HostPort"));  // invalid: a key is missing
             peer.Create(Room("1234", dead, "yesterday"));              // invalid: unreadable date
-            using var c = new Live(server, Counselor);
+            using var c = Start(server, Counselor);
             var created = new Regex(@"""HostPort""i""(\d+)"",""RoomId""s""1234"",""CreatedAt""s""[\d/ :]+"",""externalIP""");
             Until(() => created.IsMatch(server.Log), server.Log);
             peer.Create(Room("1234", dead, At(-2)));                   // valid but older than the counselor's room
-            using var u = new Live(server, Client);
+            using var u = Start(server, Client);
             Until(() => c.Out.Contains("message=Hello") && u.Out.Contains("にひとこと"), u.Out + c.Out);
             var log = server.Log;
             Assert.Matches($@"ヒットしたので参加する[^\[]*Key: HostPort, Value: {created.Match(log).Groups[1].Value}\n", u.Out);
@@ -138,8 +124,8 @@ namespace Tests
             Assert.Contains(@"POST /api/enter.php {""room_id"":""1234"",""nickname"":""Tanaka"",""comment"":""Hello"",""user_id"":""U-K001""}", log);
             Assert.Contains("[Tanaka](自分) から [U-C001](ホスト) にひとこと[Hello]を送信", u.Out);
             Assert.Matches(@"SenderId=U-K001\s+SenderNickName=.*\s+RecipientId=U-C001\s+RecipientNickName=Sato\s+message=Hello", c.Out);
-            Assert.Contains("Name [\"Tanaka\"]", c.Show());
-            Assert.Contains("Name [\"Sato\"]", u.Show());
+            Assert.Contains("Name [\"Tanaka\"]", c.Show("wait 1"));
+            Assert.Contains("Name [\"Sato\"]", u.Show("wait 1"));
         }
 
         [Fact]
@@ -147,22 +133,22 @@ namespace Tests
         {
             using var server = new StubServer();
             const string wait = @"POST /api/waiting.php {""room_id"":""1234"",""reason"":""RoomNotFound"",""user_id"":""U-K001""}";
-            using var u = new Live(server, Client);
+            using var u = Start(server, Client);
             Until(() => Count(server.Log, wait) >= 2, server.Log);
-            var waiting = u.Show();
+            var waiting = u.Show("wait 1");
             Assert.Contains("Body [\"まだ相談室の準備ができていません。", waiting[..waiting.IndexOf("[show] end")]);
             Assert.Contains("OK/Label [\"キャンセル\"]", waiting);
-            using var c = new Live(server, Counselor);
+            using var c = Start(server, Counselor);
             Until(() => u.Out.Contains("にひとこと") && c.Out.Contains("message=Hello"), u.Out + c.Out);
             var log = server.Log;
             int entered = log.IndexOf(@"POST /api/enter.php {""room_id"":""1234"",""nickname"":""Tanaka""");
             Assert.True(Count(log[..entered], wait) >= 3, log);
             Assert.Contains(@"POST /api/enter.php {""room_id"":""1234"",""nickname"":""Sato""", log);
             Assert.Contains("HideDialog", u.Out[u.Out.IndexOf("OnJoinedRoom")..]);
-            var room = u.Show();
+            var room = u.Show("wait 1");
             Assert.DoesNotContain("Dialog/Base", room);
             Assert.Contains("Name [\"Sato\"]", room);
-            Assert.Contains("Name [\"Tanaka\"]", c.Show());
+            Assert.Contains("Name [\"Tanaka\"]", c.Show("wait 1"));
         }
 
         [Fact]
@@ -178,7 +164,7 @@ namespace Tests
             crowded["PlayerCount"] = 4;
             peer.Create(crowded);
             peer.Create(Room("2001", DeadPort(), At(0)));
-            Live Run(string id, StubServer s, string then = Enter) => new Live(s, Ready(id, "p", id, "c") + then);
+            Live Run(string id, StubServer s, string then = Enter) => Start(s, Ready(id, "p", id, "c") + then);
             using var full = Run("full", server);
             using var invalid = Run("invalid", server);
             using var waits = Run("waits", server);
@@ -191,12 +177,12 @@ namespace Tests
             var log = server.Log;
             foreach (var (host, room, reason, text) in new[] { (full, "2000", "System:RoomIsFull", "ルーム内人数が上限"), (invalid, "2001", "System:InvalidRoom", "ルームが無効") })
             {
-                var shown = host.Show();
+                var shown = host.Show("wait 1");
                 Assert.Contains($"Body [\"入室に失敗:\\n{text}\"]", shown);
                 Assert.Contains("EnterButton/Label [\"入室\"]", shown);
                 Assert.Contains($@"POST /api/waiting.php {{""room_id"":""{room}"",""reason"":""{reason}""", log);
             }
-            Assert.Contains("Body [\"入室に失敗:\\nインターネット接続がありません\"]", offline.Show());
+            Assert.Contains("Body [\"入室に失敗:\\nインターネット接続がありません\"]", offline.Show("wait 1"));
             Assert.Contains("waiting.php] room_id=[2003] reason=[System:NoInternetConnection]", offline.Out);
             // Cancel on the waiting dialog stops the retries.
             Until(() => Count(server.Log, @"POST /api/waiting.php {""room_id"":""2002"",""reason"":""RoomNotFound""") >= 2, server.Log);
@@ -204,7 +190,7 @@ namespace Tests
             Until(() => waits.Out.Contains("入室試行ループをキャンセル"), waits.Out);
             int mark = waits.Out.Length;
             waits.Do("wait 5");
-            var after = waits.Show();
+            var after = waits.Show("wait 1");
             Assert.DoesNotContain("Fetching match(room) list", waits.Out[mark..]);
             Assert.DoesNotContain("Dialog/Base", after);
         }

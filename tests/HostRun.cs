@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -116,5 +117,77 @@ namespace Tests
             var b = Task.Run(() => Host(data2, script2, args2, server, timeoutSeconds));
             return (a.Result, b.Result);
         }
+
+        // The text of each `show` in order.
+        public static string[] Shows(string output) =>
+            Regex.Matches(output, @"\[show\] scene.*?\[show\] end", RegexOptions.Singleline).Select(m => m.Value).ToArray();
+
+        // The dialog's text in a `show`.
+        public static string Body(string show) => Regex.Match(show, @"Canvas/Dialog/Base/Body \[""(.*)""\]").Groups[1].Value;
+
+        public static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
+    }
+
+    // A host fed step by step, each step waiting for the line it needs, so several hosts keep their order under load.
+    public sealed class Live : IDisposable
+    {
+        readonly Process p;
+        readonly StringBuilder sb = new StringBuilder();
+        int at; // where Next goes on from
+
+        // data null: a fresh folder.
+        public Live(StubServer server, string data = null)
+        {
+            p = HostRun.Start(HostRun.Dll("host", "Host"), $"--data \"{data ?? HostRun.TempDir()}\"", server.Env, null);
+            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
+            p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine("[stderr] " + e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+        }
+
+        public string Out { get { lock (sb) return sb.ToString(); } }
+        public int Mark => Out.Length;
+        public void Do(string script) { p.StandardInput.Write(script.TrimEnd('\n') + "\n"); p.StandardInput.Flush(); }
+
+        // Waits until TEXT is printed after position FROM; returns the position after it.
+        public int WaitFor(string text, int from = 0, int seconds = 60)
+        {
+            var sw = Stopwatch.StartNew();
+            int i;
+            while ((i = Out.IndexOf(text, from, StringComparison.Ordinal)) < 0)
+            {
+                if (sw.Elapsed.TotalSeconds > seconds || p.HasExited) throw new TimeoutException($"no [{text}] in:\n{Out[from..]}");
+                Thread.Sleep(50);
+            }
+            return i + text.Length;
+        }
+
+        // Runs the commands, then waits until UNTIL is printed after them; returns what was printed from them on.
+        public string Do(string commands, string until)
+        {
+            int from = Mark;
+            Do(commands);
+            WaitFor(until, from);
+            return Out[from..];
+        }
+
+        // Waits for TEXT after the text the last Next waited for; returns the output between them.
+        public string Next(string text)
+        {
+            int from = at;
+            at = WaitFor(text, from);
+            return Out[from..at];
+        }
+
+        // Runs BEFORE (may be empty), then `show`; returns the screen it printed.
+        public string Show(string before = "wait 0.3")
+        {
+            int from = Mark;
+            Do(before.Length == 0 ? "show" : before + "\nshow");
+            int end = WaitFor("[show] end", from);
+            return Out[Out.IndexOf("[show] scene", from, StringComparison.Ordinal)..end];
+        }
+
+        public void Dispose() { try { Do("quit"); if (!p.WaitForExit(10000)) p.Kill(true); } catch (Exception) { } }
     }
 }

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using ObraLia;
 using Xunit;
+using static Tests.HostRun;
 
 namespace Tests
 {
@@ -18,12 +19,6 @@ namespace Tests
         static string Login(string id, string pwd) =>
             $"type {L}IdInput {id}\ntype {L}PasswordInput {pwd}\nclick {L}LoginButton\nwait 2\n";
 
-        // The text of each `show` in order.
-        static List<string> Shows(string output) =>
-            Regex.Matches(output, @"\[show\] scene.*?\[show\] end", RegexOptions.Singleline).Select(m => m.Value).ToList();
-
-        static string Body(string show) => Regex.Match(show, @"Canvas/Dialog/Base/Body \[""(.*)""\]").Groups[1].Value;
-
         [Fact]
         public void J3_Login_EachOutcomeShowsItsDialog_AndRememberRefills()
         {
@@ -34,7 +29,7 @@ namespace Tests
                 + Login("early", "pass4") + "show\n" + Ok + Login("refused", "pass6") + "show\n" + Ok
                 + $"click {L}Remember\n" + Login("client1", "pass2") + "show\nquit\n";
             var shows = Shows(HostRun.Host(data, script, "", server));
-            Assert.Equal(6, shows.Count);
+            Assert.Equal(6, shows.Length);
             Assert.Contains(L + "IdRequired [image required_mark]", shows[0]);
             Assert.Contains(L + "PasswordRequired [image required_mark]", shows[0]);
             Assert.Equal(5, Regex.Matches(server.Log, "POST /api/login.php").Count); // the empty attempt sent nothing
@@ -74,7 +69,7 @@ namespace Tests
                 + "click Canvas/Prepare/Phases/EnterRoom\nwait 0.3\nshow\nquit\n";
             var output = HostRun.Host(data, script, "", server);
             var s = Shows(output);
-            Assert.Equal(7, s.Count);
+            Assert.Equal(7, s.Length);
             // 6 presets: a page of 5 and a page of 1, one dot each.
             Assert.Equal(5, Regex.Matches(s[0], @"Page\(Clone\)\[0\]/Thumbnail\(Clone\)\[\d\] \[").Count);
             Assert.Contains(content + "Page(Clone)[1]/Thumbnail(Clone) [", s[0]);
@@ -119,7 +114,7 @@ namespace Tests
                 + $"click {B}DecideButton\nwait 0.3\nshow\nquit\n";
             var output = HostRun.Host(data, script, "", server);
             var s = Shows(output);
-            Assert.Equal(4, s.Count);
+            Assert.Equal(4, s.Length);
             Assert.Contains(page + "/Thumbnail(Clone)[0]/Image [image bg_counselingroom]", s[0]);
             Assert.Contains(page + "/Thumbnail(Clone)[3]/Image [image 16x16]", s[0]);
             Assert.DoesNotContain("Thumbnail(Clone)[4]", s[0]);
@@ -155,7 +150,7 @@ namespace Tests
                 + $"type {E}NicknameInput taro\ntype {E}CommentInput hi\nclick {E}EnterButton\nshow\nwait 1\n"
                 + Ok + "wait 0.3\nshow\nquit\n";
             var s = Shows(HostRun.Host(HostRun.TempDir(), script, "", server));
-            Assert.Equal(4, s.Count);
+            Assert.Equal(4, s.Length);
             Assert.Contains(E + "RoomId [\"1234\"]", s[0]);
             Assert.DoesNotContain("CommentDisabled", s[0]);
             Assert.DoesNotContain("NicknameRequired", s[0]);

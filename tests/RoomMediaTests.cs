@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Mirror;
 using ObraLia;
 using UnityEngine;
@@ -18,36 +17,12 @@ namespace Tests
 {
     public class RoomMediaTests
     {
-        // A host fed step by step, each step waiting for the line it needs, so two hosts keep their order under load.
-        sealed class Live : IDisposable
+        // A host whose matchmaker is connected.
+        static Live Start(StubServer s, string data = null)
         {
-            readonly System.Diagnostics.Process p;
-            readonly StringBuilder sb = new StringBuilder();
-            public Live(StubServer s, string data = null)
-            {
-                p = HostRun.Start(HostRun.Dll("host", "Host"), $"--data \"{data ?? HostRun.TempDir()}\"", s.Env, null);
-                p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                Wait("Match Up: connected", 0);
-            }
-            public string Out { get { lock (sb) return sb.ToString(); } }
-            // Runs the commands, then waits until UNTIL is printed after them; returns what they printed.
-            public string Do(string commands, string until)
-            {
-                int from = Out.Length;
-                p.StandardInput.Write(commands.TrimEnd('\n') + "\n");
-                p.StandardInput.Flush();
-                return Wait(until, from);
-            }
-            public string Wait(string text, int from)
-            {
-                for (int i = 0; Out.IndexOf(text, from, StringComparison.Ordinal) < 0; i++, Thread.Sleep(50))
-                    if (i > 1200 || p.HasExited) throw new TimeoutException($"no [{text}] in:\n{Out[from..]}");
-                return Out[from..];
-            }
-            public string Show() => Do("show", "[show] end");
-            public void Dispose() { try { p.StandardInput.WriteLine("quit"); if (!p.WaitForExit(10000)) p.Kill(true); } catch (Exception) { } }
+            var h = new Live(s, data);
+            h.WaitFor("Match Up: connected");
+            return h;
         }
 
         const string L = "Canvas/Prepare/Login/", A = "Canvas/Prepare/AvatarSelect/", B = "Canvas/Prepare/BackgroundSelect/",
@@ -96,14 +71,14 @@ namespace Tests
         public void J13_PresetBackground_ReachesJoiningClient()
         {
             using var server = new StubServer();
-            using var c = new Live(server);
-            using var u = new Live(server);
+            using var c = Start(server);
+            using var u = Start(server);
             Login(c, "counselor1", "pass1");
             Enter(c, "Teacher", background: 2);
             Login(u, "client1", "pass2");
             Enter(u, "Kid");
-            u.Wait("SetBackground index=2", 0);
-            var us = u.Show();
+            u.WaitFor("SetBackground index=2", 0);
+            var us = u.Show("");
             Assert.Contains("入室してきたプレイヤーconnection(1)に対しRpcSetBackgroundを送信", c.Out);
             Assert.Contains("Background/Image [image bg_sea]", us);
             Assert.Contains("Canvas/Room/Preview/PreviewBackground [image bg_sea]", us);
@@ -120,20 +95,20 @@ namespace Tests
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, "room.png"), room);
             File.WriteAllBytes(big, Png(200, 150, 11 << 20)); // 11 MiB of padding: over the 10 MiB limit
-            using var c = new Live(server, dataC);
-            using var u = new Live(server);
+            using var c = Start(server, dataC);
+            using var u = Start(server);
             Login(c, "counselor1", "pass1");
             Enter(c, "Teacher", background: 3);
             c.Do(Set + "callingRpcInterval 0.5", "> set");
             Login(u, "client1", "pass2");
             Enter(u, "Kid");
-            u.Wait("UpdateReceiveProgress progress=0.", 0);
-            var receiving = u.Show();
-            c.Wait("UpdateSendProgress ID=1 progress=0.", 0);
-            var sending = c.Show();
-            u.Wait("EndOfImageBytes", 0);
+            u.WaitFor("UpdateReceiveProgress progress=0.", 0);
+            var receiving = u.Show("");
+            c.WaitFor("UpdateSendProgress ID=1 progress=0.", 0);
+            var sending = c.Show("");
+            u.WaitFor("EndOfImageBytes", 0);
             u.Do("wait 1.5", "> wait");
-            var us = u.Show();
+            var us = u.Show("");
 
             int chunks = (room.Length + 8999) / 9000;
             Assert.Equal(chunks, Regex.Matches(c.Out, @"SendImageBytes \d+/" + room.Length + @" \(\d+%\) to player connection\(1\)").Count);
@@ -149,12 +124,12 @@ namespace Tests
             int from = u.Out.Length;
             var menu = c.Do($"{Set}callingRpcInterval 0.1\n{Set}bytesPerRpcCall 60000\n{Set}originalImagePath {big}\n"
                 + $"menu {P0} StartImageSharingToAllPlayers", "EndOfImageBytes");
-            u.Wait("EndOfImageBytes", from);
+            u.WaitFor("EndOfImageBytes", from);
             Assert.Matches(@"Starting image resize\. Original size: 11\.\d\d MB", menu);
             Assert.Single(Regex.Matches(menu, "After resize iteration"));
             Assert.Matches(@"Finished image resize\. New size: 0\.\d\d MB", menu);
-            Assert.Contains("Background/Image [image 200x150]", u.Show());
-            Assert.Contains("Background/Image [image 200x150]", c.Show()); // the host's own client too
+            Assert.Contains("Background/Image [image 200x150]", u.Show(""));
+            Assert.Contains("Background/Image [image 200x150]", c.Show("")); // the host's own client too
             NoFaults(c, u);
         }
 
@@ -162,19 +137,19 @@ namespace Tests
         public void J14_ChosenAvatarsShownOnOthers_OfflineAvatarBackOnLeaving()
         {
             using var server = new StubServer();
-            using var c = new Live(server);
-            using var u = new Live(server);
+            using var c = Start(server);
+            using var u = Start(server);
             Login(c, "counselor1", "pass1");
             Enter(c, "Teacher", avatar: 2);
             Login(u, "client1", "pass2");
             var hidden = u.Do("wait 0.3\n" + Thumb(A, 3) + "show", "[show] end"); // InitAvatar hides the renderers for 60 frames
             var shown = u.Do("wait 1.5\nshow", "[show] end");
             Enter(u, "Kid");
-            u.Wait("Teacherのアバターを特定", 0);
+            u.WaitFor("Teacherのアバターを特定", 0);
             // The height offset moves the client's vertical mover; its NetworkTransform sends it on.
             u.Do("wait 0.5\nset Avatar/VRMRoot/IKRig/HeadIKTarget/HeadTarget HeadTargetLimitAndCopy VertPosOffset 0.05", "> set");
             var cs = c.Do("wait 0.5\nshow", "[show] end");
-            var us = u.Show();
+            var us = u.Show("");
             var left = u.Do("click Canvas/Room/LeaveButton\nwait 0.3\nclick Canvas/Dialog/Base/Group2/OK\nwait 1.5\nshow", "[show] end");
 
             Assert.Contains("Avatar/VRMRoot/OfflineAvatar/Avatar_Sora(Clone)", hidden);
@@ -195,7 +170,7 @@ namespace Tests
         public void J15_FacialExpressions_CrossFade_Zoom_BackToNeutral()
         {
             using var server = new StubServer();
-            using var c = new Live(server);
+            using var c = Start(server);
             Login(c, "counselor1", "pass1");
             Enter(c, "Teacher", avatar: 1);
             const string Av = "Avatar/VRMRoot/Players/Player [connId=0]/VerticalMove/Avatar_Ren";

@@ -1,60 +1,20 @@
 // Issue 11: players (J10), text chat (J11), leaving and kicks (J16) across host processes, and the rules under them.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using HarmonyLib;
 using ObraLia;
 using UnityEngine;
 using Xunit;
+using static Tests.HostRun;
 
 namespace Tests
 {
     public class RoomTests
     {
-        // A host fed line by line: each step waits for the log line it needs, so the runs keep their order under load.
-        sealed class Live : IDisposable
-        {
-            readonly Process p;
-            readonly StringBuilder sb = new StringBuilder();
-            public Live(StubServer s)
-            {
-                p = HostRun.Start(HostRun.Dll("host", "Host"), $"--data \"{HostRun.TempDir()}\"", s.Env, null);
-                p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
-                p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine("[stderr] " + e.Data); };
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-            }
-            public string Out { get { lock (sb) return sb.ToString(); } }
-            public int Mark => Out.Length;
-            public void Do(string script) { p.StandardInput.Write(script.TrimEnd('\n') + "\n"); p.StandardInput.Flush(); }
-            // Waits until TEXT is printed after position FROM; returns the position after it.
-            public int WaitFor(string text, int from = 0, int seconds = 60)
-            {
-                var sw = Stopwatch.StartNew();
-                int i;
-                while ((i = Out.IndexOf(text, from, StringComparison.Ordinal)) < 0)
-                {
-                    if (sw.Elapsed.TotalSeconds > seconds || p.HasExited) throw new TimeoutException($"no [{text}] in:\n{Out[from..]}");
-                    Thread.Sleep(50);
-                }
-                return i + text.Length;
-            }
-            public string Show()
-            {
-                int m = Mark;
-                Do("wait 0.3\nshow");
-                int end = WaitFor("[show] end", m);
-                return Out[Out.IndexOf("[show] scene", m, StringComparison.Ordinal)..end];
-            }
-            public void Dispose() { try { Do("quit"); if (!p.WaitForExit(10000)) p.Kill(true); } catch (Exception) { } }
-        }
-
         const string R = "Canvas/Room/", Chat = "Canvas/Room/Chat/", Yes = "click Canvas/Dialog/Base/Group2/OK";
 
         // Login, avatar (and background) choice and entry; returns once the room gave a nickname starting with GIVEN.
@@ -76,8 +36,6 @@ namespace Tests
         }
 
         static void Send(Live h, string text) => h.Do($"type {Chat}Input {text}\nclick {Chat}SendButton");
-
-        static string Body(string show) => Regex.Match(show, @"Canvas/Dialog/Base/Body \[""(.*)""\]").Groups[1].Value;
 
         // Chat bubbles in order as "L|R name: message (private label)".
         static List<string> Bubbles(string show)

@@ -8,6 +8,7 @@ using ObraLia;
 using UnityEngine;
 using VRM;
 using Xunit;
+using static Tests.HostRun;
 
 namespace Tests
 {
@@ -22,7 +23,6 @@ namespace Tests
             "type Canvas/Prepare/EnterRoom/NicknameInput Ann\nclick Canvas/Prepare/EnterRoom/EnterButton\nwait 4\n";
 
         static string After(string output, string marker) => output.Substring(output.IndexOf(marker, StringComparison.Ordinal));
-        static int Count(string s, string part) => Regex.Matches(s, Regex.Escape(part)).Count;
 
         [Fact]
         public void J17_desktop_settings_apply_sync_both_panels_and_are_kept()

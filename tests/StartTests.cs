@@ -1,13 +1,12 @@
 using System.Text.RegularExpressions;
 using Xunit;
+using static Tests.HostRun;
 
 namespace Tests
 {
     // J1 Boot and J2 Restart, each run by the built host on a fresh data folder.
     public class StartTests
     {
-        static int Count(string s, string part) => Regex.Matches(s, Regex.Escape(part)).Count;
-
         // Boot picks the scene from the platform; a simulated platform wins only in debug mode.
         [Theory]
         [InlineData("", "", "Desktop")]

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Dissonance;
 using ObraLia;
@@ -21,49 +18,24 @@ namespace Tests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
 
-        // A host fed step by step, each step waiting for the log line it needs (the runs keep their order under load).
-        sealed class Live : IDisposable
+        // A host on the login screen, then running BEFORE.
+        static Live Start(StubServer s, string before = "")
         {
-            readonly Process p;
-            readonly StringBuilder sb = new StringBuilder();
-            int at;
-            // Starts on the login screen, then runs BEFORE.
-            public Live(StubServer s, string before = "")
-            {
-                p = HostRun.Start(HostRun.Dll("host", "Host"), $"--data \"{HostRun.TempDir()}\"", s.Env, null);
-                p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
-                p.BeginOutputReadLine();
-                Until("フェーズ更新 -> [Login]");
-                Do(before);
-            }
-            public string Out { get { lock (sb) return sb.ToString(); } }
-            public void Do(string script) { p.StandardInput.Write(script.TrimEnd('\n') + "\n"); p.StandardInput.Flush(); }
-            // Waits for TEXT after the last match; returns the output between them.
-            public string Until(string text)
-            {
-                var sw = Stopwatch.StartNew();
-                int i, from = at;
-                while ((i = Out.IndexOf(text, from, StringComparison.Ordinal)) < 0)
-                {
-                    if (sw.Elapsed.TotalSeconds > 60 || p.HasExited) throw new TimeoutException($"no [{text}] in:\n{Out[from..]}");
-                    Thread.Sleep(50);
-                }
-                at = i + text.Length;
-                return Out[from..at];
-            }
-            public string Show(string before = "wait 0.5") { Do(before + "\nshow"); return Until("[show] end"); }
-            // Login, avatar (and background) choice and entry, until InitializeAfterAvatarSync has set the Dissonance id.
-            public Live Enter(string id, string pass, string nick)
-            {
-                Do($"wait 0.5\ntype Canvas/Prepare/Login/IdInput {id}\ntype Canvas/Prepare/Login/PasswordInput {pass}\nclick Canvas/Prepare/Login/LoginButton");
-                Until("[AvatarSelection]");
-                Do("wait 0.3\nclick Canvas/Prepare/AvatarSelect/DecideButton\nwait 0.3\nclick Canvas/Prepare/BackgroundSelect/DecideButton");
-                Until("[EnterRoom]");
-                Do($"wait 0.3\ntype Canvas/Prepare/EnterRoom/NicknameInput {nick}\nclick Canvas/Prepare/EnterRoom/EnterButton");
-                Until("dissonanceIdを設定");
-                return this;
-            }
-            public void Dispose() { try { Do("quit"); if (!p.WaitForExit(10000)) p.Kill(true); } catch (Exception) { } }
+            var h = new Live(s);
+            h.Next("フェーズ更新 -> [Login]");
+            h.Do(before);
+            return h;
+        }
+
+        // Login, avatar (and background) choice and entry, until InitializeAfterAvatarSync has set the Dissonance id.
+        static void Enter(Live h, string id, string pass, string nick)
+        {
+            h.Do($"wait 0.5\ntype Canvas/Prepare/Login/IdInput {id}\ntype Canvas/Prepare/Login/PasswordInput {pass}\nclick Canvas/Prepare/Login/LoginButton");
+            h.Next("[AvatarSelection]");
+            h.Do("wait 0.3\nclick Canvas/Prepare/AvatarSelect/DecideButton\nwait 0.3\nclick Canvas/Prepare/BackgroundSelect/DecideButton");
+            h.Next("[EnterRoom]");
+            h.Do($"wait 0.3\ntype Canvas/Prepare/EnterRoom/NicknameInput {nick}\nclick Canvas/Prepare/EnterRoom/EnterButton");
+            h.Next("dissonanceIdを設定");
         }
 
         static void Set(object o, string field, object value) => o.GetType().GetField(field, Any).SetValue(o, value);
@@ -74,14 +46,14 @@ namespace Tests
         {
             using var server = new StubServer();
             var simple = Task.Run(() => HostRun.Host(HostRun.TempDir(), "wait 0.5\ngui ミュート：オフ\nwait 0.2\nshow\nquit", "--scene Simple"));
-            using Live c = new Live(server, "mic 0.1 A"), u = new Live(server, "mic 0.3 E");
-            c.Enter("counselor1", "pass1", "Coun");
-            u.Enter("client1", "pass2", "Cli");
-            u.Until("ユーザー名表示UIの名前を設定 -> [Coun]");
-            c.Until("ユーザー名表示UIの名前を設定 -> [Cli]");
+            using Live c = Start(server, "mic 0.1 A"), u = Start(server, "mic 0.3 E");
+            Enter(c, "counselor1", "pass1", "Coun");
+            Enter(u, "client1", "pass2", "Cli");
+            u.Next("ユーザー名表示UIの名前を設定 -> [Coun]");
+            c.Next("ユーザー名表示UIの名前を設定 -> [Cli]");
             // Both speak: the counselor's meter is half full at 0.1, the client's full at 0.3; each sees the other's plate animate.
             var c0 = c.Show("wait 1");
-            var u0 = u.Show();
+            var u0 = u.Show("wait 0.5");
             Assert.Contains("Canvas/Room/Volume [image mic_normal fill 0.5]", c0);
             Assert.Contains("Canvas/Room/VolumeBackground [image volume_background]", c0);
             Assert.Contains("Canvas/Room/Volume [image mic_normal]", u0);
@@ -103,15 +75,15 @@ namespace Tests
         public void J18_AudioLipSyncDrivesVowelPresets()
         {
             using var server = new StubServer();
-            using var c = new Live(server, "wait 0.5\ntype Canvas/Prepare/Login/IdInput counselor1\ntype Canvas/Prepare/Login/PasswordInput pass1\nclick Canvas/Prepare/Login/LoginButton");
-            c.Until("[AvatarSelection]");
+            using var c = Start(server, "wait 0.5\ntype Canvas/Prepare/Login/IdInput counselor1\ntype Canvas/Prepare/Login/PasswordInput pass1\nclick Canvas/Prepare/Login/LoginButton");
+            c.Next("[AvatarSelection]");
             // The robot avatar, audio lip sync chosen in the settings: its vowel presets follow the mic before the room...
             var s0 = c.Show("wait 0.3\nclick Canvas/Prepare/AvatarSelect/Scroll/Viewport/Content/Page(Clone)[0]/Thumbnail(Clone)[4]\n" +
                 "click Canvas/Prepare/AvatarSelect/DecideButton\nclick Canvas/Prepare/SettingButton\nwait 0.3\n" +
                 "select Canvas/Prepare/Settings/LipSync 0\nselect Canvas/Prepare/Settings/LipSync 1\nmic 0.4 A");
             Assert.Matches(@"OfflineAvatar/Avatar_Robo\(Clone\) \[[^\n]*blendshapes A=0\.4\b", s0);
             c.Do("click Canvas/Prepare/BackgroundSelect/DecideButton\ntype Canvas/Prepare/EnterRoom/NicknameInput Coun\nclick Canvas/Prepare/EnterRoom/EnterButton");
-            c.Until("dissonanceIdを設定");
+            c.Next("dissonanceIdを設定");
             // ... and in the room.
             var s1 = c.Show("mic 0.3 O\nwait 0.3");
             Assert.Matches(@"VerticalMove/Avatar_Robo \[[^\n]*blendshapes O=0\.3\b", s1);
@@ -126,16 +98,16 @@ namespace Tests
         {
             using var server = new StubServer();
             const string send = "call Dissonance DissonanceTextChat SendTextMessage ";
-            using Live c = new Live(server), u = new Live(server, "call Dissonance DissonanceComms set_LocalPlayerName cli7");
-            c.Enter("counselor1", "pass1", "Coun");
-            var id = Regex.Match(c.Until("PlayerDissonanceId changed from  to ") + c.Until("\n"), @"changed from  to (\w+)").Groups[1].Value;
-            u.Enter("client1", "pass2", "Cli");
-            c.Until("PlayerDissonanceId changed from  to cli7");
+            using Live c = Start(server), u = Start(server, "call Dissonance DissonanceComms set_LocalPlayerName cli7");
+            Enter(c, "counselor1", "pass1", "Coun");
+            var id = Regex.Match(c.Next("PlayerDissonanceId changed from  to ") + c.Next("\n"), @"changed from  to (\w+)").Groups[1].Value;
+            Enter(u, "client1", "pass2", "Cli");
+            c.Next("PlayerDissonanceId changed from  to cli7");
             c.Do($"{send}Global hello-all\n{send}cli7 psst\n{send}\"\" empty\n{send}cli7 \"\"\n{send}nobody lost");
-            var sent = c.Until("[nobody]が見つからない");
-            u.Until($"Received message from {id}: psst");
+            var sent = c.Next("[nobody]が見つからない");
+            u.Next($"Received message from {id}: psst");
             u.Do($"{send}Global hi-from-u");
-            c.Until("Received message from cli7: hi-from-u");
+            c.Next("Received message from cli7: hi-from-u");
             u.Show("wait 1");
             Assert.Contains("Sent message to Global: hello-all", sent);
             Assert.Contains("Sent message to cli7: psst", sent);

@@ -40,7 +40,7 @@ namespace Host.Scenes
         }
 
         /// <summary>Desktop settings panel (window, camera, tracking, microphone, lip sync); returns its close button.</summary>
-        static Button SettingsPanel(GameObject panel, string name)
+        static Button SettingsPanel(GameObject panel)
         {
             var t = panel.transform;
             var s = panel.AddComponent<ObraLiaSettingsUIManager>();
@@ -123,7 +123,7 @@ namespace Host.Scenes
             var cover = Img("RestartCover", canvas, Blank("restart_cover"));
             cover.gameObject.SetActive(false);
             Set(Go("RestartManager").AddComponent<ObraLiaRestartManager>(), "restartCover", cover.gameObject);
-            Go("Permissions", null, typeof(ObraLiaRequestPermissions), typeof(MicPermission));
+            Go("Permissions", null, typeof(ObraLiaRequestPermissions));
         }
     }
 }

@@ -26,11 +26,10 @@ namespace Host.Scenes
 
         static VRMMeta AvatarPrefab(int i) => Prefab("Avatar_" + AvatarNames[i], g => BuildAvatar(g, i)).GetComponent<VRMMeta>();
 
-        /// <summary>A VRM avatar: meta with a blank thumbnail, humanoid bones, VRIK, blend shapes, eyes, lip sync.</summary>
+        /// <summary>A VRM avatar: meta with a blank thumbnail, humanoid bones (VRIK finds its references from them), blend shapes, eyes, lip sync.</summary>
         static void BuildAvatar(GameObject g, int i)
         {
             var meta = ScriptableObject.CreateInstance<VRMMetaObject>();
-            meta.Title = AvatarNames[i];
             meta.Thumbnail = new Texture2D(4, 4) { name = "thumb_" + AvatarNames[i] };
             g.AddComponent<VRMMeta>().Meta = meta;
             var t = g.transform;
@@ -56,16 +55,9 @@ namespace Host.Scenes
             Go("Body", t).AddComponent<SkinnedMeshRenderer>();
             var anim = g.AddComponent<Animator>();
             SetBones(anim, (HumanBodyBones.Hips, hips), (HumanBodyBones.Spine, spine), (HumanBodyBones.Head, head),
-                (HumanBodyBones.LeftEye, leftEye), (HumanBodyBones.RightEye, rightEye),
                 (HumanBodyBones.LeftFoot, lf), (HumanBodyBones.RightFoot, rf),
                 (HumanBodyBones.LeftToes, lf.GetChild(0)), (HumanBodyBones.RightToes, rf.GetChild(0)));
-            var ik = g.AddComponent<VRIK>();
-            ik.references.root = t;
-            ik.references.pelvis = hips;
-            ik.references.spine = spine;
-            ik.references.head = head;
-            ik.references.leftFoot = lf;
-            ik.references.rightFoot = rf;
+            g.AddComponent<VRIK>();
             var proxy = g.AddComponent<VRMBlendShapeProxy>();
             var look = g.AddComponent<VRMLookAtBoneApplyer>();
             look.LeftEye.Transform = leftEye;
@@ -132,15 +124,11 @@ namespace Host.Scenes
             item.outline = Img("Outline", g.transform, Blank("thumbnail_outline"));
         }).GetComponent<ObraLiaThumbnailSelectionItem>();
 
-        static GameObject PagePrefab() => Prefab("Page", g =>
-        {
-            Size(g, 410, 100);
-            g.AddComponent<HorizontalLayoutGroup>();
-        });
+        static GameObject PagePrefab() => Prefab("Page", g => Size(g, 410, 100));
 
         static Image DotPrefab() => Prefab("Dot", g => { g.AddComponent<RectTransform>(); g.AddComponent<Image>(); }).GetComponent<Image>();
 
-        static ChatLogUI ChatLogPrefab(bool mobile) => Prefab("ChatLog", g =>
+        static ChatLogUI ChatLogPrefab() => Prefab("ChatLog", g =>
         {
             g.AddComponent<RectTransform>();
             var c = g.AddComponent<ChatLogUI>();
@@ -150,7 +138,6 @@ namespace Host.Scenes
             Set(c, "nameText", Text("Name", g.transform));
             Set(c, "messageText", Text("Message", g.transform));
             Set(c, "privateText", Text("Private", g.transform));
-            g.AddComponent<ContentSizeFitter>();
         }).GetComponent<ChatLogUI>();
 
         static ObraLiaUserNameUI NamePlatePrefab() => Prefab("NamePlate", g =>

@@ -31,7 +31,7 @@ namespace Host.Scenes
             dis.AddComponent<DissonanceTextChat>();
 
             // Background (preset or local image) behind everything.
-            var bgCanvas = UI("Background", null, typeof(Canvas), typeof(ObraLiaLocalFileManager), typeof(ObraLiaBackgroundManager));
+            var bgCanvas = UI("Background", null, typeof(ObraLiaLocalFileManager), typeof(ObraLiaBackgroundManager));
             var bgImage = Img("Image", bgCanvas.transform, Config.BackgroundConfig.defaultBackground);
             bgImage.gameObject.AddComponent<AspectRatioFitter>();
             Set(bgCanvas.GetComponent<ObraLiaBackgroundManager>(), "backgroundImage", bgImage);
@@ -88,7 +88,7 @@ namespace Host.Scenes
             Set(game, "config", Config);
 
             // UI
-            var canvas = UI("Canvas", null, typeof(Canvas)).transform;
+            var canvas = UI("Canvas", null).transform;
             var prepare = BuildPrepare(canvas, mobile);
             var roomUI = BuildRoomUI(canvas, mobile);
             var dialog = BuildDialog(canvas);
@@ -97,8 +97,6 @@ namespace Host.Scenes
             Set(game, "dialogUIManager", dialog);
             Go("EventSystem", null, typeof(UnityEngine.EventSystems.EventSystem));
 
-            Go("PlatformManager", null, typeof(PlatformManager));
-            Go("SetVRMBlendShape", null, typeof(SetVRMBlendShape));
             if (mobile) BuildMobileExtras(canvas, tracking);
             else Go("ImageConverter", null, typeof(ObraLiaImageConverter));
         }
@@ -116,7 +114,6 @@ namespace Host.Scenes
         {
             var p = UI("Prepare", canvas).AddComponent<ObraLiaPrepareEnterRoomUIManager>();
             var t = p.transform;
-            Set(p, "commonBackground", Img("CommonBackground", t, Blank("common_background")));
 
             var login = UI("Login", t).AddComponent<ObraLiaLoginUIManager>();
             var lt = login.transform;
@@ -152,7 +149,7 @@ namespace Host.Scenes
             Set(p, "OpenSettingButton", Btn("SettingButton", t, null, Blank("icon_settings")));
             var settings = UI("Settings", t);
             if (mobile) PerformanceOptionUI(settings.transform);
-            else SettingsPanel(settings, "Settings");
+            else SettingsPanel(settings);
             settings.SetActive(false);
             Set(p, "settingPanel", settings.GetComponent<RectTransform>());
             return p;
@@ -177,7 +174,7 @@ namespace Host.Scenes
             Set(thumbs, "pagePrefab", PagePrefab());
             Set(thumbs, "prevPageButton", Btn("PrevButton", g.transform, null, Blank("arrow_prev")));
             Set(thumbs, "nextPageButton", Btn("NextButton", g.transform, null, Blank("arrow_next")));
-            Set(thumbs, "dotParent", UI("Dots", g.transform, typeof(HorizontalLayoutGroup)));
+            Set(thumbs, "dotParent", UI("Dots", g.transform));
             Set(thumbs, "dotPrefab", DotPrefab());
             Set(thumbs, "activeDotSprite", Blank("dot_active"));
             Set(thumbs, "inactiveDotSprite", Blank("dot_inactive"));
@@ -203,14 +200,14 @@ namespace Host.Scenes
             Set(r, "chatButtonBadge", badge.gameObject);
             Set(r, "openSettingButton", Btn("SettingButton", t, null, Blank("icon_settings")));
             Set(r, "leaveButton", Btn("LeaveButton", t, "退室"));
-            Set(r, "chatPanel", ChatPanel(t, mobile));
+            Set(r, "chatPanel", ChatPanel(t));
             var preview = UI("Preview", t).transform;
             var previewBg = Img("PreviewBackground", preview);
             previewBg.gameObject.AddComponent<AspectRatioFitter>();
             Set(r, "myPreviewBackground", previewBg);
             var settings = UI("Settings", t);
             if (mobile) PerformanceOptionUI(settings.transform);
-            else Set(r, "closeSettingButton", SettingsPanel(settings, "RoomSettings"));
+            else Set(r, "closeSettingButton", SettingsPanel(settings));
             Set(r, "settingPanel", settings);
 
             Set(voice, "muteButton", Btn("MuteButton", t, null, Blank("mic_normal")));
@@ -240,19 +237,18 @@ namespace Host.Scenes
             return r;
         }
 
-        static ObraLiaChatUIManager ChatPanel(Transform parent, bool mobile)
+        static ObraLiaChatUIManager ChatPanel(Transform parent)
         {
             var g = UI("Chat", parent);
             var c = g.AddComponent<ObraLiaChatUIManager>();
             var t = g.transform;
             Set(c, "chatGroupRoot", g);
             var scroll = UI<ScrollRect>("Scroll", t);
-            var log = UI("Log", scroll.transform, typeof(VerticalLayoutGroup), typeof(ContentSizeFitter));
+            var log = UI("Log", scroll.transform);
             scroll.content = log.GetComponent<RectTransform>();
             Set(c, "scrollView", scroll);
             Set(c, "logArea", log.GetComponent<RectTransform>());
-            Set(c, "chatLogContent", log);
-            Set(c, "chatLogPrefab", ChatLogPrefab(mobile));
+            Set(c, "chatLogPrefab", ChatLogPrefab());
             Set(c, "chatInputField", Input("Input", t));
             Set(c, "privateSendToggle", Tog("Toggle", UI("Private", t).transform));
             var drop = Drop("Dropdown", UI("Target", t).transform, "全員に送信する");

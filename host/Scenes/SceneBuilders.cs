@@ -1,6 +1,5 @@
 // Scene builders: stand in for the Unity scenes and assets (Boot, Desktop, Mobile, Simple) the app's scripts expect.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using ObraLia;
@@ -12,15 +11,10 @@ namespace Host.Scenes
 {
     public static partial class SceneBuilders
     {
-        static bool debugMode;
         static ObraLiaConfig config;
 
         /// <summary>The host sets it before the first load (--debug); it becomes the config asset's debugMode.</summary>
-        public static bool DebugMode
-        {
-            get => debugMode;
-            set { debugMode = value; if (config != null) Set(config, "debugMode", value); }
-        }
+        public static bool DebugMode;
 
         /// <summary>The ObraLiaConfig asset (one per process, like an asset).</summary>
         public static ObraLiaConfig Config => config ??= BuildConfig();
@@ -45,7 +39,7 @@ namespace Host.Scenes
         {
             var c = ScriptableObject.CreateInstance<ObraLiaConfig>();
             c.name = "ObraLiaConfig";
-            Set(c, "debugMode", debugMode);
+            Set(c, "debugMode", DebugMode);
             var bg = new BackgroundConfig();
             Set(bg, "presetBackgroundList", new List<Sprite> { Blank("bg_counselingroom", 16, 9), Blank("bg_forest", 16, 9), Blank("bg_sea", 16, 9) });
             Set(c, "backgroundConfig", bg);
@@ -83,44 +77,16 @@ namespace Host.Scenes
 
         static T UI<T>(string name, Transform parent) where T : Component => UI(name, parent).AddComponent<T>();
 
-        /// <summary>Sets a field (any visibility, base classes too) by reflection, converting numbers.</summary>
+        /// <summary>Sets a serialized field (any visibility, base classes too) by reflection.</summary>
         static void Set(object target, string field, object value)
         {
             for (var t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f != null)
+                if (t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is FieldInfo f)
                 {
-                    f.SetValue(target, Convert(value, f.FieldType));
+                    f.SetValue(target, value);
                     return;
                 }
-                var p = t.GetProperty(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (p != null && p.CanWrite)
-                {
-                    p.SetValue(target, Convert(value, p.PropertyType));
-                    return;
-                }
-            }
             throw new MissingFieldException(target.GetType().Name, field);
-        }
-
-        static object Convert(object value, Type type)
-        {
-            if (value == null || type.IsInstanceOfType(value)) return value;
-            if (type.IsArray && value is IList l)
-            {
-                var a = Array.CreateInstance(type.GetElementType(), l.Count);
-                for (int i = 0; i < l.Count; i++) a.SetValue(l[i], i);
-                return a;
-            }
-            if (type.IsGenericType && value is IList src)
-            {
-                var list = (IList)Activator.CreateInstance(type);
-                foreach (var o in src) list.Add(o);
-                return list;
-            }
-            if (type.IsEnum) return Enum.ToObject(type, value);
-            return System.Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>Blank placeholder sprite on its own blank texture, named for `show`.</summary>
@@ -165,13 +131,12 @@ namespace Host.Scenes
             return g.AddComponent<TMP_InputField>();
         }
 
-        static Toggle Tog(string name, Transform parent, bool on = false)
+        static Toggle Tog(string name, Transform parent)
         {
             var g = UI(name, parent);
             var bg = g.AddComponent<Image>();
             var t = g.AddComponent<Toggle>();
             t.targetGraphic = bg;
-            t.isOn = on;
             return t;
         }
 

@@ -28,7 +28,6 @@ namespace Host.Scenes
                 var c = Go("Camera", g.transform).AddComponent<Camera>();
                 c.transform.localPosition = new Vector3(0, 1.5f, 0);
                 Set(p, "myCamera", c);
-                Go("Body", g.transform).AddComponent<MeshRenderer>();
             });
             var spawner = Go("CircleSpawner").AddComponent<CircleSpawner>();
             spawner.networkManager = manager;

@@ -104,7 +104,7 @@ namespace Dissonance
         void Update()
         {
             Local.Amplitude = CapturedLevel;
-            float now = MirrorRelay.Now;
+            float now = Time.realtimeSinceStartup;
             MirrorRelay.Tick(this, now);
             foreach (var gone in remote.Values.Where(p => now - p.lastHeard > RemoteTimeout).ToList())
             {

@@ -32,7 +32,6 @@ namespace Mirror
         public bool isServer => netIdentity != null && netIdentity.isServer;
         public bool isClient => netIdentity != null && netIdentity.isClient;
         public bool isLocalPlayer => netIdentity != null && netIdentity.isLocalPlayer;
-        public bool isOwned => netIdentity != null && netIdentity.isOwned;
         public bool isServerOnly => isServer && !isClient;
         public bool isClientOnly => isClient && !isServer;
         public NetworkConnectionToClient connectionToClient => netIdentity != null ? netIdentity.connectionToClient : null;
@@ -43,11 +42,9 @@ namespace Mirror
     // Snaps the target's local position/rotation/scale from the authority side to the others every syncInterval.
     public class NetworkTransform : NetworkBehaviour
     {
-        public Transform target;
         public SyncDirection syncDirection = SyncDirection.ServerToClient;
         internal string last;
         internal float next;
-        internal Transform Target => target != null ? target : transform;
     }
 
     public abstract class NetworkConnection
@@ -56,18 +53,10 @@ namespace Mirror
         public NetworkIdentity identity { get; internal set; }
         public bool isReady { get; internal set; }
         internal Link link; // null: the host's in-process connection
-        public abstract void Disconnect();
         public override string ToString() => $"connection({connectionId})";
     }
 
-    public class NetworkConnectionToClient : NetworkConnection
-    {
-        public string address { get; internal set; }
-        public override void Disconnect() { if (link != null) link.Close(); else NetworkManager.singleton.StopClient(); }
-    }
+    public class NetworkConnectionToClient : NetworkConnection { }
 
-    public class NetworkConnectionToServer : NetworkConnection
-    {
-        public override void Disconnect() => NetworkManager.singleton.StopClient();
-    }
+    public class NetworkConnectionToServer : NetworkConnection { }
 }

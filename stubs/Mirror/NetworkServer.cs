@@ -99,7 +99,7 @@ namespace Mirror
         static void Accept(TcpListener l, TcpClient t)
         {
             if (l != listener || connections.Count >= NetworkManager.singleton.maxConnections) { t.Close(); return; }
-            var conn = new NetworkConnectionToClient { connectionId = nextConnId++, address = ((IPEndPoint)t.Client.RemoteEndPoint).Address.ToString(), link = new Link(t) };
+            var conn = new NetworkConnectionToClient { connectionId = nextConnId++, link = new Link(t) };
             connections[conn.connectionId] = conn;
             conn.link.Start(m => Receive(conn, m), e => Invalid(conn, e), () => Disconnected(conn));
             NetworkManager.singleton.OnServerConnect(conn);
@@ -107,7 +107,7 @@ namespace Mirror
 
         static void Invalid(NetworkConnectionToClient conn, string error)
         {
-            conn.Disconnect();
+            conn.link.Close();
             NetworkManager.singleton.OnServerError(conn, TransportError.InvalidReceive, error);
         }
 
@@ -158,8 +158,7 @@ namespace Mirror
 
         public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
         {
-            var ni = player.GetComponent<NetworkIdentity>();
-            if (ni == null || ni.netId == 0) { Prepare(player, conn); ni = player.GetComponent<NetworkIdentity>(); }
+            var ni = player.GetComponent<NetworkIdentity>(); // prepared by Instantiate (OnServerAddPlayer)
             conn.identity = ni;
             spawned[ni.netId] = ni;
             foreach (var b in ni.behaviours) b.syncState = Routing.Snapshot(b);
@@ -218,7 +217,7 @@ namespace Mirror
 
         internal static void ConnectHost()
         {
-            var lc = new NetworkConnectionToClient { connectionId = 0, address = "localhost" };
+            var lc = new NetworkConnectionToClient { connectionId = 0 };
             NetworkServer.localConnection = lc;
             NetworkServer.connections[0] = lc;
             connection = new NetworkConnectionToServer();

@@ -16,7 +16,7 @@ namespace Mirror
 {
     internal static class Routing
     {
-        sealed class Rpc { public MethodInfo mi; public ParameterInfo[] ps; public int kind; public bool auth, owner, target; } // kind 0 Command, 1 ClientRpc, 2 TargetRpc
+        sealed class Rpc { public MethodInfo mi; public ParameterInfo[] ps; public int kind; } // kind 0 Command, 1 ClientRpc, 2 TargetRpc (connection first)
         sealed class SyncField { public FieldInfo f; public MethodInfo hook; }
 
         const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
@@ -67,13 +67,7 @@ namespace Mirror
                         var rpc = mi.GetCustomAttribute<ClientRpcAttribute>();
                         var target = mi.GetCustomAttribute<TargetRpcAttribute>();
                         if (cmd == null && rpc == null && target == null) continue;
-                        var ps = mi.GetParameters();
-                        rpcs[Key(mi)] = new Rpc
-                        {
-                            mi = mi, ps = ps, kind = cmd != null ? 0 : rpc != null ? 1 : 2,
-                            auth = cmd != null && cmd.requiresAuthority, owner = rpc == null || rpc.includeOwner,
-                            target = target != null && ps.Length > 0 && typeof(NetworkConnection).IsAssignableFrom(ps[0].ParameterType),
-                        };
+                        rpcs[Key(mi)] = new Rpc { mi = mi, ps = mi.GetParameters(), kind = cmd != null ? 0 : rpc != null ? 1 : 2 };
                         harmony.Patch(mi, prefix: prefix);
                     }
             }
@@ -92,7 +86,7 @@ namespace Mirror
             int c = Array.IndexOf(ni.behaviours, __instance);
             if (r.kind == 0)
             {
-                if (r.auth && !ni.isOwned) { Debug.LogWarning($"Command {r.mi.Name} called on {__instance.name} without authority."); return false; }
+                if (!ni.isOwned) { Debug.LogWarning($"Command {r.mi.Name} called on {__instance.name} without authority."); return false; }
                 if (ni.isServer)
                 {
                     // The host's own Command goes through its local connection, handled in the next frame as Mirror does.
@@ -105,13 +99,13 @@ namespace Mirror
                 return false;
             }
             if (!ni.isServer || !NetworkServer.active) { Debug.LogWarning($"Rpc {r.mi.Name} called on {__instance.name} when the server was not active."); return false; }
-            var line = Line(new Msg { k = "rpc", n = ni.netId, c = c, m = key, p = Args(r, __args, r.target ? 1 : 0) });
+            var line = Line(new Msg { k = "rpc", n = ni.netId, c = c, m = key, p = Args(r, __args, r.kind == 2 ? 1 : 0) });
             if (r.kind == 1)
             {
-                NetworkServer.SendToReady(line, r.owner ? null : ni.connectionToClient);
-                return ni.isClient && (r.owner || !ni.isOwned);
+                NetworkServer.SendToReady(line);
+                return ni.isClient;
             }
-            var to = (r.target ? __args[0] as NetworkConnection : null) ?? ni.connectionToClient;
+            var to = __args[0] as NetworkConnection ?? ni.connectionToClient;
             if (to == null) { Debug.LogWarning($"TargetRpc {r.mi.Name} has no target connection."); return false; }
             if (to.link == null) return ni.isClient;
             to.link.Send(line);
@@ -124,7 +118,7 @@ namespace Mirror
         internal static void ReceiveCommand(NetworkConnectionToClient conn, Msg m)
         {
             if (!Find(NetworkServer.spawned, m, out var b, out var r)) return;
-            if (r.kind != 0 || (r.auth && b.netIdentity.connectionToClient != conn)) { Debug.LogWarning($"Command {m.m} from {conn} refused."); return; }
+            if (r.kind != 0 || b.netIdentity.connectionToClient != conn) { Debug.LogWarning($"Command {m.m} from {conn} refused."); return; }
             reading = NetworkServer.spawned;
             Invoke(b, r, m.p, null);
         }
@@ -133,7 +127,7 @@ namespace Mirror
         {
             if (!Find(NetworkClient.spawned, m, out var b, out var r) || r.kind == 0) return;
             reading = NetworkClient.spawned;
-            Invoke(b, r, m.p, r.target ? NetworkClient.connection : null);
+            Invoke(b, r, m.p, r.kind == 2 ? NetworkClient.connection : null);
         }
 
         static bool Find(Dictionary<uint, NetworkIdentity> d, Msg m, out NetworkBehaviour b, out Rpc r)
@@ -175,7 +169,7 @@ namespace Mirror
             var states = ni.behaviours.Select(b => Fields(b.GetType()).ToDictionary(f => f.f.Name, f => Ser(f.f.GetValue(b), f.f.FieldType))).ToArray();
             conn.link.Send(Line(new Msg { k = "spawn", n = ni.netId, o = ni.connectionToClient == conn, t = Pose(ni.transform), p = JsonSerializer.Serialize(states, Json) }));
             for (int c = 0; c < ni.behaviours.Length; c++)
-                if (ni.behaviours[c] is NetworkTransform nt) conn.link.Send(Line(new Msg { k = "tf", n = ni.netId, c = c, t = Pose(nt.Target) }));
+                if (ni.behaviours[c] is NetworkTransform nt) conn.link.Send(Line(new Msg { k = "tf", n = ni.netId, c = c, t = Pose(nt.transform) }));
         }
 
         // Same prefab as the server's, same netId; roles set before Awake, SyncVars (with hooks) after it, then OnStartLocalPlayer.
@@ -291,7 +285,7 @@ namespace Mirror
             bool authority = nt.syncDirection == SyncDirection.ServerToClient ? ni.isServer : ni.isOwned;
             if (!authority || !nt.enabled || Time.time < nt.next) return;
             nt.next = Time.time + nt.syncInterval;
-            var pose = Pose(nt.Target);
+            var pose = Pose(nt.transform);
             if (pose == nt.last) return;
             nt.last = pose;
             var line = Line(new Msg { k = "tf", n = ni.netId, c = c, t = pose });
@@ -310,7 +304,7 @@ namespace Mirror
             }
             else if (nt.syncDirection == SyncDirection.ClientToServer && ni.isOwned) return;
             nt.last = m.t;
-            SetPose(nt.Target, m.t);
+            SetPose(nt.transform, m.t);
         }
 
         static void Tick()

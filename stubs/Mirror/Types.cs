@@ -4,13 +4,13 @@ using UnityEngine;
 
 namespace Mirror
 {
-    [AttributeUsage(AttributeTargets.Method)] public class CommandAttribute : Attribute { public bool requiresAuthority = true; }
-    [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { public bool includeOwner = true; }
+    [AttributeUsage(AttributeTargets.Method)] public class CommandAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.Method)] public class ClientRpcAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)] public class TargetRpcAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)] public class ServerAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public class SyncVarAttribute : Attribute { public string hook; }
     public interface NetworkMessage { }
-    public enum TransportError { DnsResolve, Refused, Timeout, Congestion, InvalidReceive, InvalidSend, ConnectionClosed, Unexpected }
+    public enum TransportError { DnsResolve, Refused, Timeout, InvalidReceive, Unexpected }
     public enum SyncDirection { ServerToClient, ClientToServer }
 
     public abstract class Transport : MonoBehaviour

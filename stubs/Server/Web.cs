@@ -4,14 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Server
 {
     public sealed class Web
     {
-        static readonly JsonSerializerOptions Relaxed = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         readonly HttpListener listener = new HttpListener();
         readonly string accountsFile;
 
@@ -72,14 +70,14 @@ namespace Server
             if (string.IsNullOrEmpty(id) || account == null || (string)account["password"] != pwd)
             {
                 res["failed_reason"] = "Login_Failed";
-                return res.ToJsonString(Relaxed);
+                return res.ToJsonString();
             }
             res["user_id"] = (string)account["user_id"] ?? "";
             string failed = (string)account["failed_reason"];
             if (!string.IsNullOrEmpty(failed))
             {
                 res["failed_reason"] = failed;
-                return res.ToJsonString(Relaxed);
+                return res.ToJsonString();
             }
             res["success"] = true;
             res["is_staff"] = account["is_staff"] != null && (bool)account["is_staff"];
@@ -87,7 +85,7 @@ namespace Server
             var minutes = account["reserve_minutes"];
             if (minutes != null)
                 res["reserved_date"] = DateTime.Now.AddMinutes((double)minutes).ToString("yyyy-MM-dd HH:mm:ss");
-            return res.ToJsonString(Relaxed);
+            return res.ToJsonString();
         }
 
         static void Reply(HttpListenerContext ctx, int status, string type, string text)

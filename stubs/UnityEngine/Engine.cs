@@ -15,29 +15,24 @@ namespace UnityEngine
         public static RuntimePlatform Platform = RuntimePlatform.LinuxPlayer;
         public static int FrameCount;
         public static bool QuitRequested;
-        public static int ExitCode;
         public static event Action NetworkUpdate;
         public static event Action LateFrame;
 
-        internal const string DontDestroyScene = "DontDestroyOnLoad";
         internal static string ActiveScene;
         internal static string Data => DataFolder ?? System.IO.Directory.GetCurrentDirectory();
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
         static bool loading, firstLoadDone;
-        static string loadingScene;
         static readonly List<GameObject> loadList = new List<GameObject>();
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
-        static readonly List<(Object obj, float time)> destroyQueue = new List<(Object, float)>();
+        static readonly List<Object> destroyQueue = new List<Object>();
         static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
         static readonly Dictionary<(Type, string, int), MethodInfo> messages = new Dictionary<(Type, string, int), MethodInfo>();
         static string pendingScene;
         static AsyncOperation pendingOp;
         static Thread mainThread;
         static double lastFrameTime, nextFrameTime;
-
-        internal static string CurrentSceneForNew => loading ? loadingScene : ActiveScene;
 
         public static void RegisterScene(string name, Action builder) => scenes[name] = builder;
         public static void Post(Action action) => posted.Enqueue(action);
@@ -53,13 +48,6 @@ namespace UnityEngine
         sealed class FrameContext : SynchronizationContext
         {
             public override void Post(SendOrPostCallback d, object state) => Engine.Post(() => d(state));
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (Thread.CurrentThread == mainThread) { d(state); return; }
-                using var done = new ManualResetEventSlim();
-                Engine.Post(() => { try { d(state); } finally { done.Set(); } });
-                done.Wait();
-            }
             public override SynchronizationContext CreateCopy() => this;
         }
 
@@ -67,8 +55,6 @@ namespace UnityEngine
         internal static void Register(GameObject go) { lock (objects) objects.Add(go); if (loading) loadList.Add(go); }
         internal static void AddBehaviour(MonoBehaviour mb) { lock (behaviours) behaviours.Add(mb); }
         internal static GameObject[] Live() { lock (objects) return objects.Where(o => !o.destroyed).ToArray(); }
-        internal static GameObject[] Roots(string scene) => Live().Where(o => o.tr.par == null && !o.isPrefabRoot && o.sceneName == scene).ToArray();
-        internal static int RootIndex(GameObject go) => Array.IndexOf(Roots(go.sceneName), go);
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
             foreach (var go in Live())
@@ -137,7 +123,7 @@ namespace UnityEngine
             foreach (var ch in go.tr.children.ToArray()) Deactivate(ch.go);
         }
 
-        internal static void QueueDestroy(Object obj, float t) { lock (destroyQueue) destroyQueue.Add((obj, Time.time + t)); }
+        internal static void QueueDestroy(Object obj) { lock (destroyQueue) destroyQueue.Add(obj); }
         internal static void DestroyNow(Object obj)
         {
             if (obj.destroyed) return;
@@ -173,17 +159,13 @@ namespace UnityEngine
         // ---- coroutines ----
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { owner = owner, routine = routine };
+            var co = new Coroutine { owner = owner };
             co.stack.Push(routine);
             lock (coroutines) coroutines.Add(co);
             Step(co);
             return co;
         }
         internal static void StopCoroutine(Coroutine co) => co.done = true;
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            lock (coroutines) foreach (var co in coroutines) if (co.owner == (object)owner && co.routine == routine) co.done = true;
-        }
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             lock (coroutines) foreach (var co in coroutines) if (co.owner == (object)owner) co.done = true;
@@ -205,32 +187,30 @@ namespace UnityEngine
                     continue;
                 }
                 var y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { co.stack.Push(nested); continue; }
                 co.wait = y;
                 co.waitFrame = FrameCount + 1;
                 if (y is WaitForSeconds w) co.waitUntil = Time.timeAsDouble + w.seconds;
                 return;
             }
         }
-        static bool Ready(Coroutine co, bool endOfFrame)
+        static bool Ready(Coroutine co)
         {
-            if (co.wait is WaitForEndOfFrame) return endOfFrame;
-            if (endOfFrame || FrameCount < co.waitFrame) return false;
+            if (FrameCount < co.waitFrame) return false;
             switch (co.wait)
             {
                 case WaitForSeconds _: return Time.timeAsDouble >= co.waitUntil;
-                case CustomYieldInstruction c: return !c.keepWaiting;
                 case Coroutine other: return other.done;
-                case AsyncOperation op: return op.isDone;
+                case AsyncOperation op: return op.IsDone;
                 default: return true;
             }
         }
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines()
         {
             Coroutine[] list;
             lock (coroutines) list = coroutines.ToArray();
             foreach (var co in list)
-                if (!co.done && Ready(co, endOfFrame)) Step(co);
+                if (!co.done && Ready(co)) Step(co);
             lock (coroutines) coroutines.RemoveAll(c => c.done);
         }
 
@@ -248,11 +228,10 @@ namespace UnityEngine
                 Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings.");
                 return;
             }
-            foreach (var root in Live().Where(o => o.tr.par == null && !o.isPrefabRoot && o.sceneName != DontDestroyScene))
+            foreach (var root in Live().Where(o => o.tr.par == null && !o.isPrefabRoot))
                 DestroyNow(root);
             Compact();
-            if (!firstLoadDone) RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
-            ActiveScene = loadingScene = name;
+            ActiveScene = name;
             loading = true;
             loadList.Clear();
             try { builder(); }
@@ -263,9 +242,10 @@ namespace UnityEngine
             foreach (var go in built)
                 if (!go.destroyed && go.activeInHierarchy)
                     foreach (var c in go.components.ToArray()) if (c is MonoBehaviour mb) WakeComp(mb);
-            if (!firstLoadDone) { firstLoadDone = true; RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad); }
+            if (!firstLoadDone) { firstLoadDone = true; RunInitializers(); }
         }
-        static void RunInitializers(RuntimeInitializeLoadType when)
+        // [RuntimeInitializeOnLoadMethod] methods run once, after the first scene has loaded (its default).
+        static void RunInitializers()
         {
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
             {
@@ -276,10 +256,7 @@ namespace UnityEngine
                 foreach (var t in types)
                     foreach (var m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        var a = m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                        if (a == null || m.GetParameters().Length != 0 || m.ContainsGenericParameters) continue;
-                        bool before = a.loadType != RuntimeInitializeLoadType.AfterSceneLoad;
-                        if (before != (when == RuntimeInitializeLoadType.BeforeSceneLoad)) continue;
+                        if (!m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)) || m.GetParameters().Length != 0 || m.ContainsGenericParameters) continue;
                         try { m.Invoke(null, null); }
                         catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
                     }
@@ -301,7 +278,7 @@ namespace UnityEngine
             float dt = FrameCount == 0 ? 1f / fps : (float)(now - lastFrameTime);
             lastFrameTime = now;
             FrameCount++;
-            Time.deltaTime = Time.unscaledDeltaTime = Math.Min(dt, 1f / 3f);
+            Time.deltaTime = Math.Min(dt, 1f / 3f);
             Time.timeAsDouble += Time.deltaTime;
             Time.time = (float)Time.timeAsDouble;
             Input.BeginFrame();
@@ -313,7 +290,7 @@ namespace UnityEngine
                 if (mb.enableCalled && !mb.started && !mb.destroyed) Start(mb);
             foreach (var mb in Behaviours())
                 if (mb.enableCalled && !mb.destroyed) { if (!mb.started) Start(mb); if (mb.enableCalled) Call(mb, "Update"); }
-            RunCoroutines(false);
+            RunCoroutines();
             foreach (var mb in Behaviours())
                 if (mb.enableCalled && mb.started && !mb.destroyed) Call(mb, "LateUpdate");
             Guard(LateFrame);
@@ -324,24 +301,19 @@ namespace UnityEngine
                     GUI.enabled = true; GUI.color = Color.white;
                     Call(mb, "OnGUI");
                 }
-            RunCoroutines(true);
             GUI.EndFrame();
 
-            (Object, float)[] due;
-            lock (destroyQueue)
-            {
-                due = destroyQueue.Where(d => d.time <= Time.time).ToArray();
-                destroyQueue.RemoveAll(d => d.time <= Time.time);
-            }
-            foreach (var (obj, _) in due) DestroyNow(obj);
+            Object[] due;
+            lock (destroyQueue) { due = destroyQueue.ToArray(); destroyQueue.Clear(); }
+            foreach (var obj in due) DestroyNow(obj);
             Compact();
 
-            if (pendingScene != null && (pendingOp == null || pendingOp.allowSceneActivation))
+            if (pendingScene != null)
             {
                 var name = pendingScene; var op = pendingOp;
                 pendingScene = null; pendingOp = null;
                 LoadScene(name);
-                op?.Complete();
+                op.done = true;
             }
 
             double frame = 1.0 / fps, end = Time.clock.Elapsed.TotalSeconds;

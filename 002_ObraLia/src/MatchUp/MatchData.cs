@@ -4,22 +4,20 @@ using System.Globalization;
 using System.Text;
 
 namespace MatchUp {
-    // One match data value (string, int, long, float or double); entries serialize as "key"T"value" joined by commas.
+    // One match data value (string, int, long or float); entries serialize as "key"T"value" joined by commas.
     public class MatchData {
-        public enum ValueType { STRING, INT, LONG, FLOAT, DOUBLE }
-        const string TypeChars = "silfd";
+        public enum ValueType { STRING, INT, LONG, FLOAT }
+        const string TypeChars = "silf";
         public ValueType valueType;
         public string stringValue;
         public int intValue;
         public long longValue;
         public float floatValue;
-        public double doubleValue;
 
         public MatchData(string v) { valueType = ValueType.STRING; stringValue = v; }
         public MatchData(int v) { valueType = ValueType.INT; intValue = v; }
         public MatchData(long v) { valueType = ValueType.LONG; longValue = v; }
         public MatchData(float v) { valueType = ValueType.FLOAT; floatValue = v; }
-        public MatchData(double v) { valueType = ValueType.DOUBLE; doubleValue = v; }
 
         public static implicit operator MatchData(string v) => new MatchData(v);
         public static implicit operator MatchData(int v) => new MatchData(v);
@@ -32,7 +30,6 @@ namespace MatchUp {
                 case ValueType.INT: return intValue.ToString(c);
                 case ValueType.LONG: return longValue.ToString(c);
                 case ValueType.FLOAT: return floatValue.ToString("R", c);
-                case ValueType.DOUBLE: return doubleValue.ToString("R", c);
                 default: return stringValue;
             }
         }
@@ -43,7 +40,6 @@ namespace MatchUp {
                 case 'i': return new MatchData(int.Parse(text, c));
                 case 'l': return new MatchData(long.Parse(text, c));
                 case 'f': return new MatchData(float.Parse(text, c));
-                case 'd': return new MatchData(double.Parse(text, c));
                 default: return new MatchData(text);
             }
         }
@@ -52,16 +48,6 @@ namespace MatchUp {
 
         internal static string SerializeEntry(string key, MatchData value) =>
             Quote(key) + TypeChars[(int)value.valueType] + Quote(value.ToString());
-
-        // Reads one entry starting at pos (an opening quote); pos ends just after the entry.
-        internal static void ParseEntry(string text, ref int pos, out string key, out MatchData value) {
-            int end = 0;
-            key = Message.ParseQuoted(text, pos, ref end);
-            char type = text[end];
-            string raw = Message.ParseQuoted(text, end + 1, ref end);
-            value = Parse(type, raw);
-            pos = end;
-        }
 
         public static string SerializeDictionary(Dictionary<string, MatchData> matchData) {
             var sb = new StringBuilder();
@@ -72,14 +58,14 @@ namespace MatchUp {
             return sb.ToString();
         }
 
-        // Parses entries from pos until a character other than the separating comma; pos ends after the last entry.
+        // Parses comma-separated entries from pos; pos ends after the last one.
         public static Dictionary<string, MatchData> ParseDictionary(string text, ref int pos) {
             var dict = new Dictionary<string, MatchData>();
             while (pos < text.Length && text[pos] == '"') {
-                ParseEntry(text, ref pos, out string key, out MatchData value);
-                dict[key] = value;
-                if (pos < text.Length && text[pos] == ',' && pos + 1 < text.Length && text[pos + 1] == '"') pos++;
-                else break;
+                string key = Message.ParseQuoted(text, pos, ref pos);
+                char type = text[pos];
+                dict[key] = Parse(type, Message.ParseQuoted(text, pos + 1, ref pos));
+                if (pos < text.Length && text[pos] == ',') pos++;
             }
             return dict;
         }

@@ -5,9 +5,9 @@ namespace MatchUp {
     // A condition on one match data key; the server applies the filters of GetMatchList.
     public class MatchFilter {
         public enum OperationType { EQUALS, NOT_EQUALS, LESS, GREATER }
-        public string key;
-        public MatchData value;
-        public OperationType operation;
+        string key;
+        MatchData value;
+        OperationType operation;
 
         public MatchFilter(string key, MatchData value, OperationType operation = OperationType.EQUALS) {
             this.key = key;

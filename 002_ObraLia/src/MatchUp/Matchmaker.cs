@@ -16,8 +16,9 @@ namespace MatchUp {
     public class Matchmaker : MonoBehaviour {
         public string matchmakerURL = "127.0.0.1";
         public int matchmakerPort = 20205;
-        public static string externalIP, internalIP;
-        public long clientID = -1;
+        public static string externalIP;
+        string internalIP;
+        long clientID = -1;
         public Match currentMatch;
         public Action<Exception> onLostConnectionToMatchmakingServer;
         public bool IsReady => ready;
@@ -109,18 +110,15 @@ namespace MatchUp {
             Send(command, payload, onReply);
         }
 
-        public void CreateMatch(int maxClients, Dictionary<string, MatchData> matchData = null, Action<bool, Match> onCreateMatch = null) {
-            matchData = matchData ?? new Dictionary<string, MatchData>();
+        public void CreateMatch(int maxClients, Dictionary<string, MatchData> matchData, Action<bool, Match> onCreateMatch) {
             var match = new Match(-1, matchData) { clientID = clientID };
-            if (ready) {
-                matchData["externalIP"] = externalIP;
-                matchData["internalIP"] = internalIP;
-                matchData["mirrorPort"] = Transport.active is KcpTransport kcp ? kcp.Port : 0;
-            }
+            matchData["externalIP"] = externalIP;
+            matchData["internalIP"] = internalIP;
+            matchData["mirrorPort"] = Transport.active is KcpTransport kcp ? kcp.Port : 0;
             Request(Command.CREATE_MATCH, Match.Serialize(maxClients, matchData), reply => {
                 bool ok = long.TryParse(reply, out long id) && id >= 0;
                 if (ok) { match.id = id; currentMatch = match; }
-                onCreateMatch?.Invoke(ok, match);
+                onCreateMatch(ok, match);
             });
         }
 

@@ -14,7 +14,6 @@ namespace ObraLia
         [SerializeField] private int requestedFPS = 30;
 
         private WebCamTexture cameraTexture;
-        public bool IsRunning => cameraTexture != null && cameraTexture.isPlaying;
 
         private void Awake()
         {

@@ -21,12 +21,11 @@ namespace ObraLia
         public float EyeSmooth = 0.3f; // 目の動きのなめらかさ
         public float MovementMultiplier = 1f; // ExecFromMLKitPlugin が頭の移動量に使う
         public bool EnableBlinkAndMouthTracking = true;
-        public bool IsMirror { get; private set; }
 
         private VRMBlendShapeProxy proxy;
         private Vector3 lastPosition, calibPosition;
         private Quaternion lastRotation = Quaternion.identity, calibRotation = Quaternion.identity;
-        private bool hasPose, needCalibration = true;
+        private bool hasPose, needCalibration = true, isMirror;
         private float blink, mouth;
 
         // MediaPipe/ML Kit 468点メッシュの番号
@@ -59,8 +58,8 @@ namespace ObraLia
 
         public void SwitchMirror()
         {
-            IsMirror = !IsMirror;
-            Debug.Log($"ミラー切替 -> {IsMirror}");
+            isMirror = !isMirror;
+            Debug.Log($"ミラー切替 -> {isMirror}");
         }
 
         public void UpdateAvatarTransform(Transform tracked)
@@ -73,7 +72,7 @@ namespace ObraLia
 
             var pos = lastPosition - calibPosition;
             var euler = (Quaternion.Inverse(calibRotation) * lastRotation).eulerAngles;
-            if (IsMirror)
+            if (isMirror)
             {
                 pos.x = -pos.x;
                 euler.y = -euler.y;
@@ -86,16 +85,15 @@ namespace ObraLia
         }
 
         /// <summary>
-        /// 468頂点からまばたきと口の開きを求めて表情へ反映する。targetProxy が null なら現在のアバター。
+        /// 468頂点からまばたきと口の開きを求めて現在のアバターの表情へ反映する
         /// </summary>
         public void UpdateBlendShape(List<Vector3> vertices, VRMBlendShapeProxy targetProxy)
         {
-            if (vertices == null || vertices.Count < 468) return;
+            if (vertices.Count < 468) return;
 
             trackingUIManager?.UpdateFaceDistance(Mathf.Round(Vector3.Distance(vertices[CheekLeft], vertices[CheekRight])));
 
-            var p = targetProxy != null ? targetProxy : proxy;
-            if (!EnableBlinkAndMouthTracking || p == null) return;
+            if (!EnableBlinkAndMouthTracking || proxy == null) return;
 
             var eyeOpen = (Ratio(vertices, LeftEyeTop, LeftEyeBottom, LeftEyeOuter, LeftEyeInner)
                          + Ratio(vertices, RightEyeTop, RightEyeBottom, RightEyeOuter, RightEyeInner)) / 2f;
@@ -104,8 +102,8 @@ namespace ObraLia
             blink = Mathf.Lerp(BlinkFromOpenness(eyeOpen), blink, EyeSmooth);
             mouth = Mathf.Lerp(MouthFromOpenness(mouthOpen), mouth, Smooth);
 
-            p.SetValue(BlendShapePreset.Blink, blink);
-            p.SetValue(BlendShapePreset.A, mouth);
+            proxy.SetValue(BlendShapePreset.Blink, blink);
+            proxy.SetValue(BlendShapePreset.A, mouth);
         }
 
         /// <summary>目の開き具合(縦/横) -> Blink 0..1</summary>

@@ -12,8 +12,7 @@ namespace ObraLia
     /// </summary>
     public class OpenSeeFaceManager : MonoBehaviour
     {
-        private static OpenSeeFaceManager _instance;
-        public static OpenSeeFaceManager instance => _instance != null ? _instance : (_instance = FindObjectOfType<OpenSeeFaceManager>());
+        public static OpenSeeFaceManager instance;
 
         [SerializeField] private TMP_Dropdown cameraDeviceDropDown;
         [SerializeField] private TMP_Dropdown cameraResolutionDropdown;
@@ -30,8 +29,8 @@ namespace ObraLia
         public event Action<TMP_Dropdown> OnChangedCameraResolution;
         public event Action<TMP_Dropdown> OnChangedCameraFPS;
 
-        public static readonly Vector2Int[] Resolutions = { new Vector2Int(320, 240), new Vector2Int(640, 480), new Vector2Int(1280, 720) };
-        public static readonly int[] FrameRates = { 15, 30, 45, 60 };
+        private static readonly Vector2Int[] Resolutions = { new Vector2Int(320, 240), new Vector2Int(640, 480), new Vector2Int(1280, 720) };
+        private static readonly int[] FrameRates = { 15, 30, 45, 60 };
 
         private const string CameraKey = "OpenSeeCamera";
         private const string ResolutionKey = "OpenSeeResolution";
@@ -39,10 +38,7 @@ namespace ObraLia
 
         private void Awake()
         {
-            _instance = this;
-            if (launcher == null) launcher = GetComponent<OpenSeeLauncher>();
-            if (launcher == null) launcher = gameObject.AddComponent<OpenSeeLauncher>();
-
+            instance = this;
             var cameras = launcher.ListCameras().ToList();
             Fill(cameraDeviceDropDown, cameras, Math.Max(0, cameras.IndexOf(PlayerPrefs.GetString(CameraKey, cameras.FirstOrDefault()))));
             Fill(cameraResolutionDropdown, Resolutions.Select(r => $"{r.x} x {r.y}").ToList(), PlayerPrefs.GetInt(ResolutionKey, 1));
@@ -63,7 +59,6 @@ namespace ObraLia
             dropdown.ClearOptions();
             dropdown.AddOptions(options);
             dropdown.value = value;
-            dropdown.RefreshShownValue();
         }
 
         private void OnChanged(TMP_Dropdown dropdown, Action<TMP_Dropdown> changed)
@@ -113,8 +108,8 @@ namespace ObraLia
         private void RestartTracker()
         {
             launcher.cameraIndex = cameraDeviceDropDown.value;
-            launcher.resolution = Resolutions[Mathf.Clamp(cameraResolutionDropdown.value, 0, Resolutions.Length - 1)];
-            launcher.fps = FrameRates[Mathf.Clamp(fpsSelectDropDown.value, 0, FrameRates.Length - 1)];
+            launcher.resolution = Resolutions[cameraResolutionDropdown.value];
+            launcher.fps = FrameRates[fpsSelectDropDown.value];
             launcher.StartTracker();
         }
 
@@ -123,24 +118,15 @@ namespace ObraLia
         /// </summary>
         public void ExecBodyCalibration()
         {
-            if (ikTarget == null) ikTarget = FindObjectOfType<OpenSeeIKTarget>();
-            if (ikTarget == null)
-            {
-                Debug.LogWarning("OpenSeeIKTargetがないのでキャリブレーションできない");
-                return;
-            }
-
             ikTarget.Calibrate();
             Debug.Log("キャリブレーション実行");
         }
 
         public void OnChangeAvatar(VRMBlendShapeProxy blendShapeProxy, Transform leftEye, Transform rightEye)
         {
-            var driver = vrmDriver != null ? vrmDriver : OpenSeeVRMDriver.instance;
-            if (driver == null) return;
-            driver.vrmBlendShapeProxy = blendShapeProxy;
-            driver.vrmLeftEye = leftEye;
-            driver.vrmRightEye = rightEye;
+            vrmDriver.vrmBlendShapeProxy = blendShapeProxy;
+            vrmDriver.vrmLeftEye = leftEye;
+            vrmDriver.vrmRightEye = rightEye;
         }
     }
 }

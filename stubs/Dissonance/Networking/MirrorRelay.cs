@@ -1,9 +1,8 @@
 // Stand-in for Dissonance's Mirror network integration: player levels and text messages relayed by the Mirror server.
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using Mirror;
-using Debug = UnityEngine.Debug;
+using UnityEngine;
 
 namespace Dissonance.Networking
 {
@@ -12,12 +11,9 @@ namespace Dissonance.Networking
         const string VoiceKind = "dissonance.voice", TextKind = "dissonance.text";
         const char Sep = '\u001f';
         const float Heartbeat = 0.5f;
-        static readonly Stopwatch clock = Stopwatch.StartNew();
         static readonly Dictionary<string, NetworkConnectionToClient> connections = new Dictionary<string, NetworkConnectionToClient>();
         static bool registered, wasConnected;
         static float lastSent = -1, lastLevel = -1;
-
-        internal static float Now => (float)clock.Elapsed.TotalSeconds;
 
         internal static void Register()
         {
@@ -41,7 +37,7 @@ namespace Dissonance.Networking
             {
                 var f = payload.Split(Sep);
                 if (f.Length == 2 && float.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var level))
-                    DissonanceComms.current?.HeardPlayer(f[0], level, Now);
+                    DissonanceComms.current?.HeardPlayer(f[0], level, Time.realtimeSinceStartup);
             });
             StandInMessages.RegisterClient(TextKind, payload =>
             {

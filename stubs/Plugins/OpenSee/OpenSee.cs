@@ -1,5 +1,5 @@
 // Stand-in for OpenSeeFace's Unity parts (OpenSee): the tracker process is a device, so these components hold
-// what the app sets (camera, resolution, rate, avatar parts, calibration) and report whether tracking runs.
+// what the app sets (camera, resolution, rate, avatar parts, calibration) and log whether tracking starts.
 using UnityEngine;
 using VRM;
 
@@ -8,35 +8,18 @@ namespace OpenSee
     public class OpenSeeLauncher : MonoBehaviour
     {
         public int cameraIndex;
-        public Vector2Int resolution = new Vector2Int(640, 480);
-        public int fps = 30;
-        public bool IsRunning { get; private set; }
+        public Vector2Int resolution;
+        public int fps;
 
-        public string[] ListCameras()
-        {
-            var devices = WebCamTexture.devices;
-            var names = new string[devices.Length];
-            for (int i = 0; i < devices.Length; i++) names[i] = devices[i].name;
-            return names;
-        }
+        public string[] ListCameras() => System.Array.ConvertAll(WebCamTexture.devices, d => d.name);
 
-        public bool StartTracker()
+        // (Re)starts the tracker on the chosen camera.
+        public void StartTracker()
         {
-            StopTracker();
             var cams = ListCameras();
-            IsRunning = cameraIndex >= 0 && cameraIndex < cams.Length;
-            if (IsRunning) Debug.Log($"[OpenSee] tracker started: {cams[cameraIndex]} {resolution.x}x{resolution.y} {fps}fps");
+            if (cameraIndex < cams.Length) Debug.Log($"[OpenSee] tracker started: {cams[cameraIndex]} {resolution.x}x{resolution.y} {fps}fps");
             else Debug.LogWarning($"[OpenSee] no camera at index {cameraIndex}");
-            return IsRunning;
         }
-
-        public void StopTracker()
-        {
-            if (IsRunning) Debug.Log("[OpenSee] tracker stopped");
-            IsRunning = false;
-        }
-
-        void OnDestroy() => StopTracker();
     }
 
     public class OpenSeeIKTarget : MonoBehaviour

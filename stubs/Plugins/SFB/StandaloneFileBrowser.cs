@@ -1,11 +1,10 @@
 // Stand-in for StandaloneFileBrowser (SFB): the open-file dialog answers with the path the host gave (`file PATH`).
 namespace SFB
 {
+    // The host's answer stands for what the user picked, so the filter is not applied.
     public struct ExtensionFilter
     {
-        public string Name;
-        public string[] Extensions;
-        public ExtensionFilter(string filterName, params string[] filterExtensions) { Name = filterName; Extensions = filterExtensions; }
+        public ExtensionFilter(string filterName, params string[] filterExtensions) { }
     }
 
     public static class StandaloneFileBrowser

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Cysharp.Threading.Tasks
 {
-    public enum PlayerLoopTiming { Initialization, EarlyUpdate, FixedUpdate, PreUpdate, Update, PreLateUpdate, PostLateUpdate }
+    public enum PlayerLoopTiming { Update }
 
     internal static class FrameLoop
     {
@@ -82,21 +82,19 @@ namespace Cysharp.Threading.Tasks
             public void UnsafeOnCompleted(Action continuation) => inner.UnsafeOnCompleted(continuation);
         }
 
-        public static FrameAwaitable Yield() => new FrameAwaitable(1, default, false);
-        public static FrameAwaitable Yield(CancellationToken cancellationToken) => new FrameAwaitable(1, cancellationToken, false);
-        public static FrameAwaitable Yield(PlayerLoopTiming timing, CancellationToken cancellationToken = default) => new FrameAwaitable(1, cancellationToken, false);
+        public static FrameAwaitable Yield(CancellationToken cancellationToken = default) => new FrameAwaitable(1, cancellationToken, false);
 
-        public static FrameAwaitable DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
-            => new FrameAwaitable(Math.Max(1, delayFrameCount), cancellationToken, false);
+        public static FrameAwaitable DelayFrame(int delayFrameCount, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update)
+            => new FrameAwaitable(Math.Max(1, delayFrameCount), default, false);
 
-        public static FrameAwaitable SwitchToMainThread(CancellationToken cancellationToken = default) => new FrameAwaitable(0, cancellationToken, true);
+        public static FrameAwaitable SwitchToMainThread() => new FrameAwaitable(0, default, true);
 
-        public static UniTask RunOnThreadPool(Func<UniTask> action, bool configureAwait = true, CancellationToken cancellationToken = default)
+        public static UniTask RunOnThreadPool(Func<UniTask> action)
         {
             var promise = new Promise();
             Task.Run(async () =>
             {
-                try { cancellationToken.ThrowIfCancellationRequested(); await action(); promise.SetResult(); }
+                try { await action(); promise.SetResult(); }
                 catch (Exception e) { promise.SetException(e); }
             });
             return new UniTask(promise.Source.Task);
@@ -155,32 +153,25 @@ namespace Cysharp.Threading.Tasks
             => awaiter.UnsafeOnCompleted(MoveNextFor(ref stateMachine));
     }
 
-    public class TimeoutController : IDisposable
+    public class TimeoutController
     {
         CancellationTokenSource cts;
-        bool timedOut;
 
         public CancellationToken Timeout(TimeSpan timeout)
         {
             Reset();
-            timedOut = false;
-            cts = new CancellationTokenSource();
-            var mine = cts;
-            mine.Token.Register(() => { if (ReferenceEquals(mine, cts)) timedOut = true; });
-            mine.CancelAfter(timeout);
-            return mine.Token;
+            cts = new CancellationTokenSource(timeout);
+            return cts.Token;
         }
 
-        public bool IsTimeout() => timedOut;
+        public bool IsTimeout() => cts != null && cts.IsCancellationRequested;
 
+        // Stops the timer.
         public void Reset()
         {
-            var old = cts;
+            cts?.Dispose();
             cts = null;
-            old?.Dispose();
         }
-
-        public void Dispose() => Reset();
     }
 
     public sealed class AsyncDestroyTrigger : MonoBehaviour

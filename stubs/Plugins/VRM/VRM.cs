@@ -7,24 +7,20 @@ namespace VRM
 {
     public enum BlendShapePreset
     {
-        Unknown, Neutral, A, I, U, E, O, Blink, Joy, Angry, Sorrow, Fun, LookUp, LookDown, LookLeft, LookRight, Blink_L, Blink_R
+        Unknown, Neutral, A, I, U, E, O, Blink, Joy, Angry, Sorrow, Fun, Blink_L, Blink_R
     }
 
-    public readonly struct BlendShapeKey : IEquatable<BlendShapeKey>
+    // Only preset keys are used, so the preset is the whole key (equality and hash are the struct's own).
+    public readonly struct BlendShapeKey
     {
-        public readonly string Name;
-        public readonly BlendShapePreset Preset;
-        BlendShapeKey(string name, BlendShapePreset preset) { Name = name; Preset = preset; }
-        public static BlendShapeKey CreateFromPreset(BlendShapePreset preset) => new BlendShapeKey(preset.ToString(), preset);
-        public bool Equals(BlendShapeKey other) => Preset == other.Preset && Name == other.Name;
-        public override bool Equals(object obj) => obj is BlendShapeKey k && Equals(k);
-        public override int GetHashCode() => HashCode.Combine(Name, Preset);
-        public override string ToString() => Name;
+        readonly BlendShapePreset preset;
+        BlendShapeKey(BlendShapePreset preset) => this.preset = preset;
+        public static BlendShapeKey CreateFromPreset(BlendShapePreset preset) => new BlendShapeKey(preset);
+        public override string ToString() => preset.ToString();
     }
 
     public class VRMMetaObject : ScriptableObject
     {
-        public string Title;
         public Texture2D Thumbnail;
     }
 
@@ -38,11 +34,10 @@ namespace VRM
         [NonSerialized] Dictionary<BlendShapeKey, float> values;
         Dictionary<BlendShapeKey, float> Values => values ??= new Dictionary<BlendShapeKey, float>();
 
-        public void ImmediatelySetValue(BlendShapeKey key, float value) => Values[key] = Mathf.Clamp01(value);
-        public void SetValue(BlendShapePreset preset, float value) => ImmediatelySetValue(BlendShapeKey.CreateFromPreset(preset), value);
-        public void SetValues(IEnumerable<KeyValuePair<BlendShapeKey, float>> pairs) { foreach (var p in pairs) ImmediatelySetValue(p.Key, p.Value); }
-        public float GetValue(BlendShapeKey key) => Values.TryGetValue(key, out var v) ? v : 0f;
-        public float GetValue(BlendShapePreset preset) => GetValue(BlendShapeKey.CreateFromPreset(preset));
+        void Set(BlendShapeKey key, float value) => Values[key] = Mathf.Clamp01(value);
+        public void SetValue(BlendShapePreset preset, float value) => Set(BlendShapeKey.CreateFromPreset(preset), value);
+        public void SetValues(IEnumerable<KeyValuePair<BlendShapeKey, float>> pairs) { foreach (var p in pairs) Set(p.Key, p.Value); }
+        public float GetValue(BlendShapePreset preset) => Values.TryGetValue(BlendShapeKey.CreateFromPreset(preset), out var v) ? v : 0f;
         public IEnumerable<KeyValuePair<BlendShapeKey, float>> GetValues() => Values;
     }
 

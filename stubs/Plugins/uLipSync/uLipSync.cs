@@ -10,9 +10,7 @@ namespace uLipSync
 {
     public struct LipSyncInfo
     {
-        public string phoneme;
         public float volume;
-        public float rawVolume;
         public Dictionary<string, float> phonemeRatios;
     }
 
@@ -24,7 +22,6 @@ namespace uLipSync
     {
         public Profile profile;
         public LipSyncUpdateEvent onLipSyncUpdate = new LipSyncUpdateEvent();
-        public LipSyncInfo result { get; private set; }
 
         void Update()
         {
@@ -33,14 +30,13 @@ namespace uLipSync
             string vowel = profile != null && level > 0f ? Microphone.hostVowel ?? "" : "";
             var ratios = new Dictionary<string, float>();
             if (vowel != "") ratios[vowel] = 1f;
-            result = new LipSyncInfo { phoneme = vowel, volume = level, rawVolume = level, phonemeRatios = ratios };
-            onLipSyncUpdate?.Invoke(result);
+            onLipSyncUpdate?.Invoke(new LipSyncInfo { volume = level, phonemeRatios = ratios });
         }
     }
 
     public class uLipSyncMicrophone : MonoBehaviour
     {
-        public const int Frequency = 48000;
+        const int Frequency = 48000;
         int _index = -1;
         public bool isRecording { get; private set; }
         public AudioClip clip { get; private set; }
@@ -87,7 +83,6 @@ namespace uLipSync
         public class BlendShapeInfo
         {
             public string phoneme;
-            public float maxWeight = 1f;
             public float weight;
         }
 
@@ -97,8 +92,8 @@ namespace uLipSync
         {
             foreach (var bs in blendShapes)
             {
-                float ratio = info.phonemeRatios != null && bs.phoneme != null && info.phonemeRatios.TryGetValue(bs.phoneme, out var r) ? r : 0f;
-                bs.weight = ratio * info.volume * bs.maxWeight;
+                float ratio = info.phonemeRatios.TryGetValue(bs.phoneme, out var r) ? r : 0f;
+                bs.weight = ratio * info.volume;
             }
         }
 
@@ -116,18 +111,11 @@ namespace uLipSync
             { "E", BlendShapePreset.E }, { "O", BlendShapePreset.O },
         };
 
-        void Awake()
-        {
-            if (blendShapes.Count == 0)
-                foreach (var v in vowels.Keys) blendShapes.Add(new BlendShapeInfo { phoneme = v });
-        }
-
         protected override void OnApplyBlendShapes()
         {
             var proxy = GetComponent<VRMBlendShapeProxy>();
-            if (proxy == null) return;
             foreach (var bs in blendShapes)
-                if (bs.phoneme != null && vowels.TryGetValue(bs.phoneme, out var preset)) proxy.SetValue(preset, bs.weight);
+                if (vowels.TryGetValue(bs.phoneme, out var preset)) proxy.SetValue(preset, bs.weight);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace UnityEngine
         internal static void CopyFields(object src, object dst, Dictionary<object, object> map, int depth)
         {
             for (var t = dst.GetType(); t != null && t != typeof(object) && t != typeof(Object) && t != typeof(Component)
-                 && t != typeof(Behaviour) && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
+                 && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 bool stub = IsStub(t);
                 foreach (var f in t.GetFields(Fields))

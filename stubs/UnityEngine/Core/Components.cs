@@ -6,15 +6,10 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        float? _aspect;
         public float fieldOfView { get; set; } = 60f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
+        public float aspect => (float)Screen.width / Screen.height;
 
         public static Camera main
         {
@@ -32,7 +27,7 @@ namespace UnityEngine
             var p = transform.InverseTransformPoint(position);
             var s = transform.lossyScale;
             p = Vector3.Scale(p, s);
-            float w = pixelWidth, h = pixelHeight, x, y;
+            float w = Screen.width, h = Screen.height, x, y;
             if (orthographic)
             {
                 x = p.x / (orthographicSize * aspect);
@@ -58,10 +53,7 @@ namespace UnityEngine
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => bones.TryGetValue(humanBoneId, out var t) && t != null ? t : null;
     }
 
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Renderer : Component { }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
 }

@@ -3,22 +3,17 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal Transform tr;
         internal bool activeSelfValue = true;
-        internal string sceneName;
         internal bool isPrefabRoot;
         string _tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
         public GameObject(string name, params Type[] components)
         {
@@ -32,7 +27,6 @@ namespace UnityEngine
             tr = rect ? new RectTransform() : new Transform();
             tr.go = this;
             components.Add(tr);
-            sceneName = Engine.CurrentSceneForNew;
             Engine.Register(this);
         }
 
@@ -44,7 +38,6 @@ namespace UnityEngine
         internal GameObject Root { get { var t = tr; while (t.par != null) t = t.par; return t.go; } }
         internal bool ActiveChain => activeSelfValue && (tr.par == null || tr.par.go.ActiveChain);
         public bool activeInHierarchy => !destroyed && ActiveChain && !Root.isPrefabRoot;
-        public Scene scene => Root.isPrefabRoot ? default : new Scene(Root.sceneName);
         public bool CompareTag(string tag) => _tag == tag;
 
         public void SetActive(bool value)
@@ -91,9 +84,7 @@ namespace UnityEngine
                 foreach (var c in ch.go.InChildren<T>(includeInactive)) yield return c;
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
+        public void SendMessage(string methodName, object value)
         {
             bool found = false;
             foreach (var mb in components.OfType<MonoBehaviour>().ToArray())
@@ -104,7 +95,7 @@ namespace UnityEngine
                 var args = m.GetParameters().Length == 0 ? null : new[] { ConvertArg(value, m.GetParameters()[0].ParameterType) };
                 Engine.Invoke(mb, m, args);
             }
-            if (!found && options == SendMessageOptions.RequireReceiver)
+            if (!found)
                 Debug.LogError($"SendMessage {methodName} has no receiver!");
         }
         static object ConvertArg(object v, Type t) => v == null || t.IsInstanceOfType(v) ? v : Convert.ChangeType(v, t, System.Globalization.CultureInfo.InvariantCulture);
@@ -124,9 +115,7 @@ namespace UnityEngine
             }
             return Engine.Live().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => Engine.Live().FirstOrDefault(g => g._tag == tag && g.activeInHierarchy);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.Live().Where(g => g._tag == tag && g.activeInHierarchy).ToArray();
+        public static GameObject FindWithTag(string tag) => Engine.Live().FirstOrDefault(g => g._tag == tag && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -135,15 +124,10 @@ namespace UnityEngine
         public GameObject gameObject { get { Alive(); return go; } }
         public Transform transform { get { Alive(); return go.tr; } }
         public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string tag) => go.CompareTag(tag);
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => go.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => go.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -163,7 +147,6 @@ namespace UnityEngine
                 }
             }
         }
-        public bool isActiveAndEnabled => enabledValue && go != null && go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -181,26 +164,17 @@ namespace UnityEngine
             return Engine.StartCoroutine(this, routine);
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) Engine.StopCoroutine(routine); }
-        public void StopCoroutine(IEnumerator routine) { if (routine != null) Engine.StopCoroutine(this, routine); }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class HeaderAttribute : Attribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
+    public class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class ContextMenu : Attribute { public readonly string menuItem; public ContextMenu(string itemName) { menuItem = itemName; } }
+    public sealed class ContextMenu : Attribute { public ContextMenu(string itemName) { } }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CreateAssetMenuAttribute : Attribute { public string menuName { get; set; } public string fileName { get; set; } public int order { get; set; } }
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
-    {
-        public RuntimeInitializeLoadType loadType { get; set; }
-        public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
-    }
+    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { }
 }

@@ -20,7 +20,6 @@ namespace UnityEngine
             get => this is Component c && c.go != null ? c.go.name : _name;
             set { if (this is Component c && c.go != null) c.go.name = value; else _name = value; }
         }
-        public int GetInstanceID() => id;
         public override string ToString() => $"{name} ({GetType().FullName})";
         public override int GetHashCode() => id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
@@ -33,48 +32,28 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) { if (!(obj is null)) Engine.QueueDestroy(obj, t); }
+        public static void Destroy(Object obj) { if (!(obj is null)) Engine.QueueDestroy(obj); }
         public static void DestroyImmediate(Object obj) { if (!(obj is null)) Engine.DestroyNow(obj); }
-        public static void DontDestroyOnLoad(Object target)
-        {
-            var go = target as GameObject ?? (target as Component)?.go;
-            if (go == null) return;
-            if (go.tr.par != null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
-            go.sceneName = Engine.DontDestroyScene;
-        }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, false, (position, rotation), null);
-        internal static T Instantiate<T>(T original, Action<GameObject> beforeWake) where T : Object => Clone(original, null, false, null, beforeWake);
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null);
+        internal static T Instantiate<T>(T original, Action<GameObject> beforeWake) where T : Object => Clone(original, null, beforeWake);
 
-        static T Clone<T>(T original, Transform parent, bool worldSpace, (Vector3, Quaternion)? pose, Action<GameObject> beforeWake) where T : Object
+        // Copies a GameObject (or a component's GameObject): the project instantiates nothing else.
+        static T Clone<T>(T original, Transform parent, Action<GameObject> beforeWake) where T : Object
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            var srcGo = original as GameObject ?? (original as Component)?.go;
-            if (srcGo == null)
-            {
-                var copy = (Object)Cloner.Create(original.GetType());
-                Cloner.CopyFields(original, copy, new Dictionary<object, object>(ReferenceEqualityComparer.Instance), 0);
-                copy.name = original.name + "(Clone)";
-                return (T)copy;
-            }
+            var srcGo = original as GameObject ?? ((Component)(Object)original).go;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var root = Cloner.CloneTree(srcGo, map);
             root.name = srcGo.name + "(Clone)";
-            root.sceneName = parent != null ? parent.go.Root.sceneName : Engine.CurrentSceneForNew;
-            if (parent != null) root.tr.SetParent(parent, worldSpace, false);
-            if (pose.HasValue) { root.tr.position = pose.Value.Item1; root.tr.rotation = pose.Value.Item2; }
+            if (parent != null) root.tr.SetParent(parent, false, false);
             beforeWake?.Invoke(root);
             if (root.activeInHierarchy) Engine.Activate(root);
             return (T)map[original];
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type, bool includeInactive) => Engine.FindAll(type, includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T FindObjectOfType<T>() where T : Object => (T)Engine.FindAll(typeof(T), false).FirstOrDefault();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
     }
 
@@ -82,10 +61,9 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)Cloner.Create(type);
+            var so = (T)Cloner.Create(typeof(T));
             Engine.Call(so, "Awake");
             Engine.Call(so, "OnEnable");
             return so;
@@ -95,7 +73,6 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         readonly string _text;
-        public TextAsset() : this("") { }
         public TextAsset(string text) { _text = text ?? ""; }
         public string text => _text;
         public override string ToString() => _text;
@@ -105,8 +82,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
         internal static void Register(string path, Object asset) { lock (assets) assets[path] = asset; }
-        public static Object Load(string path) { lock (assets) return assets.TryGetValue(path, out var a) && a ? a : null; }
-        public static Object Load(string path, Type type) { var a = Load(path); return a != null && type.IsInstanceOfType(a) ? a : null; }
-        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+        public static T Load<T>(string path) where T : Object { lock (assets) return assets.TryGetValue(path, out var a) && a ? a as T : null; }
     }
 }

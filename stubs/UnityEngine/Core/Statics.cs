@@ -12,12 +12,10 @@ namespace UnityEngine
     {
         internal static readonly Stopwatch clock = Stopwatch.StartNew();
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static double timeAsDouble { get; internal set; }
         public static int frameCount => Engine.FrameCount;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
     }
 
 
@@ -52,16 +50,13 @@ namespace UnityEngine
         public static string version { get; internal set; } = "1.0.0";
         public static string productName { get; internal set; } = "ObraLia";
         public static RuntimePlatform platform => Engine.Platform;
-        public static bool isEditor => false;
         public static int targetFrameRate { get; set; } = -1;
-        public static string persistentDataPath => Directory.CreateDirectory(Engine.Data).FullName;
         public static string streamingAssetsPath => Directory.CreateDirectory(Path.Combine(Engine.Data, "StreamingAssets")).FullName;
         public static SystemLanguage systemLanguage
         {
             get { var c = CultureInfo.CurrentUICulture; while (!c.Parent.Equals(c) && !c.Parent.Equals(CultureInfo.InvariantCulture)) c = c.Parent; return Enum.TryParse(c.EnglishName, out SystemLanguage l) ? l : c.Equals(CultureInfo.InvariantCulture) ? SystemLanguage.English : SystemLanguage.Unknown; }
         }
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode) { Engine.ExitCode = exitCode; Engine.QuitRequested = true; }
+        public static void Quit() => Engine.QuitRequested = true;
     }
 
     public static class SleepTimeout { public const int NeverSleep = -1; public const int SystemSetting = -2; }
@@ -70,11 +65,10 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static bool fullScreen { get; set; }
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
         public static void SetResolution(int width, int height, bool fullscreen)
         {
-            Screen.width = width; Screen.height = height; fullScreen = fullscreen;
+            Screen.width = width; Screen.height = height;
         }
     }
 
@@ -97,14 +91,9 @@ namespace UnityEngine
         static void Set(string key, string type, string value) { lock (gate) Prefs[key] = new[] { type, value }; }
         static string Get(string key, string type) { lock (gate) return Prefs.TryGetValue(key, out var v) && v[0] == type ? v[1] : null; }
         public static void SetInt(string key, int value) => Set(key, "int", value.ToString(CultureInfo.InvariantCulture));
-        public static void SetFloat(string key, float value) => Set(key, "float", value.ToString("R", CultureInfo.InvariantCulture));
         public static void SetString(string key, string value) => Set(key, "string", value ?? "");
         public static int GetInt(string key, int defaultValue = 0) { var v = Get(key, "int"); return v == null ? defaultValue : int.Parse(v, CultureInfo.InvariantCulture); }
-        public static float GetFloat(string key, float defaultValue = 0f) { var v = Get(key, "float"); return v == null ? defaultValue : float.Parse(v, CultureInfo.InvariantCulture); }
         public static string GetString(string key, string defaultValue = "") => Get(key, "string") ?? defaultValue;
-        public static bool HasKey(string key) { lock (gate) return Prefs.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (gate) Prefs.Remove(key); }
-        public static void DeleteAll() { lock (gate) Prefs.Clear(); }
         public static void Save()
         {
             lock (gate)
@@ -135,7 +124,6 @@ namespace UnityEngine
         public static Vector3 mousePosition => hostMousePosition;
         public static bool GetKey(KeyCode key) => key == KeyCode.Mouse0 ? mouseNow : now.Contains(key);
         public static bool GetKeyDown(KeyCode key) => key == KeyCode.Mouse0 ? GetMouseButtonDown(0) : now.Contains(key) && !before.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => key == KeyCode.Mouse0 ? GetMouseButtonUp(0) : !now.Contains(key) && before.Contains(key);
         public static bool GetMouseButton(int button) => button == 0 && mouseNow;
         public static bool GetMouseButtonDown(int button) => button == 0 && mouseNow && !mouseBefore;
         public static bool GetMouseButtonUp(int button) => button == 0 && !mouseNow && mouseBefore;
@@ -168,8 +156,6 @@ namespace UnityEngine.SceneManagement
         readonly string n;
         internal Scene(string name) { n = name; }
         public string name => n;
-        public bool IsValid() => n != null;
-        public GameObject[] GetRootGameObjects() => Engine.Roots(n);
     }
 
 

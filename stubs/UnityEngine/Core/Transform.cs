@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World = 0, Self = 1 }
-
     public class Transform : Component, IEnumerable
     {
         internal Vector3 lp;
@@ -31,9 +29,6 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => par == null ? ls : Vector3.Scale(par.lossyScale, ls);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) { var v = lp + lr * Vector3.Scale(ls, p); return par == null ? v : par.TransformPoint(v); }
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -42,20 +37,8 @@ namespace UnityEngine
             return new Vector3(Div(v.x, ls.x), Div(v.y, ls.y), Div(v.z, ls.z));
         }
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void Translate(Vector3 t, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? TransformDirection(t) : t;
-        public void Rotate(Vector3 euler, Space relativeTo = Space.Self)
-        {
-            var q = Quaternion.Euler(euler);
-            if (relativeTo == Space.Self) localRotation = lr * q; else rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp = default) { var d = worldPosition - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp == default ? Vector3.up : worldUp); }
 
         public Transform parent { get => par; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.par != null) t = t.par; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public void SetParent(Transform p) => SetParent(p, true);
@@ -66,11 +49,9 @@ namespace UnityEngine
             for (var t = p; t != null; t = t.par) if (t == this) { Debug.LogError("Cannot parent a transform to itself or its children."); return; }
             bool was = go.activeInHierarchy;
             var wp = position; var wr = rotation; var wsc = lossyScale;
-            var scene = go.Root.sceneName;
             par?.children.Remove(this);
             par = p;
             p?.children.Add(this);
-            if (p == null) go.sceneName = scene;
             if (worldPositionStays)
             {
                 position = wp; rotation = wr;
@@ -95,17 +76,15 @@ namespace UnityEngine
             return t;
         }
 
-        List<Transform> Siblings => par != null ? par.children : null;
-        public int GetSiblingIndex() => Siblings?.IndexOf(this) ?? Engine.RootIndex(go);
+        // Sibling order among a parent's children (the project orders no root objects).
+        public int GetSiblingIndex() => par == null ? 0 : par.children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
-            var s = Siblings;
-            if (s == null) return;
+            if (par == null) return;
+            var s = par.children;
             s.Remove(this);
             s.Insert(index < 0 ? 0 : index > s.Count ? s.Count : index, this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
@@ -138,7 +117,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
         public Vector2 pivot { get => _pivot; set => _pivot = value; }
         public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
-        public Vector2 anchoredPosition { get => new Vector2(lp.x, lp.y); set => lp = new Vector3(value.x, value.y, lp.z); }
         Vector2 ParentSize => par is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
         public Rect rect
         {
@@ -148,16 +126,6 @@ namespace UnityEngine
                 var size = _sizeDelta + Vector2.Scale(ps, _anchorMax - _anchorMin);
                 return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
             }
-        }
-        public Vector2 offsetMin
-        {
-            get => anchoredPosition - Vector2.Scale(_sizeDelta, _pivot);
-            set { var d = value - offsetMin; _sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - _pivot); }
-        }
-        public Vector2 offsetMax
-        {
-            get => anchoredPosition + Vector2.Scale(_sizeDelta, Vector2.one - _pivot);
-            set { var d = value - offsetMax; _sizeDelta += d; anchoredPosition += Vector2.Scale(d, _pivot); }
         }
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {

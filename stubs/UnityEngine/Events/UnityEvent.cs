@@ -7,21 +7,13 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
+    // Runtime listeners only: Instantiate copies no delegates, so a copy's events start empty.
     public abstract class UnityEventBase
     {
-        internal object owner;
         protected readonly List<Delegate> calls = new List<Delegate>();
         protected void Add(Delegate call) { if (call != null) calls.Add(call); }
         protected void Remove(Delegate call) => calls.RemoveAll(c => c.Equals(call));
         public void RemoveAllListeners() => calls.Clear();
-        internal int ListenerCount => calls.Count;
-
-        // Runtime listeners belong to one component: a copy made by Instantiate gets its own (empty) event.
-        internal static T For<T>(ref T e, object owner) where T : UnityEventBase, new()
-        {
-            if (e == null || !ReferenceEquals(e.owner, owner)) e = new T { owner = owner };
-            return e;
-        }
     }
 
     public class UnityEvent : UnityEventBase

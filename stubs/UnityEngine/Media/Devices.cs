@@ -2,7 +2,6 @@
 // and UnityEngine.Android.Permission. Devices come from the host's options; the level from the host's `mic` command.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -20,26 +19,16 @@ namespace UnityEngine
         internal static string[] hostDevices = { "Camera" };
         public static WebCamDevice[] devices => hostDevices.Select(n => new WebCamDevice { name = n }).ToArray();
 
-        public string deviceName { get; set; }
-        public float requestedFPS { get; set; }
-        public int requestedWidth { get; set; }
-        public int requestedHeight { get; set; }
+        readonly string deviceName;
         public bool isPlaying { get; private set; }
 
-        public WebCamTexture() : this("", 0, 0, 0) { }
-        public WebCamTexture(string deviceName) : this(deviceName, 0, 0, 0) { }
-        public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS)
-        {
-            this.deviceName = deviceName; this.requestedWidth = requestedWidth; this.requestedHeight = requestedHeight;
-            this.requestedFPS = requestedFPS; w = h = 16;
-        }
+        // No frames are captured: the camera is a device, playing or not.
+        public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight, int requestedFPS) { this.deviceName = deviceName; }
 
         public void Play()
         {
-            var dev = string.IsNullOrEmpty(deviceName) ? hostDevices.FirstOrDefault() : deviceName;
-            if (dev == null || !hostDevices.Contains(dev)) { Debug.LogError("Couldn't find webcam device " + deviceName); return; }
-            w = requestedWidth > 0 ? requestedWidth : 640; h = requestedHeight > 0 ? requestedHeight : 480;
-            pixels = null; isPlaying = true;
+            if (hostDevices.Contains(deviceName)) isPlaying = true;
+            else Debug.LogError("Couldn't find webcam device " + deviceName);
         }
 
         public void Stop() { isPlaying = false; }
@@ -47,29 +36,19 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0 : (float)samples / frequency;
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency };
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name };
     }
 
+    // No sound is played: one-shots are counted for the host's `show`.
     public class AudioSource : Behaviour
     {
-        readonly Stopwatch played = new Stopwatch();
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         internal AudioClip lastOneShot;
         internal int oneShotCount;
 
-        public bool isPlaying => played.IsRunning && clip != null && (loop || played.Elapsed.TotalSeconds < clip.length);
-
-        public void Play() { if (clip != null) played.Restart(); }
-        public void Stop() => played.Reset();
+        public void Play() { }
+        public void Stop() { }
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
@@ -85,38 +64,17 @@ namespace UnityEngine
         internal static float hostLevel;
         internal static string hostVowel = "";
 
-        class Recording { public AudioClip clip; public Stopwatch time = Stopwatch.StartNew(); public bool loop; }
-        static readonly Dictionary<string, Recording> recording = new Dictionary<string, Recording>();
-
         public static string[] devices => (string[])hostDevices.Clone();
 
-        static string Resolve(string deviceName) => string.IsNullOrEmpty(deviceName) ? hostDevices.FirstOrDefault() : deviceName;
-
+        // No samples are recorded: the level and vowel come from the host, so a started device has nothing to end.
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
-            var dev = Resolve(deviceName);
+            var dev = string.IsNullOrEmpty(deviceName) ? hostDevices.FirstOrDefault() : deviceName;
             if (dev == null || !hostDevices.Contains(dev)) { Debug.LogError("Starting microphone failed: unknown device " + deviceName); return null; }
-            var clip = AudioClip.Create(dev, lengthSec * frequency, 1, frequency, false);
-            recording[dev] = new Recording { clip = clip, loop = loop };
-            return clip;
+            return AudioClip.Create(dev, lengthSec * frequency, 1, frequency, false);
         }
 
-        public static void End(string deviceName) { var dev = Resolve(deviceName); if (dev != null) recording.Remove(dev); }
-
-        public static bool IsRecording(string deviceName)
-        {
-            var dev = Resolve(deviceName);
-            if (dev == null || !recording.TryGetValue(dev, out var r)) return false;
-            return r.loop || r.time.Elapsed.TotalSeconds < r.clip.length;
-        }
-
-        public static int GetPosition(string deviceName)
-        {
-            var dev = Resolve(deviceName);
-            if (dev == null || !recording.TryGetValue(dev, out var r) || r.clip.samples == 0) return 0;
-            long pos = (long)(r.time.Elapsed.TotalSeconds * r.clip.frequency);
-            return (int)(r.loop ? pos % r.clip.samples : Math.Min(pos, r.clip.samples));
-        }
+        public static void End(string deviceName) { }
     }
 
     public enum DeviceType { Unknown, Handheld, Console, Desktop }

@@ -6,28 +6,24 @@ using StbImageWriteSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
     public class Texture : Object
     {
         internal int w, h;
         internal byte[] pixels; // RGBA, row 0 at the bottom like Unity's texture coordinates
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; }
-        public virtual int width { get => w; set => throw new NotSupportedException("Texture.width can't be set on this texture type"); }
-        public virtual int height { get => h; set => throw new NotSupportedException("Texture.height can't be set on this texture type"); }
+        public int width => w;
+        public int height => h;
 
         internal byte[] Pixels => pixels ??= new byte[w * h * 4];
 
-        // Bilinear (or point) sample at normalized coordinates; u,v in 0..1 from the bottom-left corner.
+        // Bilinear sample at normalized coordinates; u,v in 0..1 from the bottom-left corner.
         internal void Sample(float u, float v, byte[] dst, int di)
         {
             var src = Pixels;
             if (w == 0 || h == 0) return;
             float x = Math.Clamp(u * w - 0.5f, 0, w - 1), y = Math.Clamp(v * h - 0.5f, 0, h - 1);
-            if (filterMode == FilterMode.Point) { x = MathF.Round(x); y = MathF.Round(y); }
             int x0 = (int)x, y0 = (int)y, x1 = Math.Min(x0 + 1, w - 1), y1 = Math.Min(y0 + 1, h - 1);
             float fx = x - x0, fy = y - y0;
             for (int c = 0; c < 4; c++)
@@ -41,15 +37,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public TextureFormat format { get; private set; }
-        public bool isReadable { get; private set; } = true;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            w = width; h = height; format = textureFormat;
-        }
+        public Texture2D(int width, int height) { w = width; h = height; }
 
         public bool LoadImage(byte[] data)
         {
@@ -57,7 +45,7 @@ namespace UnityEngine
             try { img = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
             if (img == null) return false;
-            w = img.Width; h = img.Height; format = TextureFormat.RGBA32;
+            w = img.Width; h = img.Height;
             pixels = new byte[w * h * 4];
             for (int row = 0; row < h; row++) // image rows run top-down, Unity's bottom-up
                 Buffer.BlockCopy(img.Data, (h - 1 - row) * w * 4, pixels, row * w * 4, w * 4);
@@ -66,7 +54,6 @@ namespace UnityEngine
 
         public byte[] EncodeToPNG()
         {
-            if (!isReadable) throw new ArgumentException("Texture '" + name + "' is not readable");
             var topDown = new byte[w * h * 4];
             var src = Pixels;
             for (int row = 0; row < h; row++) Buffer.BlockCopy(src, row * w * 4, topDown, (h - 1 - row) * w * 4, w * 4);
@@ -91,29 +78,26 @@ namespace UnityEngine
                 }
         }
 
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable = !makeNoLongerReadable;
+        public void Apply() { } // the pixels are already where they are read from
     }
 
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public override int width { get => w; set { w = value; pixels = null; } }
-        public override int height { get => h; set { h = value; pixels = null; } }
+        public new int width { get => w; set { w = value; pixels = null; } }
+        public new int height { get => h; set { h = value; pixels = null; } }
 
-        public RenderTexture(int width, int height, int depth) { w = width; h = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth) { w = width; h = height; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
 
-        public bool IsCreated() => pixels != null;
-        public bool Create() { _ = Pixels; return true; }
         public void Release() { pixels = null; if (active == this) active = null; }
     }
 
     public static class Graphics
     {
-        // Scales the source into the destination's size (bilinear unless the source is set to Point).
+        // Scales the source into the destination's size, bilinear.
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (source == null || dest == null) return;
@@ -126,12 +110,8 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { rect = rect };
     }
 }

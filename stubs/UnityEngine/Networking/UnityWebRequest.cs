@@ -63,10 +63,9 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
-        public string url;
-        public string method;
+        readonly string url, method;
         public UploadHandler uploadHandler;
         public DownloadHandler downloadHandler;
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
@@ -74,8 +73,6 @@ namespace UnityEngine.Networking
 
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
-        public bool isDone { get; private set; }
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
 
@@ -88,14 +85,13 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation(this);
+            var op = new UnityWebRequestAsyncOperation();
             WebTransport.Send(method, url, headers, uploadHandler?.data, cancel.Token, reply =>
             {
-                responseCode = reply.code;
                 error = reply.error;
                 result = reply.connectionFailed ? Result.ConnectionError : reply.code >= 400 ? Result.ProtocolError : Result.Success;
                 if (downloadHandler != null) downloadHandler.data = reply.body ?? Array.Empty<byte>();
-                isDone = true;
+                op.done = true;
             });
             return op;
         }
@@ -103,12 +99,7 @@ namespace UnityEngine.Networking
         public void Dispose() => cancel.Cancel();
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; }
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-        internal override bool IsDone => webRequest.isDone;
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UploadHandler
     {
@@ -122,7 +113,7 @@ namespace UnityEngine.Networking
 
     public class DownloadHandler
     {
-        public byte[] data { get; internal set; }
+        internal byte[] data;
         public string text => data == null ? null : Encoding.UTF8.GetString(data);
     }
 

@@ -6,7 +6,6 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -18,7 +17,6 @@ namespace UnityEngine.UI
         float fill = 1f;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
         public float fillAmount { get => fill; set => fill = System.Math.Clamp(value, 0f, 1f); }
     }
 

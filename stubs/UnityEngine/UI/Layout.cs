@@ -3,8 +3,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public abstract class LayoutGroup : UIBehaviour { }
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public abstract class HorizontalOrVerticalLayoutGroup : UIBehaviour
     {
         public float spacing { get; set; }
     }

@@ -9,8 +9,7 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        // The editor fills targetGraphic with the object's own Graphic when the control is added.
-        public Image image { get => (targetGraphic != null ? targetGraphic : GetComponent<Graphic>()) as Image; set => targetGraphic = value; }
+        public Image image => targetGraphic as Image;
         public virtual bool IsInteractable() => interactable;
 
         // A click by the host: only an active, enabled, interactable control reacts; it becomes the selection.
@@ -25,9 +24,7 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
-        ButtonClickedEvent m_OnClick;
-        public ButtonClickedEvent onClick { get => UnityEventBase.For(ref m_OnClick, this); set => m_OnClick = value; }
+        public UnityEvent onClick { get; } = new UnityEvent();
         internal override bool Press()
         {
             if (!base.Press()) return false;
@@ -38,17 +35,17 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool> { }
-        ToggleEvent m_OnValueChanged;
         bool m_IsOn;
-        public ToggleEvent onValueChanged { get => UnityEventBase.For(ref m_OnValueChanged, this); set => m_OnValueChanged = value; }
-        public bool isOn { get => m_IsOn; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-        void Set(bool value, bool notify)
+        public UnityEvent<bool> onValueChanged { get; } = new UnityEvent<bool>();
+        public bool isOn
         {
-            if (m_IsOn == value) return;
-            m_IsOn = value;
-            if (notify) onValueChanged.Invoke(value);
+            get => m_IsOn;
+            set
+            {
+                if (m_IsOn == value) return;
+                m_IsOn = value;
+                onValueChanged.Invoke(value);
+            }
         }
         internal override bool Press()
         {
@@ -60,23 +57,20 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public class SliderEvent : UnityEvent<float> { }
-        SliderEvent m_OnValueChanged;
         float m_Min, m_Max = 1f, m_Value;
-        bool m_Whole;
-        public SliderEvent onValueChanged { get => UnityEventBase.For(ref m_OnValueChanged, this); set => m_OnValueChanged = value; }
-        public float minValue { get => m_Min; set { m_Min = value; Set(m_Value, true); } }
-        public float maxValue { get => m_Max; set { m_Max = value; Set(m_Value, true); } }
-        public bool wholeNumbers { get => m_Whole; set { m_Whole = value; Set(m_Value, true); } }
-        public float value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-        void Set(float input, bool notify)
+        public UnityEvent<float> onValueChanged { get; } = new UnityEvent<float>();
+        public float minValue { get => m_Min; set { m_Min = value; this.value = m_Value; } }
+        public float maxValue { get => m_Max; set { m_Max = value; this.value = m_Value; } }
+        public float value
         {
-            var v = Math.Clamp(input, Math.Min(m_Min, m_Max), Math.Max(m_Min, m_Max));
-            if (m_Whole) v = MathF.Round(v);
-            if (v == m_Value) return;
-            m_Value = v;
-            if (notify) onValueChanged.Invoke(v);
+            get => m_Value;
+            set
+            {
+                var v = Math.Clamp(value, Math.Min(m_Min, m_Max), Math.Max(m_Min, m_Max));
+                if (v == m_Value) return;
+                m_Value = v;
+                onValueChanged.Invoke(v);
+            }
         }
     }
 
