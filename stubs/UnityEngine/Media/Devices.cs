@@ -47,8 +47,9 @@ namespace UnityEngine
         internal AudioClip lastOneShot;
         internal int oneShotCount;
 
-        public void Play() { }
-        public void Stop() { }
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = clip != null;
+        public void Stop() => isPlaying = false;
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
@@ -66,15 +67,17 @@ namespace UnityEngine
 
         public static string[] devices => (string[])hostDevices.Clone();
 
-        // No samples are recorded: the level and vowel come from the host, so a started device has nothing to end.
+        // No samples are recorded: the level and vowel come from the host; a started device records until End.
+        static readonly HashSet<string> recording = new HashSet<string>();
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
             var dev = string.IsNullOrEmpty(deviceName) ? hostDevices.FirstOrDefault() : deviceName;
             if (dev == null || !hostDevices.Contains(dev)) { Debug.LogError("Starting microphone failed: unknown device " + deviceName); return null; }
+            recording.Add(dev);
             return AudioClip.Create(dev, lengthSec * frequency, 1, frequency, false);
         }
 
-        public static void End(string deviceName) { }
+        public static void End(string deviceName) => recording.Remove(string.IsNullOrEmpty(deviceName) ? hostDevices.FirstOrDefault() ?? "" : deviceName);
     }
 
     public enum DeviceType { Unknown, Handheld, Console, Desktop }
