@@ -138,42 +138,47 @@ namespace Tests
             Assert.Equal(3, Regex.Matches(outC, "OnServerAddPlayer").Count); // own, U, U again
         }
 
-        // The Slack notice's text: labelled lines in a fixed order, the reason and match list after the ids.
-        [Fact]
-        public void SlackPayload_DeviceInformation()
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var labels = new[] { "DateTime", "UserId", "RoomId", "NickName", "ErrorReason", "MatchList", "App Name", "App Version",
-                "Device Model", "Device Name", "Device Type", "Device Unique Identifier", "Operating System", "Processor Count",
-                "Processor Type", "System Memory Size", "Graphics Device Name", "Graphics Memory Size", "Local IP", "Battery Level",
-                "Battery Status", "Operating System Family", "Supported Render Texture Count", "System Language" };
-            var lines = ObraLiaSlackNotify.GetDeviceInformation("Timeout", "No Match").TrimEnd('\n').Split('\n');
-            Assert.Equal(labels, lines.Select(l => l.Substring(0, l.IndexOf(": "))));
-            Assert.Equal("ErrorReason: Timeout", lines[4]);
-            Assert.Equal("MatchList: No Match", lines[5]);
-            Assert.Equal("App Name: " + Application.productName, lines[6]);
-            Assert.Equal("App Version: " + Application.version, lines[7]);
-            Assert.Matches(@"^Local IP: (\?|\d+\.\d+\.\d+\.\d+)$", lines[18]);
-            Assert.Matches(@"^System Memory Size: \d+ MB$", lines[15]);
-            var test = ObraLiaSlackNotify.GetDeviceInformation().Split('\n');
-            Assert.Equal("ErrorReason: ", test[4]);
-            Assert.Equal("MatchList: ", test[5]);
-        }
+            // The Slack notice's text: labelled lines in a fixed order, the reason and match list after the ids.
+            [Fact]
+            public void SlackPayload_DeviceInformation()
+            {
+                var labels = new[] { "DateTime", "UserId", "RoomId", "NickName", "ErrorReason", "MatchList", "App Name", "App Version",
+                    "Device Model", "Device Name", "Device Type", "Device Unique Identifier", "Operating System", "Processor Count",
+                    "Processor Type", "System Memory Size", "Graphics Device Name", "Graphics Memory Size", "Local IP", "Battery Level",
+                    "Battery Status", "Operating System Family", "Supported Render Texture Count", "System Language" };
+                var lines = ObraLiaSlackNotify.GetDeviceInformation("Timeout", "No Match").TrimEnd('\n').Split('\n');
+                Assert.Equal(labels, lines.Select(l => l.Substring(0, l.IndexOf(": "))));
+                Assert.Equal("ErrorReason: Timeout", lines[4]);
+                Assert.Equal("MatchList: No Match", lines[5]);
+                Assert.Equal("App Name: " + Application.productName, lines[6]);
+                Assert.Equal("App Version: " + Application.version, lines[7]);
+                Assert.Matches(@"^Local IP: (\?|\d+\.\d+\.\d+\.\d+)$", lines[18]);
+                Assert.Matches(@"^System Memory Size: \d+ MB$", lines[15]);
+                var test = ObraLiaSlackNotify.GetDeviceInformation().Split('\n');
+                Assert.Equal("ErrorReason: ", test[4]);
+                Assert.Equal("MatchList: ", test[5]);
+            }
 
-        // The role simulation, test endpoint and detailed items only take effect in debug mode.
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void DebugSwitches_OnlyInDebugMode(bool debug)
-        {
-            var config = ScriptableObject.CreateInstance<ObraLiaConfig>();
-            foreach (var (f, v) in new (string, object)[] { ("debugMode", debug), ("connectToTestApiEndpoint", true), ("debugChatExportOnDisconnected", true) })
-                typeof(ObraLiaConfig).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(config, v);
-            config.SimulateRole = RoleEnum.Client;
-            config.UpdateIsDisplayDetailedDebugItems(true);
-            Assert.Equal(debug ? RoleEnum.Client : RoleEnum.UseApiResult, config.SimulateRole);
-            Assert.Equal(debug, config.ConnectToTestApiEndpoint);
-            Assert.Equal(debug, config.IsDisplayDetailedDebugItems);
-            Assert.True(config.DebugChatExportOnDisconnected);
+            // The role simulation, test endpoint and detailed items only take effect in debug mode.
+            [Theory]
+            [InlineData(true)]
+            [InlineData(false)]
+            public void DebugSwitches_OnlyInDebugMode(bool debug)
+            {
+                var config = ScriptableObject.CreateInstance<ObraLiaConfig>();
+                foreach (var (f, v) in new (string, object)[] { ("debugMode", debug), ("connectToTestApiEndpoint", true), ("debugChatExportOnDisconnected", true) })
+                    typeof(ObraLiaConfig).GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(config, v);
+                config.SimulateRole = RoleEnum.Client;
+                config.UpdateIsDisplayDetailedDebugItems(true);
+                Assert.Equal(debug ? RoleEnum.Client : RoleEnum.UseApiResult, config.SimulateRole);
+                Assert.Equal(debug, config.ConnectToTestApiEndpoint);
+                Assert.Equal(debug, config.IsDisplayDetailedDebugItems);
+                Assert.True(config.DebugChatExportOnDisconnected);
+            }
         }
     }
 }

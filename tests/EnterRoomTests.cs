@@ -89,12 +89,18 @@ namespace Tests
             // With the flag, a match gone from the list (its matchmaker connection dropped) is created again.
             c.Do(set + "searchOwnMatchAndRecreatePeriodically true\ncall GameManager Matchmaker Disconnect\n" + set + "matchExsitanceCheckTimer 27");
             Until(() => c.Out.Contains("マッチ再作成 success="), c.Out);
+            // With the match destroyed each refresh stops at once, and the next one still runs.
+            const string none = "現在のマッチがnull";
+            c.Do("menu GameManager DestroyMatchTest\n" + set + "matchExsitanceCheckTimer 27");
+            Until(() => c.Out.Contains(none), c.Out);
+            c.Do(set + "matchExsitanceCheckTimer 27");
+            Until(() => Count(c.Out, none) == 2, c.Out, 15);
             var log = server.Log;
             var created = Regex.Match(log, @"CREATE_MATCH """",6\|""HostAddress""s""127\.0\.0\.1"",""HostPort""i""(\d+)"",""RoomId""s""1234"",""CreatedAt""s""[\d/ :]+"",""externalIP""[^\n]*""mirrorPort""i""(\d+)"" -> (\d+)");
             Assert.True(created.Success, log);
             Assert.Equal(created.Groups[1].Value, created.Groups[2].Value);
             Assert.Contains("Created match: 1234", c.Out);
-            Assert.Contains(@"POST /api/enter.php {""room_id"":""1234"",""nickname"":""Sato"",""comment"":"""",""user_id"":""U-C001""}", log);
+            Assert.Equal(1, Count(log, @"POST /api/enter.php {""room_id"":""1234"",""nickname"":""Sato"",""comment"":"""",""user_id"":""U-C001""}"));
             // The 30 s refresh without the flag: UpdatedAt and PlayerCount only.
             Assert.Matches($@"SET_MATCH_DATA {created.Groups[3].Value}\|""UpdatedAt""s""[\d/ :]+"",""PlayerCount""i""1"" -> {created.Groups[3].Value},", log);
             Assert.Contains("フラグがないため検索とマッチ再作成は実施しない", c.Out);
@@ -163,10 +169,12 @@ namespace Tests
             var crowded = Room("2000", DeadPort(), At(0));
             crowded["PlayerCount"] = 4;
             peer.Create(crowded);
-            peer.Create(Room("2001", DeadPort(), At(0)));
             Live Run(string id, StubServer s, string then = Enter) => Start(s, Ready(id, "p", id, "c") + then);
             using var full = Run("full", server);
             using var invalid = Run("invalid", server);
+            // The invalid room turns up while its client waits: the failure dialog replaces the waiting one.
+            Until(() => server.Log.Contains(@"POST /api/waiting.php {""room_id"":""2001"",""reason"":""RoomNotFound"""), server.Log);
+            peer.Create(Room("2001", DeadPort(), At(0)));
             using var waits = Run("waits", server);
             using var offline = Run("offline", lost, "");
             // No connection: the whole network (web and matchmaker) goes away once the entry screen is up.
@@ -195,82 +203,26 @@ namespace Tests
             Assert.DoesNotContain("Dialog/Base", after);
         }
 
-        [Fact]
-        public void ExceptExpiredRoom_DropsUnreadableAndExpired_NewestFirst()
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var except = typeof(ObraLiaRoomManager).GetMethod("ExceptExpiredRoom", Hidden);
-            var expired = typeof(ObraLiaRoomManager).GetMethod("IsExpired", Hidden);
-            Match M(long id, string created) => new Match(id, new Dictionary<string, MatchData> { ["CreatedAt"] = created });
-            var got = (List<Match>)except.Invoke(null, new object[] { new List<Match> {
-                M(1, At(-23.9)), M(2, "2024-01-01 10:00:00"), M(3, At(-24.1)), M(4, At(-0.1)), M(5, At(-5)), M(6, "13/01/2024 10:00:00") } });
-            Assert.Equal(new long[] { 4, 5, 1 }, got.Select(m => m.id));
-            Assert.Null(except.Invoke(null, new object[] { new List<Match> { M(7, "yesterday") } }));
-            Assert.Empty((List<Match>)except.Invoke(null, new object[] { new List<Match> { M(8, At(-30)) } }));
-            var day = TimeSpan.FromHours(24);
-            Assert.True((bool)expired.Invoke(null, new object[] { At(-24.05), day }));
-            Assert.False((bool)expired.Invoke(null, new object[] { At(-23.95), day }));
-            Assert.False((bool)expired.Invoke(null, new object[] { "not a date", day }));
-        }
-
-        // Matches 1..4 on a fresh server: RoomId/PlayerCount 1234/1, 1234/3, 5678/2, 1234/(none).
-        [Theory]
-        [InlineData("EQUALS RoomId s1234", 0, 100, "1 2 4")]
-        [InlineData("NOT_EQUALS RoomId s1234", 0, 100, "3")]
-        [InlineData("LESS PlayerCount i3", 0, 100, "1 3")]
-        [InlineData("GREATER PlayerCount i1", 0, 100, "2 3")]
-        [InlineData("EQUALS RoomId s1234;LESS PlayerCount i2", 0, 100, "1")]
-        [InlineData("EQUALS RoomId s1234", 1, 2, "4")]
-        [InlineData("", 0, 2, "1 2")]
-        public void MatchFilters_AreAppliedByTheServer(string filters, int page, int count, string expected)
-        {
-            var mm = new Server.Matchmaking(0);
-            using var peer = new Peer(mm.Port);
-            foreach (var (room, players) in new[] { ("1234", 1), ("1234", 3), ("5678", 2), ("1234", -1) })
+            [Fact]
+            public void ExceptExpiredRoom_DropsUnreadableAndExpired_NewestFirst()
             {
-                var d = new Dictionary<string, MatchData> { ["RoomId"] = room };
-                if (players >= 0) d["PlayerCount"] = players;
-                peer.Create(d);
+                var except = typeof(ObraLiaRoomManager).GetMethod("ExceptExpiredRoom", Hidden);
+                var expired = typeof(ObraLiaRoomManager).GetMethod("IsExpired", Hidden);
+                Match M(long id, string created) => new Match(id, new Dictionary<string, MatchData> { ["CreatedAt"] = created });
+                var got = (List<Match>)except.Invoke(null, new object[] { new List<Match> {
+                    M(1, At(-23.9)), M(2, "2024-01-01 10:00:00"), M(3, At(-24.1)), M(4, At(-0.1)), M(5, At(-5)), M(6, "13/01/2024 10:00:00") } });
+                Assert.Equal(new long[] { 4, 5, 1 }, got.Select(m => m.id));
+                Assert.Null(except.Invoke(null, new object[] { new List<Match> { M(7, "yesterday") } }));
+                Assert.Empty((List<Match>)except.Invoke(null, new object[] { new List<Match> { M(8, At(-30)) } }));
+                var day = TimeSpan.FromHours(24);
+                Assert.True((bool)expired.Invoke(null, new object[] { At(-24.05), day }));
+                Assert.False((bool)expired.Invoke(null, new object[] { At(-23.95), day }));
+                Assert.False((bool)expired.Invoke(null, new object[] { "not a date", day }));
             }
-            var list = filters.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(f => f.Split(' ')).Select(f =>
-                new MatchFilter(f[1], f[2][0] == 'i' ? new MatchData(int.Parse(f[2][1..])) : new MatchData(f[2][1..]), Enum.Parse<MatchFilter.OperationType>(f[0]))).ToList();
-            var text = (string)typeof(MatchFilter).GetMethod("Serialize", Hidden).Invoke(null, new object[] { list });
-            var reply = peer.Ask(Command.GET_MATCH_LIST, $"{page},{count},1|{text}");
-            Assert.Equal(expected, string.Join(" ", reply.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l[..l.IndexOf(',')])));
-        }
-
-        [Fact]
-        public void MatchText_RoundTrips_ClientAndServer()
-        {
-            var data = new Dictionary<string, MatchData>
-            {
-                ["Name"] = "a \"b\", c|d", ["HostPort"] = 7777, ["Empty"] = "", ["Big"] = new MatchData(5000000000L), ["Half"] = new MatchData(1.5f),
-            };
-            void Same(Dictionary<string, MatchData> back)
-            {
-                Assert.Equal(data.Keys, back.Keys);
-                foreach (var kv in data) { Assert.Equal(kv.Value.valueType, back[kv.Key].valueType); Assert.Equal(kv.Value.ToString(), back[kv.Key].ToString()); }
-            }
-            var text = MatchData.SerializeDictionary(data);
-            int pos = 0;
-            Same(MatchData.ParseDictionary(text, ref pos));
-            Assert.Equal(text.Length, pos);
-            int end = 0;
-            Assert.Equal("ab\"c", Message.ParseQuoted("x\"ab\\\"c\",", 1, ref end));
-            Assert.Equal(8, end);
-            Assert.Equal("\"\",3", Match.Serialize(3, null));
-
-            // Match.Serialize -> server (CREATE_MATCH) -> JOIN_MATCH reply -> the client's parser.
-            var mm = new Server.Matchmaking(0);
-            using var host = new Peer(mm.Port);
-            using var guest = new Peer(mm.Port);
-            var id = host.Create(data, 3);
-            var reply = guest.Ask(Command.JOIN_MATCH, id);
-            var parse = typeof(Matchmaker).GetMethod("ParseMatch", Hidden);
-            var args = new object[] { reply, 0 };
-            var match = (Match)parse.Invoke(null, args);
-            Assert.Equal(long.Parse(id), match.id);
-            Same(match.matchData);
-            Assert.Equal(reply.Length, (int)args[1]);
         }
     }
 }

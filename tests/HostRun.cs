@@ -10,6 +10,10 @@ using System.Threading.Tasks;
 
 namespace Tests
 {
+    // In-process rule tests that set the app's statics; run one at a time, after the job tests.
+    [Xunit.CollectionDefinition("AppStatics", DisableParallelization = true)]
+    public class AppStatics { }
+
     // Runs the built stub server and hosts as separate processes for the job tests.
     public sealed class StubServer : IDisposable
     {

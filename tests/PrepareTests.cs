@@ -1,10 +1,16 @@
 // Issue 4: login (J3), avatar selection (J4), background selection (J5), enter-room screen (J6) and the rules they rest on.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using ObraLia;
 using Xunit;
 using static Tests.HostRun;
@@ -89,7 +95,10 @@ namespace Tests
             Assert.Contains(A + "DecideButton", s[6]); // back by indicator; forward click ignored
             Assert.DoesNotContain(E + "RoomId", s[6]);
 
-            var next = Shows(HostRun.Host(data, "wait 0.5\n" + Login("client1", "pass2") + "show\nquit\n", "", server))[0];
+            // Next start: a counselor logs in and goes back, then the client logs in on the same app.
+            var next = Shows(HostRun.Host(data, "wait 0.5\n" + Login("counselor1", "pass1") + "click Canvas/Prepare/Phases/Login\nwait 0.3\n"
+                + Login("client1", "pass2") + "show\nquit\n", "", server))[0];
+            Assert.DoesNotContain("Phases/Background", next);
             Assert.Matches(@"OfflineAvatar/Avatar_Mei\(Clone\)[ \n]", next);
             Assert.Contains(content + "Page(Clone)[1]/Thumbnail(Clone)/Outline [image thumbnail_outline]", next);
         }
@@ -161,48 +170,107 @@ namespace Tests
             Assert.Contains(E + "EnterButton/Label [\"入室\"]", s[3]);
         }
 
-        // ObraLiaGameManager.TryLogin's handling of the login API's answer (res null: the request failed with err).
-        [Theory]
-        [InlineData(false, "NoInternetConnection", null, null, null, null, LoginResultEnum.Failed_NoInternetConnection, "NoInternetConnection")]
-        [InlineData(false, "Unknown", null, null, null, null, LoginResultEnum.Failed_Unknown, "Unknown")]
-        [InlineData(false, "", "", null, "+0", "1", LoginResultEnum.Failed_InvalidInput, null)]
-        [InlineData(false, "", "u", "Login_Failed", null, null, LoginResultEnum.Failed_InvalidInput, "Login_Failed")]
-        [InlineData(false, "", "u", "Unknown", null, null, LoginResultEnum.Failed_Unknown, "Unknown")]
-        [InlineData(false, "", "u", "Banned", null, null, LoginResultEnum.Failed_InvalidInput, "Banned")]
-        [InlineData(true, "", "u", null, "", "1", LoginResultEnum.Failed_NoReservation, null)]
-        [InlineData(true, "", "u", null, "not a date", "1", LoginResultEnum.Failed_Unknown, null)]
-        [InlineData(true, "", "u", null, "+9.5", "", LoginResultEnum.Failed_NoReservation, null)]
-        [InlineData(true, "", "u", null, "+9.5", "7", LoginResultEnum.Success, null)]
-        [InlineData(true, "", "u", null, "+10.5", "7", LoginResultEnum.Failed_TooEarlyToEnterRoom, "*")]
-        public void LoginAnswer_MapsToResult_AndEachFailureHasDialog(bool success, string err, string userId, string reason,
-            string reserved, string roomId, LoginResultEnum expected, string expectedMsg)
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var when = reserved != null && Regex.IsMatch(reserved, @"^[+-][\d.]+$")
-                ? DateTime.Now.AddMinutes(double.Parse(reserved, System.Globalization.CultureInfo.InvariantCulture)) : (DateTime?)null;
-            if (when != null) reserved = when.Value.ToString("yyyy-MM-dd HH:mm:ss");
-            var res = err != "" ? null : new LoginResponse { success = success, user_id = userId, failed_reason = reason, reserved_date = reserved, room_id = roomId, is_staff = true };
-
-            var gm = new ObraLiaGameManager();
-            typeof(ObraLiaGameManager).GetField("config", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(gm, new ObraLiaConfig());
-            (LoginResultEnum result, string msg)? got = null;
-            Action<LoginResultEnum, string> callback = (r, m) => got = (r, m);
-            var handler = typeof(ObraLiaGameManager).GetNestedTypes(BindingFlags.NonPublic).SelectMany(t => t.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance))
-                .Single(m => m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(LoginResponse), typeof(ErrorType) }));
-            var closure = Activator.CreateInstance(handler.DeclaringType);
-            foreach (var f in handler.DeclaringType.GetFields())
-                f.SetValue(closure, f.FieldType == typeof(ObraLiaGameManager) ? gm : callback);
-            handler.Invoke(closure, new object[] { res, err == "" ? ErrorType.NoError : Enum.Parse<ErrorType>(err) });
-
-            Assert.Equal(expected, got?.result);
-            Assert.Equal(expectedMsg == "*" ? when.Value.ToString("yyyy/MM/dd HH:mm") : expectedMsg, got?.msg);
-            if (expected == LoginResultEnum.Success)
+            // ObraLiaGameManager.TryLogin on the login API's answer, served here (err: the connectivity check or the request fails).
+            [Theory]
+            [InlineData(false, "NoInternetConnection", null, null, null, null, LoginResultEnum.Failed_NoInternetConnection, "NoInternetConnection")]
+            [InlineData(false, "Unknown", null, null, null, null, LoginResultEnum.Failed_Unknown, "Unknown")]
+            [InlineData(false, "", "", null, "+0", "1", LoginResultEnum.Failed_InvalidInput, null)]
+            [InlineData(false, "", "u", "Login_Failed", null, null, LoginResultEnum.Failed_InvalidInput, "Login_Failed")]
+            [InlineData(false, "", "u", "Unknown", null, null, LoginResultEnum.Failed_Unknown, "Unknown")]
+            [InlineData(false, "", "u", "Banned", null, null, LoginResultEnum.Failed_InvalidInput, "Banned")]
+            [InlineData(true, "", "u", null, "", "1", LoginResultEnum.Failed_NoReservation, null)]
+            [InlineData(true, "", "u", null, "not a date", "1", LoginResultEnum.Failed_Unknown, null)]
+            [InlineData(true, "", "u", null, "+9.5", "", LoginResultEnum.Failed_NoReservation, null)]
+            [InlineData(true, "", "u", null, "+9.5", "7", LoginResultEnum.Success, null)]
+            [InlineData(true, "", "u", null, "+10.5", "7", LoginResultEnum.Failed_TooEarlyToEnterRoom, "*")]
+            public void LoginAnswer_MapsToResult_AndEachFailureHasDialog(bool success, string err, string userId, string reason,
+                string reserved, string roomId, LoginResultEnum expected, string expectedMsg)
             {
-                Assert.Equal((roomId, RoleEnum.Counselor, true), (gm.RoomId, gm.CurrentRole, gm.LoggedIn));
-                return;
+                var when = reserved != null && Regex.IsMatch(reserved, @"^[+-][\d.]+$")
+                    ? DateTime.Now.AddMinutes(double.Parse(reserved, System.Globalization.CultureInfo.InvariantCulture)) : (DateTime?)null;
+                if (when != null) reserved = when.Value.ToString("yyyy-MM-dd HH:mm:ss");
+                var answer = Encoding.UTF8.GetBytes(UnityEngine.JsonUtility.ToJson(new LoginResponse { success = success, user_id = userId, failed_reason = reason, reserved_date = reserved, room_id = roomId, is_staff = true }));
+                var free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                int port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                using var web = new HttpListener();
+                web.Prefixes.Add($"http://127.0.0.1:{port}/");
+                web.Start();
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var ctx = web.GetContext();
+                            bool check = ctx.Request.HttpMethod == "GET";
+                            ctx.Response.StatusCode = err == (check ? "NoInternetConnection" : "Unknown") ? 500 : 200;
+                            ctx.Response.OutputStream.Write(check ? Encoding.UTF8.GetBytes("ok") : answer);
+                            ctx.Response.Close();
+                        }
+                    }
+                    catch (Exception) { } // stopped
+                });
+
+                // The game manager with the screens its Awake switches (kept asleep under an inactive root).
+                var ui = new UnityEngine.GameObject("ui");
+                ui.SetActive(false);
+                T Under<T>() where T : UnityEngine.Component
+                {
+                    var g = new UnityEngine.GameObject(typeof(T).Name);
+                    g.transform.SetParent(ui.transform);
+                    return g.AddComponent<T>();
+                }
+                void Set(object o, string field, object value) => o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
+                var prepare = Under<ObraLiaPrepareEnterRoomUIManager>();
+                Set(prepare, "loginUI", Under<ObraLiaLoginUIManager>());
+                Set(prepare, "avatarSelectionUI", Under<ObraLiaItemSelectionUIManager>());
+                Set(prepare, "enterRoomUI", Under<ObraLiaEnterRoomUIManager>());
+                Set(prepare, "phaseIndicators", new UnityEngine.UI.Button[0]);
+                var go = new UnityEngine.GameObject("GameManager");
+                go.SetActive(false);
+                var gm = go.AddComponent<ObraLiaGameManager>();
+                go.AddComponent<ObraLiaApiManager>();
+                go.AddComponent<InternetConnectionChecker>();
+                Set(gm, "config", new ObraLiaConfig());
+                Set(gm, "prepareEnterRoomUIManager", prepare);
+                Set(gm, "counselingRoom", Under<ObraLiaCounselingRoomUIManager>());
+                Set(gm, "dialogUIManager", Under<ObraLiaDialogUIManager>());
+                var instance = typeof(ObraLiaGameManager).GetProperty("Instance");
+                var (before, checker, rewrite) = (instance.GetValue(null), InternetConnectionChecker.instance, Environment.GetEnvironmentVariable("URL_REWRITE"));
+                instance.SetValue(null, null);
+                go.SetActive(true);
+                Environment.SetEnvironmentVariable("URL_REWRITE", $"https://www.vrroom.example/=http://127.0.0.1:{port}/ https://connectivity-check.example/=http://127.0.0.1:{port}/");
+                (LoginResultEnum result, string msg)? got = null;
+                try
+                {
+                    gm.TryLogin("id", "pwd", (r, m) => got = (r, m));
+                    for (var sw = Stopwatch.StartNew(); got == null && sw.Elapsed.TotalSeconds < 20; Thread.Sleep(5)) UnityEngine.Engine.RunFrame();
+                }
+                finally
+                {
+                    go.SetActive(false);
+                    instance.SetValue(null, before);
+                    InternetConnectionChecker.instance = checker;
+                    Environment.SetEnvironmentVariable("URL_REWRITE", rewrite);
+                }
+
+                Assert.Equal(expected, got?.result);
+                Assert.Equal(expectedMsg == "*" ? when.Value.ToString("yyyy/MM/dd HH:mm") : expectedMsg, got?.msg);
+                if (expected == LoginResultEnum.Success)
+                {
+                    Assert.Equal((roomId, RoleEnum.Counselor, true), (gm.RoomId, gm.CurrentRole, gm.LoggedIn));
+                    return;
+                }
+                var dialogs = (Dictionary<LoginResultEnum, string>)typeof(ObraLiaPrepareEnterRoomUIManager)
+                    .GetField("LoginResultEnumToDialogText", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(new ObraLiaPrepareEnterRoomUIManager());
+                Assert.True(dialogs.ContainsKey(expected), $"no dialog for {expected}");
             }
-            var dialogs = (Dictionary<LoginResultEnum, string>)typeof(ObraLiaPrepareEnterRoomUIManager)
-                .GetField("LoginResultEnumToDialogText", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(new ObraLiaPrepareEnterRoomUIManager());
-            Assert.True(dialogs.ContainsKey(expected), $"no dialog for {expected}");
         }
 
         static byte[] Png(int w, int h) => new UnityEngine.Texture2D(w, h).EncodeToPNG();

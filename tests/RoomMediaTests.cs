@@ -177,7 +177,6 @@ namespace Tests
             string Shapes(string show) => Regex.Match(show, Regex.Escape(Av) + @" \[.*blendshapes ([^\]]*)\]").Groups[1].Value;
             var before = c.Do($"wait 1\ncall \"{Av}\" VRMBlendShapeProxy SetValue Blink 0.6\nshow", "[show] end");
             var joy = c.Do("click Canvas/Room/Facial/Joy\nwait 0.6\nshow", "[show] end");
-            var neutral = c.Do("wait 0.1", "表情をJoy　-> Neutralへ変更") + c.Do("wait 0.5\nshow", "[show] end");
             var keyed = c.Do("key Alpha4\nkey LeftShift+Alpha5\nwait 0.6\nshow", "[show] end");
             var back = c.Do("wait 0.1", "表情をAngry　-> Neutralへ変更") + c.Do("wait 0.5\nshow", "[show] end");
 
@@ -186,92 +185,96 @@ namespace Tests
             Assert.Contains("表情変更入力を検出 [Joy(index=3)]", joy);
             Assert.Equal("Joy=1", Shapes(joy)); // the stray Blink reset, Neutral faded out
             Assert.Contains("MyAvatarCamera [ortho size 0.3]", joy);
-            Assert.Contains("カメラズーム解除", neutral);
-            Assert.Equal("Neutral=1", Shapes(neutral));
-            Assert.Contains("MyAvatarCamera [ortho size 0.4]", neutral);
             Assert.DoesNotContain("[Sorrow(", keyed); // no Shift, no expression
             Assert.Contains("表情変更入力を検出 [Angry(index=0)]", keyed);
-            Assert.Equal("Angry=1", Shapes(keyed));
+            Assert.Equal("Angry=1", Shapes(keyed)); // Joy -> Angry within the hold: only the two crossfaded presets
+            Assert.Contains("カメラズーム解除", back);
             Assert.Equal("Neutral=1", Shapes(back));
+            Assert.Contains("MyAvatarCamera [ortho size 0.4]", back);
             NoFaults(c);
         }
 
-        static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
-
-        static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-
-        [Fact]
-        public void ChunkSplit_ReassemblyWithProgress_DecodesRealSize()
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var sharing = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
-            var bg = Engine.CreatePrefab("bg").AddComponent<ObraLiaBackgroundManager>();
-            var image = Engine.CreatePrefab("Image").AddComponent<Image>();
-            image.gameObject.AddComponent<AspectRatioFitter>();
-            typeof(ObraLiaBackgroundManager).GetField("backgroundImage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(bg, image);
-            var progress = new List<float>();
-            sharing.OnImageReceived += progress.Add;
-            var png = Png(120, 80); // 38 KB: 5 chunks of 9000 bytes, the last one shorter
-            var saved = ObraLiaBackgroundManager.instance;
-            ObraLiaBackgroundManager.instance = bg;
-            try
+            static object Call(object target, string method, params object[] args) =>
+                target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+
+            static T Field<T>(object target, string name) =>
+                (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+            [Fact]
+            public void ChunkSplit_ReassemblyWithProgress_DecodesRealSize()
             {
-                // Not networked here, so the Rpcs run on this copy: each step sends one chunk, then waits.
-                var steps = (IEnumerator)Call(sharing, "SendImageBytesToAllPlayers", png);
-                for (int n = 0; n < 5 && steps.MoveNext(); n++)
-                    Assert.Equal(9000 * n / (float)png.Length, Field<float>(sharing, "progress"));
-                Assert.Equal(png, Field<List<byte>>(sharing, "receivedBytes"));
-                Assert.False(steps.MoveNext());
+                var sharing = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
+                var bg = Engine.CreatePrefab("bg").AddComponent<ObraLiaBackgroundManager>();
+                var image = Engine.CreatePrefab("Image").AddComponent<Image>();
+                image.gameObject.AddComponent<AspectRatioFitter>();
+                typeof(ObraLiaBackgroundManager).GetField("backgroundImage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(bg, image);
+                var progress = new List<float>();
+                sharing.OnImageReceived += progress.Add;
+                var png = Png(120, 80); // 38 KB: 5 chunks of 9000 bytes, the last one shorter
+                var saved = ObraLiaBackgroundManager.instance;
+                ObraLiaBackgroundManager.instance = bg;
+                try
+                {
+                    // Not networked here, so the Rpcs run on this copy: each step sends one chunk, then waits.
+                    var steps = (IEnumerator)Call(sharing, "SendImageBytesToAllPlayers", png);
+                    for (int n = 0; n < 5 && steps.MoveNext(); n++)
+                        Assert.Equal(9000 * n / (float)png.Length, Field<float>(sharing, "progress"));
+                    Assert.Equal(png, Field<List<byte>>(sharing, "receivedBytes"));
+                    Assert.False(steps.MoveNext());
+                }
+                finally { ObraLiaBackgroundManager.instance = saved; }
+                var expected = Enumerable.Range(1, 5).Select(i => Math.Min(9000f * i, png.Length) / png.Length).Append(1f);
+                Assert.Equal(expected, progress);
+                Assert.Empty(Field<List<byte>>(sharing, "receivedBytes"));
+                Assert.Equal(new Rect(0, 0, 120, 80), image.sprite.rect);
             }
-            finally { ObraLiaBackgroundManager.instance = saved; }
-            var expected = Enumerable.Range(1, 5).Select(i => Math.Min(9000f * i, png.Length) / png.Length).Append(1f);
-            Assert.Equal(expected, progress);
-            Assert.Empty(Field<List<byte>>(sharing, "receivedBytes"));
-            Assert.Equal(new Rect(0, 0, 120, 80), image.sprite.rect);
-        }
 
-        [Fact]
-        public void ReceivedImageMessages_SizeChecks()
-        {
-            var m = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
-            var progress = new List<float>();
-            m.OnImageReceived += progress.Add;
-            NetworkConnection a = new NetworkConnectionToClient(), b = new NetworkConnectionToClient();
-            List<byte> Buffer() => Field<List<byte>>(m, "receivedBytes");
-            void Start(NetworkConnection c, int total) => Call(m, "OnStartImageBytes", c, new StartImageBytesMessage { totalBytes = total });
-            void Chunk(NetworkConnection c, int length) => Call(m, "OnReceiveImageBytes", c, new ReceiveImageBytesMessage { chunk = length < 0 ? null : new byte[length] });
+            [Fact]
+            public void ReceivedImageMessages_SizeChecks()
+            {
+                var m = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
+                var progress = new List<float>();
+                m.OnImageReceived += progress.Add;
+                NetworkConnection a = new NetworkConnectionToClient(), b = new NetworkConnectionToClient();
+                List<byte> Buffer() => Field<List<byte>>(m, "receivedBytes");
+                void Start(NetworkConnection c, int total) => Call(m, "OnStartImageBytes", c, new StartImageBytesMessage { totalBytes = total });
+                void Chunk(NetworkConnection c, int length) => Call(m, "OnReceiveImageBytes", c, new ReceiveImageBytesMessage { chunk = length < 0 ? null : new byte[length] });
 
-            Start(a, (10 << 20) + 1); // over 10 MiB: refused, no sender
-            Start(b, -1);
-            Chunk(a, 5);
-            Start(a, 10 << 20); // the limit itself is accepted
-            Chunk(a, 4);
-            Start(a, 20);
-            Chunk(b, 5);  // another connection
-            Chunk(a, -1); // no chunk
-            Chunk(a, 12);
-            Chunk(a, 9);  // past the declared size: the transfer is dropped
-            Assert.Empty(Buffer());
-            Chunk(a, 1);  // and its sender forgotten
-            Start(a, 20);
-            Chunk(a, 12);
-            Chunk(a, 8);
-            Call(m, "OnEndOfImageBytes", b, new EndOfImageBytesMessage());
-            Assert.Equal(20, Buffer().Count);
-            Call(m, "OnEndOfImageBytes", a, new EndOfImageBytesMessage());
-            Assert.Empty(Buffer());
-            Assert.Equal(new[] { 4f / (10 << 20), 0.6f, 0.6f, 1f, 1f }, progress);
-        }
+                Start(a, (10 << 20) + 1); // over 10 MiB: refused, no sender
+                Start(b, -1);
+                Chunk(a, 5);
+                Start(a, 10 << 20); // the limit itself is accepted
+                Chunk(a, 4);
+                Start(a, 20);
+                Chunk(b, 5);  // another connection
+                Chunk(a, -1); // no chunk
+                Chunk(a, 12);
+                Chunk(a, 9);  // past the declared size: the transfer is dropped
+                Assert.Empty(Buffer());
+                Chunk(a, 1);  // and its sender forgotten
+                Start(a, 20);
+                Chunk(a, 12);
+                Chunk(a, 8);
+                Call(m, "OnEndOfImageBytes", b, new EndOfImageBytesMessage());
+                Assert.Equal(20, Buffer().Count);
+                Call(m, "OnEndOfImageBytes", a, new EndOfImageBytesMessage());
+                Assert.Empty(Buffer());
+                Assert.Equal(new[] { 4f / (10 << 20), 0.6f, 0.6f, 1f, 1f }, progress);
+            }
 
-        [Fact]
-        public void Resize_OverHundredMiB_StartsAtTenPercent_StopsUnderLimit()
-        {
-            var m = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
-            var resized = (byte[])Call(m, "ResizeImageToMaxSize", Png(300, 200, 101 << 20));
-            var t = new Texture2D(2, 2);
-            Assert.True(t.LoadImage(resized));
-            Assert.Equal((30, 20), (t.width, t.height)); // one pass at 10%, already under 10 MiB
+            [Fact]
+            public void Resize_OverHundredMiB_StartsAtTenPercent_StopsUnderLimit()
+            {
+                var m = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
+                var resized = (byte[])Call(m, "ResizeImageToMaxSize", Png(300, 200, 101 << 20));
+                var t = new Texture2D(2, 2);
+                Assert.True(t.LoadImage(resized));
+                Assert.Equal((30, 20), (t.width, t.height)); // one pass at 10%, already under 10 MiB
+            }
         }
     }
 }

@@ -173,9 +173,9 @@ namespace Tests
             Enter(c, "counselor1", "pass1", "Sato");
             Enter(u, "client1", "pass2", "Kato");
 
-            // The client leaves alone after confirming.
+            // The client leaves alone after confirming, its settings panel open.
             int m = u.Mark, mc = c.Mark;
-            u.Do($"click {R}LeaveButton");
+            u.Do($"click {R}SettingButton\nclick {R}LeaveButton");
             u.WaitFor("ShowDialog", m);
             Assert.Equal(@"本当に通話を\n終了してよいですか", Body(u.Show()));
             u.Do(Yes);
@@ -189,6 +189,7 @@ namespace Tests
 
             // It enters again; the counselor says goodbye and leaves: the client is kicked with its notice.
             Enter(u, "client1", "pass2", "Kato");
+            Assert.Contains(R + "Settings/", u.Show($"click {R}SettingButton\nwait 0.3")); // one click opens it again
             c.Do($"click {R}ChatButton");
             Send(c, "bye all");
             m = u.WaitFor("message=bye all", u.Mark);
@@ -218,47 +219,48 @@ namespace Tests
             NoFaults(c, u);
         }
 
-        // ---- rules ----
-
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-        static readonly object statics = new object();
-
-        static T Make<T>() where T : Component
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var go = new GameObject(typeof(T).Name);
-            go.SetActive(false); // no Awake: only the rule under test runs
-            return go.AddComponent<T>();
-        }
+            // ---- rules ----
 
-        static object Call(object o, string name, params object[] a) =>
-            o.GetType().GetMethod(name, Any).Invoke(o, a);
+            const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        // Makes a game manager with USERID the instance; returns the one it replaced.
-        static object Login(string userId)
-        {
-            var gm = (ObraLiaGameManager)RuntimeHelpers.GetUninitializedObject(typeof(ObraLiaGameManager));
-            typeof(ObraLiaGameManager).GetProperty("UserId").SetValue(gm, userId);
-            var instance = typeof(ObraLiaGameManager).GetProperty("Instance");
-            var before = instance.GetValue(null);
-            instance.SetValue(null, gm);
-            return before;
-        }
+            static T Make<T>() where T : Component
+            {
+                var go = new GameObject(typeof(T).Name);
+                go.SetActive(false); // no Awake: only the rule under test runs
+                return go.AddComponent<T>();
+            }
 
-        static ObraLiaPlayerManagerMirror Player(string nick)
-        {
-            var p = Make<ObraLiaPlayerManagerMirror>();
-            p.playerNickName = nick;
-            return p;
-        }
+            static object Call(object o, string name, params object[] a) =>
+                o.GetType().GetMethod(name, Any).Invoke(o, a);
 
-        [Theory]
-        [InlineData("Sato", "", "Sato")]
-        [InlineData("Sato", "Sato", "Sato 1")]
-        [InlineData("Sato", "Sato 1,Sato", "Sato 2")]
-        [InlineData("Sato", "Sato,Sato 2", "Sato 1")]
-        public void SetMyNickName_AppendsTheFirstFreeNumber(string mine, string others, string expected)
-        {
-            lock (statics)
+            // Makes a game manager with USERID the instance; returns the one it replaced.
+            static object Login(string userId)
+            {
+                var gm = (ObraLiaGameManager)RuntimeHelpers.GetUninitializedObject(typeof(ObraLiaGameManager));
+                typeof(ObraLiaGameManager).GetProperty("UserId").SetValue(gm, userId);
+                var instance = typeof(ObraLiaGameManager).GetProperty("Instance");
+                var before = instance.GetValue(null);
+                instance.SetValue(null, gm);
+                return before;
+            }
+
+            static ObraLiaPlayerManagerMirror Player(string nick)
+            {
+                var p = Make<ObraLiaPlayerManagerMirror>();
+                p.playerNickName = nick;
+                return p;
+            }
+
+            [Theory]
+            [InlineData("Sato", "", "Sato")]
+            [InlineData("Sato", "Sato", "Sato 1")]
+            [InlineData("Sato", "Sato 1,Sato", "Sato 2")]
+            [InlineData("Sato", "Sato,Sato 2", "Sato 1")]
+            public void SetMyNickName_AppendsTheFirstFreeNumber(string mine, string others, string expected)
             {
                 var room = Make<ObraLiaRoomManager>();
                 typeof(ObraLiaRoomManager).GetProperty("MyNickName").SetValue(room, mine);
@@ -269,40 +271,37 @@ namespace Tests
                 try { Assert.Equal(expected, Call(room, "SetMyNickName")); }
                 finally { (ObraLiaPlayerManagerMirror.PlayerList, ObraLiaPlayerManagerMirror.LocalPlayer) = (list, local); }
             }
-        }
 
-        static MessageInfo Msg(string from, string to, string text = "x") =>
-            new MessageInfo { SenderUserId = from, RecipientUserId = to, IsPrivate = to != null, Message = text };
+            static MessageInfo Msg(string from, string to, string text = "x") =>
+                new MessageInfo { SenderUserId = from, RecipientUserId = to, IsPrivate = to != null, Message = text };
 
-        [Fact]
-        public void UpdateChatLog_ShowsPrivateMessagesOnlyToSenderAndRecipient()
-        {
-            lock (statics)
+            [Fact]
+            public void UpdateChatLog_ShowsPrivateMessagesOnlyToSenderAndRecipient()
             {
                 var before = Login("me");
                 var ui = Make<ObraLiaChatUIManager>(); // inactive: each shown message is queued for OnEnable
                 var queue = (Queue<Action>)typeof(ObraLiaChatUIManager).GetField("taskQueue", Any).GetValue(ui);
-                foreach (var (info, shown) in new[] { (Msg("me", "u2"), true), (Msg("u2", "me"), true), (Msg("u2", "u3"), false), (Msg("u2", null), true) })
+                try
                 {
-                    int count = queue.Count;
-                    Call(ui, "UpdateChatLog", info);
-                    Assert.Equal(shown ? count + 1 : count, queue.Count);
+                    foreach (var (info, shown) in new[] { (Msg("me", "u2"), true), (Msg("u2", "me"), true), (Msg("u2", "u3"), false), (Msg("u2", null), true) })
+                    {
+                        int count = queue.Count;
+                        Call(ui, "UpdateChatLog", info);
+                        Assert.Equal(shown ? count + 1 : count, queue.Count);
+                    }
                 }
-                typeof(ObraLiaGameManager).GetProperty("Instance").SetValue(null, before);
+                finally { typeof(ObraLiaGameManager).GetProperty("Instance").SetValue(null, before); }
             }
-        }
 
-        static readonly List<string> sent = new List<string>();
-        static bool Capture(string senderUserId, string recipientUserId, string message, string transferTargetUserId)
-        {
-            sent.Add($"{senderUserId}>{recipientUserId}:{message}@{transferTargetUserId}");
-            return false;
-        }
+            static readonly List<string> sent = new List<string>();
+            static bool Capture(string senderUserId, string recipientUserId, string message, string transferTargetUserId)
+            {
+                sent.Add($"{senderUserId}>{recipientUserId}:{message}@{transferTargetUserId}");
+                return false;
+            }
 
-        [Fact]
-        public void SendPreviousChatLogs_ReplaysPublicAndOwnPrivateMessagesToTheLateJoiner()
-        {
-            lock (statics)
+            [Fact]
+            public void SendPreviousChatLogs_ReplaysPublicAndOwnPrivateMessagesToTheLateJoiner()
             {
                 var chat = Make<ObraLiaChatManager>();
                 var exporter = Make<ObraLiaChatLogExporter>();
@@ -310,7 +309,7 @@ namespace Tests
                     Call(exporter, "AddChatLogEntry", info);
                 chat.OnOtherPlayerJoined += () => (List<ChatLog>)Call(exporter, "GetChatLogs");
                 var harmony = new Harmony("tests.room");
-                harmony.Patch(typeof(ObraLiaChatManager).GetMethod("SendChatMessage"), prefix: new HarmonyMethod(typeof(RoomTests).GetMethod(nameof(Capture), Any)));
+                harmony.Patch(typeof(ObraLiaChatManager).GetMethod("SendChatMessage"), prefix: new HarmonyMethod(typeof(Rules).GetMethod(nameof(Capture), Any)));
                 try
                 {
                     sent.Clear();
@@ -322,35 +321,35 @@ namespace Tests
                 }
                 finally { harmony.UnpatchAll("tests.room"); }
             }
-        }
 
-        [Theory]
-        [InlineData("", "")]
-        [InlineData("abcdefghijklm", "abcdefghijklm")]
-        [InlineData("abcdefghijklmn", "abcdefghijklm\nn")]
-        [InlineData("abcdefghijklmnopqrstuvwxyz", "abcdefghijklm\nnopqrstuvwxyz")]
-        public void InsertLineBreaks_BreaksEvery13Characters(string text, string expected)
-        {
-            Assert.Equal(expected.Replace("\n", Environment.NewLine), Make<ChatLogUI>().InsertLineBreaks(text, 13));
-        }
+            [Theory]
+            [InlineData("", "")]
+            [InlineData("abcdefghijklm", "abcdefghijklm")]
+            [InlineData("abcdefghijklmn", "abcdefghijklm\nn")]
+            [InlineData("abcdefghijklmnopqrstuvwxyz", "abcdefghijklm\nnopqrstuvwxyz")]
+            public void InsertLineBreaks_BreaksEvery13Characters(string text, string expected)
+            {
+                Assert.Equal(expected.Replace("\n", Environment.NewLine), Make<ChatLogUI>().InsertLineBreaks(text, 13));
+            }
 
-        [Fact]
-        public void ChatLogString_ForExit_ListsEveryMessage_OrTheDefault()
-        {
-            var exporter = Make<ObraLiaChatLogExporter>();
-            var chat = Make<ObraLiaChatManager>();
-            chat.OnChatDisconnectedFunc += () => (string)Call(exporter, "GetChatLogStrings");
-            chat.OnDisconnected();
-            Assert.Equal("チャットなし", chat.FinalChatLogs);
-            Call(exporter, "AddChatLogEntry", new MessageInfo { SenderNickName = "Sato", SenderUserId = "h", Message = "hi" });
-            Call(exporter, "AddChatLogEntry", new MessageInfo { SenderNickName = "Ito", SenderUserId = "c", RecipientUserId = "h", IsPrivate = true, Message = "secret" });
-            chat.OnDisconnected();
-            Assert.Equal("Sato:hi\nIto:secret\n", chat.FinalChatLogs);
-            chat.OnChatConnected += () => Call(exporter, "ClearChatLogs");
-            chat.ConnectChat();
-            Assert.Null(chat.FinalChatLogs);
-            chat.OnDisconnected();
-            Assert.Equal("チャットなし", chat.FinalChatLogs);
+            [Fact]
+            public void ChatLogString_ForExit_ListsEveryMessage_OrTheDefault()
+            {
+                var exporter = Make<ObraLiaChatLogExporter>();
+                var chat = Make<ObraLiaChatManager>();
+                chat.OnChatDisconnectedFunc += () => (string)Call(exporter, "GetChatLogStrings");
+                chat.OnDisconnected();
+                Assert.Equal("チャットなし", chat.FinalChatLogs);
+                Call(exporter, "AddChatLogEntry", new MessageInfo { SenderNickName = "Sato", SenderUserId = "h", Message = "hi" });
+                Call(exporter, "AddChatLogEntry", new MessageInfo { SenderNickName = "Ito", SenderUserId = "c", RecipientUserId = "h", IsPrivate = true, Message = "secret" });
+                chat.OnDisconnected();
+                Assert.Equal("Sato:hi\nIto:secret\n", chat.FinalChatLogs);
+                chat.OnChatConnected += () => Call(exporter, "ClearChatLogs");
+                chat.ConnectChat();
+                Assert.Null(chat.FinalChatLogs);
+                chat.OnDisconnected();
+                Assert.Equal("チャットなし", chat.FinalChatLogs);
+            }
         }
     }
 }

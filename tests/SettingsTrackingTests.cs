@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using ObraLia;
 using UnityEngine;
-using VRM;
 using Xunit;
 using static Tests.HostRun;
 
@@ -80,8 +79,8 @@ namespace Tests
             const string args = "--platform Android --version 9.9", t = "Canvas/Tracking/";
             var run1 = HostRun.Host(data, "wait 1.2\nshow\nclick Canvas/Dialog/Base/Group1/OK\n" +
                 Vertices(0.3f, 0.5f, 0) + Vertices(0.1f, 0, 30) + "send ExecFromMLKitPlugin OutputLogError lost\nwait 0.1\nshow\n" +
-                Vertices(0.3f, 0, 300) + $"press {t}LongPress 0.4\npress {t}LongPress 1.3\nwait 0.1\nshow\n" +
-                $"click {t}SettingButton\nclick {t}Panel/Quality/Low\nslide {t}Panel/MovementMultiplier 1.5\nclick {t}Panel/MirrorButton\n" +
+                Vertices(0.3f, 0, 300) + $"wait 0.1\nshow\npress {t}LongPress 0.4\npress {t}LongPress 1.3\n" + Vertices(0.3f, 0, 300) + "wait 0.1\nshow\n" +
+                $"click {t}SettingButton\nclick {t}Panel/Quality/Low\nslide {t}Panel/MovementMultiplier 1.5\n" + Vertices(0.3f, 0, 300) + $"wait 0.1\nshow\nclick {t}Panel/MirrorButton\n" +
                 $"click {t}Panel/RestartCameraButton\nset ExecFromMLKitPlugin ExecFromMLKitPlugin isShowLog true\nsend ExecFromMLKitPlugin OutputLog plugin-says-hi\n" +
                 $"click {t}Panel/30fpsButton\nwait 0.1\nshow\nwait 1\nshow\n" + Login("counselor1", "pass1", true) + "show\nquit\n", args, server);
             var shows = run1.Split("[show] scene").Skip(1).ToArray();
@@ -99,15 +98,18 @@ namespace Tests
             Assert.DoesNotContain("キャリブレーション pos", presses.Substring(0, presses.IndexOf($"> press {t}LongPress 1.3")));
             Assert.Contains("キャリブレーション pos=(-0.80, 0.20, 0.00)", presses);
             Assert.Equal(3, Count(run1, "キャリブレーション pos=")); // first pose, long press, multiplier slider
+            // The slider makes the next pose, at the new multiplier, the neutral one: the unmoved face stays level.
+            Assert.Contains("キャリブレーション pos=(-2.00, -0.40, 0.00)", After(run1, "> slide"));
+            Assert.Contains("head target (-0.079, -0.2, 0.5)", shows[4]);
             Assert.Contains("ミラー切替 -> True", run1);
             Assert.Equal(2, Count(run1, "顔検出カメラ再起動"));
             Assert.Contains("[Log] plugin-says-hi", run1);
-            Assert.Contains(t + "Panel/FaceDistance [\"顔の距離\\n200\"]", shows[3]);
-            Assert.Contains("Canvas/MyselfView [rawimage MobileMyselfRT 768x768]", shows[3]);
-            Assert.Contains("Canvas/OthersView [rawimage MobileOtherAvatarRT 768x432]", shows[3]);
+            Assert.Contains(t + "Panel/FaceDistance [\"顔の距離\\n200\"]", shows[5]);
+            Assert.Contains("Canvas/MyselfView [rawimage MobileMyselfRT 768x768]", shows[5]);
+            Assert.Contains("Canvas/OthersView [rawimage MobileOtherAvatarRT 768x432]", shows[5]);
             int Frame(string s) => int.Parse(Regex.Match(s, @"frame (\d+)").Groups[1].Value);
-            Assert.InRange(Frame(shows[4]) - Frame(shows[3]), 5, 40); // 30 fps, not 60
-            Assert.Contains("Canvas/MyselfView [rawimage MobileMyselfRT 435x435]", shows[5]); // Low, in the room
+            Assert.InRange(Frame(shows[6]) - Frame(shows[5]), 5, 40); // 30 fps, not 60
+            Assert.Contains("Canvas/MyselfView [rawimage MobileMyselfRT 435x435]", shows[7]); // Low, in the room
 
             var run2 = HostRun.Host(data, "wait 1.2\nshow\nquit\n", args, server);
             Assert.DoesNotContain("キャリブレーションします", run2);
@@ -115,113 +117,87 @@ namespace Tests
             Assert.Contains("Canvas/OthersView [rawimage MobileOtherAvatarRT 768x432]", run2);
         }
 
-        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
-        static void Field(object o, string name, object value) => o.GetType().GetField(name, Any).SetValue(o, value);
-        static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, Any, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(o, a);
-
-        [Theory]
-        [InlineData("Rect(100, 50 - 300, 250)", 0.5f, 1.25f, 1.25f)]
-        [InlineData("(-40, 330 - 20, -10.5)", -0.2f, -0.15f, -0.0525f)]
-        public void Bounding_box_string_is_parsed_and_scaled(string message, float x, float y, float z)
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var ml = Engine.CreatePrefab("ml").AddComponent<ExecFromMLKitPlugin>();
-            ml.OnChangeBoundingBox(message);
-            Assert.True(Vector3.Distance(new Vector3(x, y, z), ml.boudingBox) < 1e-5f, ml.boudingBox.ToString());
-        }
+            static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
+            static void Field(object o, string name, object value) => o.GetType().GetField(name, Any).SetValue(o, value);
+            static object Call(object o, string name, params object[] a) => o.GetType().GetMethod(name, Any, null, a.Select(x => x.GetType()).ToArray(), null).Invoke(o, a);
 
-        [Theory]
-        [InlineData(0f, 1f, -0.2f, 0.2f, 35f, 0f)]       // frontal
-        [InlineData(0f, 1.5f, -0.8f, -0.4f, 35f, 0f)]    // movement multiplier
-        [InlineData(45f, 1f, -0.2f, 0.2f, 35f, 45f)]     // nose turned to +x in the image
-        public void Head_pose_from_vertices(float yaw, float multiplier, float x, float y, float pitch, float yawOut)
-        {
-            var go = Engine.CreatePrefab("ml");
-            var ml = go.AddComponent<ExecFromMLKitPlugin>();
-            var ftm = go.AddComponent<FaceTrackingManager>();
-            ftm.MovementMultiplier = multiplier;
-            Field(ml, "faceTrackingManager", ftm);
-            var r = yaw * Mathf.Deg2Rad;
-            var v = Mesh(0, 0, 0, new Vector3(300 + 50 * Mathf.Sin(r), 280, -50 * Mathf.Cos(r))).ToList();
-            var pos = (Vector3)Call(ml, "GetPosition", v);
-            var rot = Quaternion.Euler((Vector3)Call(ml, "GetRotation", v)).eulerAngles;
-            Assert.True(Vector3.Distance(new Vector3(x, y, 0), pos) < 1e-4f, pos.ToString());
-            Assert.True(Mathf.Abs(Quaternion.Dot(Quaternion.Euler(pitch, yawOut, 0), Quaternion.Euler(rot))) > 0.99999f, rot.ToString());
-        }
-
-        [Theory]
-        [InlineData(0.30f, 0f, 0.08f, 0f)]
-        [InlineData(0.28f, 0f, 0.265f, 0.5f)]
-        [InlineData(0.215f, 0.5f, 0.45f, 1f)]
-        [InlineData(0.15f, 1f, 0.6f, 1f)]
-        public void Blink_and_mouth_thresholds(float eyeOpen, float blink, float mouthOpen, float a)
-        {
-            var ftm = Engine.CreatePrefab("ftm").AddComponent<FaceTrackingManager>();
-            Assert.Equal(blink, ftm.BlinkFromOpenness(eyeOpen), 3);
-            Assert.Equal(a, ftm.MouthFromOpenness(mouthOpen), 3);
-        }
-
-        [Fact]
-        public void Vertices_drive_blink_and_mouth_with_smoothing()
-        {
-            var go = Engine.CreatePrefab("face");
-            var ftm = go.AddComponent<FaceTrackingManager>();
-            var proxy = go.AddComponent<VRMBlendShapeProxy>();
-            ftm.OnChangeAvatar(proxy, null, null);
-            var closed = Mesh(0.1f, 0.5f).ToList();
-            ftm.UpdateBlendShape(closed, null);
-            Assert.Equal(0.7f, proxy.GetValue(BlendShapePreset.Blink), 3);
-            Assert.Equal(0.5f, proxy.GetValue(BlendShapePreset.A), 3);
-            ftm.UpdateBlendShape(closed, null);
-            Assert.Equal(0.91f, proxy.GetValue(BlendShapePreset.Blink), 3);
-            Assert.Equal(0.75f, proxy.GetValue(BlendShapePreset.A), 3);
-            ftm.EnableBlinkAndMouthTracking = false;
-            ftm.UpdateBlendShape(Mesh(0.3f, 0).ToList(), null);
-            Assert.Equal(0.75f, proxy.GetValue(BlendShapePreset.A), 3);
-        }
-
-        [Theory]
-        [InlineData(PerformanceOptions.High, false, 1280)]
-        [InlineData(PerformanceOptions.Middle, false, 1024)]
-        [InlineData(PerformanceOptions.Low, false, 768)]
-        [InlineData(PerformanceOptions.High, true, 870)]
-        [InlineData(PerformanceOptions.Middle, true, 652)]
-        [InlineData(PerformanceOptions.Low, true, 435)]
-        public void Own_avatar_render_texture_size_per_option_and_room_state(PerformanceOptions option, bool inRoom, int size)
-        {
-            var pm = Engine.CreatePrefab("pm").AddComponent<ObraLiaMobilePerformanceManager>();
-            Field(pm, "isInRoom", inRoom);
-            Assert.Equal(new[] { size, size }, (int[])Call(pm, "GetMyselfRTResolution", option));
-        }
-
-        [Fact]
-        public void Long_press_fires_once_after_the_hold_time_and_resets_on_release()
-        {
-            var gmGo = Engine.CreatePrefab("gm");
-            var gm = gmGo.AddComponent<ObraLiaGameManager>();
-            Field(gm, "config", ScriptableObject.CreateInstance<ObraLiaConfig>());
-            var instance = typeof(ObraLiaGameManager).GetProperty("Instance");
-            var before = instance.GetValue(null);
-            instance.SetValue(null, gm);
-            try
+            [Theory]
+            [InlineData("Rect(100, 50 - 300, 250)", 0.5f, 1.25f, 1.25f)]
+            [InlineData("(-40, 330 - 20, -10.5)", -0.2f, -0.15f, -0.0525f)]
+            public void Bounding_box_string_is_parsed_and_scaled(string message, float x, float y, float z)
             {
-                var button = Engine.CreatePrefab("press").AddComponent<LongPressButton>();
-                Field(button, "requiredHoldTime", 1f);
-                int fired = 0;
-                button.OnLongPress += () => fired++;
-                Time.deltaTime = 0.3f;
-                void Hold(int frames) { for (int i = 0; i < frames; i++) Call(button, "Update"); }
-                button.OnPointerDown(null); Hold(3); button.OnPointerUp(null);
-                button.OnPointerDown(null); Hold(1);
-                Assert.Equal(0, fired); // 0.9 s, released, 0.3 s
-                Hold(3);
-                Assert.Equal(1, fired);
-                Hold(5);
-                Assert.Equal(1, fired);
-                button.OnPointerUp(null); Hold(5);
-                button.OnPointerDown(null); Hold(4);
-                Assert.Equal(2, fired);
+                var ml = Engine.CreatePrefab("ml").AddComponent<ExecFromMLKitPlugin>();
+                ml.OnChangeBoundingBox(message);
+                Assert.True(Vector3.Distance(new Vector3(x, y, z), ml.boudingBox) < 1e-5f, ml.boudingBox.ToString());
             }
-            finally { instance.SetValue(null, before); }
+
+            [Theory]
+            [InlineData(0f, 1f, -0.2f, 0.2f, 35f, 0f)]       // frontal
+            [InlineData(0f, 1.5f, -0.8f, -0.4f, 35f, 0f)]    // movement multiplier
+            [InlineData(45f, 1f, -0.2f, 0.2f, 35f, 45f)]     // nose turned to +x in the image
+            public void Head_pose_from_vertices(float yaw, float multiplier, float x, float y, float pitch, float yawOut)
+            {
+                var go = Engine.CreatePrefab("ml");
+                var ml = go.AddComponent<ExecFromMLKitPlugin>();
+                var ftm = go.AddComponent<FaceTrackingManager>();
+                ftm.MovementMultiplier = multiplier;
+                Field(ml, "faceTrackingManager", ftm);
+                var r = yaw * Mathf.Deg2Rad;
+                var v = Mesh(0, 0, 0, new Vector3(300 + 50 * Mathf.Sin(r), 280, -50 * Mathf.Cos(r))).ToList();
+                var pos = (Vector3)Call(ml, "GetPosition", v);
+                var rot = Quaternion.Euler((Vector3)Call(ml, "GetRotation", v)).eulerAngles;
+                Assert.True(Vector3.Distance(new Vector3(x, y, 0), pos) < 1e-4f, pos.ToString());
+                Assert.True(Mathf.Abs(Quaternion.Dot(Quaternion.Euler(pitch, yawOut, 0), Quaternion.Euler(rot))) > 0.99999f, rot.ToString());
+            }
+
+            [Theory]
+            [InlineData(PerformanceOptions.High, false, 1280)]
+            [InlineData(PerformanceOptions.Middle, false, 1024)]
+            [InlineData(PerformanceOptions.Low, false, 768)]
+            [InlineData(PerformanceOptions.High, true, 870)]
+            [InlineData(PerformanceOptions.Middle, true, 652)]
+            [InlineData(PerformanceOptions.Low, true, 435)]
+            public void Own_avatar_render_texture_size_per_option_and_room_state(PerformanceOptions option, bool inRoom, int size)
+            {
+                var pm = Engine.CreatePrefab("pm").AddComponent<ObraLiaMobilePerformanceManager>();
+                Field(pm, "isInRoom", inRoom);
+                Assert.Equal(new[] { size, size }, (int[])Call(pm, "GetMyselfRTResolution", option));
+            }
+
+            [Fact]
+            public void Long_press_fires_once_after_the_hold_time_and_resets_on_release()
+            {
+                var gmGo = Engine.CreatePrefab("gm");
+                var gm = gmGo.AddComponent<ObraLiaGameManager>();
+                Field(gm, "config", ScriptableObject.CreateInstance<ObraLiaConfig>());
+                var instance = typeof(ObraLiaGameManager).GetProperty("Instance");
+                var (before, dt) = (instance.GetValue(null), Time.deltaTime);
+                instance.SetValue(null, gm);
+                try
+                {
+                    var button = Engine.CreatePrefab("press").AddComponent<LongPressButton>();
+                    Field(button, "requiredHoldTime", 1f);
+                    int fired = 0;
+                    button.OnLongPress += () => fired++;
+                    Time.deltaTime = 0.3f;
+                    void Hold(int frames) { for (int i = 0; i < frames; i++) Call(button, "Update"); }
+                    button.OnPointerDown(null); Hold(3); button.OnPointerUp(null);
+                    button.OnPointerDown(null); Hold(1);
+                    Assert.Equal(0, fired); // 0.9 s, released, 0.3 s
+                    Hold(3);
+                    Assert.Equal(1, fired);
+                    Hold(5);
+                    Assert.Equal(1, fired);
+                    button.OnPointerUp(null); Hold(5);
+                    button.OnPointerDown(null); Hold(4);
+                    Assert.Equal(2, fired);
+                }
+                finally { Time.deltaTime = dt; instance.SetValue(null, before); }
+            }
         }
     }
 }

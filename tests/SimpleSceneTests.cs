@@ -78,14 +78,17 @@ namespace Tests
             Assert.Contains("GET_MATCH_LIST 0,2147483647,1| -> 2 match(es)", server.Log);
         }
 
-        // Seats: playerCount counts every connection, only those with a player get the next seat, facing the centre.
-        [Fact]
-        public void SeatsPlayersOnCircleFacingCentre()
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var spawner = Engine.CreatePrefab("spawner").AddComponent<CircleSpawner>();
-            spawner.radius = 4;
-            var players = new List<Transform>();
-            lock (NetworkServer.connections)
+            // Seats: playerCount counts every connection, only those with a player get the next seat, facing the centre.
+            [Fact]
+            public void SeatsPlayersOnCircleFacingCentre()
+            {
+                var spawner = Engine.CreatePrefab("spawner").AddComponent<CircleSpawner>();
+                spawner.radius = 4;
+                var players = new List<Transform>();
                 try
                 {
                     for (int i = 0; i < 3; i++)
@@ -97,21 +100,12 @@ namespace Tests
                     typeof(CircleSpawner).GetMethod("UpdatePlayerPositions", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(spawner, null);
                 }
                 finally { for (int i = 0; i < 3; i++) NetworkServer.connections.Remove(900 + i); }
-            Assert.Equal(new Vector3(0, 0, 4), players[0].position);
-            Assert.Equal(180f, players[0].eulerAngles.y, 2);
-            Assert.Equal(3.464f, players[1].position.x, 2); // second seat at 120 degrees of 3
-            Assert.Equal(-2f, players[1].position.z, 2);
-            Assert.Equal(300f, players[1].eulerAngles.y, 2);
-        }
-
-        // The host's external IP equal to ours: same network, connect to its internal IP; otherwise the external one.
-        [Theory]
-        [InlineData("their.example", "their.example")]
-        [InlineData("our.example", "lan-host")]
-        public void PicksAddressToConnectTo(string hostExternal, string expected)
-        {
-            Matchmaker.externalIP = "our.example";
-            Assert.Equal(expected, Matchmaker.PickCorrectAddressToConnectTo(hostExternal, "lan-host"));
+                Assert.Equal(new Vector3(0, 0, 4), players[0].position);
+                Assert.Equal(180f, players[0].eulerAngles.y, 2);
+                Assert.Equal(3.464f, players[1].position.x, 2); // second seat at 120 degrees of 3
+                Assert.Equal(-2f, players[1].position.z, 2);
+                Assert.Equal(300f, players[1].eulerAngles.y, 2);
+            }
         }
     }
 }

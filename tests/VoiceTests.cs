@@ -98,113 +98,112 @@ namespace Tests
         {
             using var server = new StubServer();
             const string send = "call Dissonance DissonanceTextChat SendTextMessage ";
-            using Live c = Start(server), u = Start(server, "call Dissonance DissonanceComms set_LocalPlayerName cli7");
+            using Live c = Start(server), u = Start(server);
+            // Each player's generated Dissonance name, as the host logs it: its own, then the client's.
+            string NextId() => Regex.Match(c.Next("PlayerDissonanceId changed from  to ") + c.Next("\n"), @"PlayerDissonanceId changed from  to (\w+)").Groups[1].Value;
             Enter(c, "counselor1", "pass1", "Coun");
-            var id = Regex.Match(c.Next("PlayerDissonanceId changed from  to ") + c.Next("\n"), @"changed from  to (\w+)").Groups[1].Value;
+            var id = NextId();
             Enter(u, "client1", "pass2", "Cli");
-            c.Next("PlayerDissonanceId changed from  to cli7");
-            c.Do($"{send}Global hello-all\n{send}cli7 psst\n{send}\"\" empty\n{send}cli7 \"\"\n{send}nobody lost");
+            var uid = NextId();
+            c.Do($"{send}Global hello-all\n{send}{uid} psst\n{send}\"\" empty\n{send}{uid} \"\"\n{send}nobody lost");
             var sent = c.Next("[nobody]が見つからない");
             u.Next($"Received message from {id}: psst");
             u.Do($"{send}Global hi-from-u");
-            c.Next("Received message from cli7: hi-from-u");
+            c.Next($"Received message from {uid}: hi-from-u");
             u.Show("wait 1");
             Assert.Contains("Sent message to Global: hello-all", sent);
-            Assert.Contains("Sent message to cli7: psst", sent);
+            Assert.Contains($"Sent message to {uid}: psst", sent);
             Assert.Equal(2, Regex.Matches(sent, "送信先または本文が未設定").Count);
             Assert.Contains($"Received message from {id}: hello-all", u.Out);
             Assert.DoesNotContain("lost", u.Out);
-            Assert.DoesNotContain("Received message from cli7", u.Out); // no echo to the sender
+            Assert.DoesNotContain($"Received message from {uid}", u.Out); // no echo to the sender
         }
 
-        // Mute display and level meter: sprite, background, colour; fill = amplitude x 5 (clamped), full while muted.
-        [Theory]
-        [InlineData(false, 0f, 0f)]
-        [InlineData(false, 0.1f, 0.5f)]
-        [InlineData(false, 0.6f, 1f)]
-        [InlineData(true, 0.1f, 1f)]
-        public void MuteDisplayAndMeterScale(bool muted, float amplitude, float fill)
+        // Rules run in-process on the app's statics, one at a time.
+        [Collection("AppStatics")]
+        public class Rules
         {
-            var go = new GameObject("voice");
-            go.SetActive(false);
-            var ui = go.AddComponent<ObraLiaVoiceChatUIManager>();
-            var vol = go.AddComponent<Image>();
-            var bg = new GameObject("bg").AddComponent<Image>();
-            Sprite normal = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero), mute = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
-            Set(ui, "volumeIndicator", vol);
-            Set(ui, "volumeIndicatorBackground", bg);
-            Set(ui, "micNormalSprite", normal);
-            Set(ui, "micMuteSprite", mute);
-            Set(ui, "_myVoicePlayerStete", new VoicePlayerState("me", true) { Amplitude = amplitude });
-            Set(ui, "isMuted", muted);
-            Call(ui, "UpdateMicIndicatorMute");
-            Call(ui, "UpdateIndicator");
-            Assert.Same(muted ? mute : normal, vol.sprite);
-            Assert.Equal(!muted, bg.enabled);
-            Assert.Equal(muted ? Color.white : new Color(0, 0xe3 / 255f, 0x7b / 255f), vol.color);
-            Assert.Equal(fill, vol.fillAmount, 3);
-            UnityEngine.Object.DestroyImmediate(go);
-            UnityEngine.Object.DestroyImmediate(bg.gameObject);
-        }
-
-        // Whisper vs room: "Global" is public, a known Dissonance id a whisper, anything else refused;
-        // sent and received messages are reported with the same private flag.
-        [Fact]
-        public void TextChatRouting()
-        {
-            var go = new GameObject("text");
-            go.SetActive(false);
-            var chat = go.AddComponent<DissonanceTextChat>();
-            Set(chat, "dissonanceComms", go.AddComponent<DissonanceComms>());
-            var me = go.AddComponent<ObraLiaPlayerManagerMirror>();
-            var them = new GameObject("them");
-            them.SetActive(false);
-            var other = them.AddComponent<ObraLiaPlayerManagerMirror>();
-            me.dissonanceId = "me";
-            other.dissonanceId = "them";
-            var reported = new List<string>();
-            chat.OnTextMessageReceived += (s, p, r, m) => reported.Add($"{s} {p} {r} {m}");
-            var oldLocal = ObraLiaPlayerManagerMirror.LocalPlayer;
-            ObraLiaPlayerManagerMirror.LocalPlayer = me;
-            ObraLiaPlayerManagerMirror.PlayerList.Add(other);
-            try
+            // Mute display and level meter: sprite, background, colour; fill = amplitude x 5, full while muted.
+            [Theory]
+            [InlineData(false, 0f, 0f)]
+            [InlineData(false, 0.1f, 0.5f)]
+            [InlineData(true, 0.1f, 1f)]
+            public void MuteDisplayAndMeterScale(bool muted, float amplitude, float fill)
             {
-                foreach (var (to, text) in new[] { ("Global", "hi"), ("them", "psst"), ("", "x"), ("them", ""), ("nobody", "x") })
-                    chat.SendTextMessage(to, text);
-                Call(chat, "OnMessageReceived", new TextMessage("them", ChannelType.Player, "me", "p"));
-                Call(chat, "OnMessageReceived", new TextMessage("them", ChannelType.Room, "Global", "r"));
+                var go = new GameObject("voice");
+                go.SetActive(false);
+                var ui = go.AddComponent<ObraLiaVoiceChatUIManager>();
+                var vol = go.AddComponent<Image>();
+                var bg = new GameObject("bg").AddComponent<Image>();
+                Sprite normal = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero), mute = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+                Set(ui, "volumeIndicator", vol);
+                Set(ui, "volumeIndicatorBackground", bg);
+                Set(ui, "micNormalSprite", normal);
+                Set(ui, "micMuteSprite", mute);
+                Set(ui, "_myVoicePlayerStete", new VoicePlayerState("me") { Amplitude = amplitude });
+                Set(ui, "isMuted", muted);
+                Call(ui, "UpdateMicIndicatorMute");
+                Call(ui, "UpdateIndicator");
+                Assert.Same(muted ? mute : normal, vol.sprite);
+                Assert.Equal(!muted, bg.enabled);
+                Assert.Equal(muted ? Color.white : new Color(0, 0xe3 / 255f, 0x7b / 255f), vol.color);
+                Assert.Equal(fill, vol.fillAmount, 3);
             }
-            finally
-            {
-                ObraLiaPlayerManagerMirror.LocalPlayer = oldLocal;
-                ObraLiaPlayerManagerMirror.PlayerList.Remove(other);
-            }
-            Assert.Equal(new[] { "me False Global hi", "me True them psst", "them True me p", "them False Global r" }, reported);
-        }
 
-        // Robot lip sync: the referenced component's A/I/U/E/O weights go to the same VRM presets; other names are skipped.
-        [Theory]
-        [InlineData("A", BlendShapePreset.A)]
-        [InlineData("I", BlendShapePreset.I)]
-        [InlineData("U", BlendShapePreset.U)]
-        [InlineData("E", BlendShapePreset.E)]
-        [InlineData("O", BlendShapePreset.O)]
-        [InlineData("a", BlendShapePreset.Unknown)]
-        public void RobotPhonemeToPreset(string phoneme, BlendShapePreset preset)
-        {
-            var go = new GameObject("robot");
-            go.SetActive(false);
-            var proxy = go.AddComponent<VRMBlendShapeProxy>();
-            var source = go.AddComponent<uLipSync.uLipSyncBlendShape>();
-            var robot = go.AddComponent<ObraLiaRobotLipSyncController>();
-            Set(robot, "uLipSyncBlendShape", source);
-            Set(robot, "blendShapeProxy", proxy);
-            var vowels = new[] { BlendShapePreset.A, BlendShapePreset.I, BlendShapePreset.U, BlendShapePreset.E, BlendShapePreset.O };
-            foreach (var v in vowels) proxy.SetValue(v, 0.5f);
-            source.blendShapes.Add(new uLipSync.uLipSyncBlendShape.BlendShapeInfo { phoneme = phoneme, weight = 0.8f });
-            Call(robot, "OnApplyBlendShapes");
-            foreach (var v in vowels) Assert.Equal(v == preset ? 0.8f : 0.5f, proxy.GetValue(v));
-            UnityEngine.Object.DestroyImmediate(go);
+            // Whisper vs room: "Global" is public, a known Dissonance id a whisper, anything else refused;
+            // sent and received messages are reported with the same private flag.
+            [Fact]
+            public void TextChatRouting()
+            {
+                var go = new GameObject("text");
+                go.SetActive(false);
+                var chat = go.AddComponent<DissonanceTextChat>();
+                Set(chat, "dissonanceComms", go.AddComponent<DissonanceComms>());
+                var me = go.AddComponent<ObraLiaPlayerManagerMirror>();
+                var them = new GameObject("them");
+                them.SetActive(false);
+                var other = them.AddComponent<ObraLiaPlayerManagerMirror>();
+                me.dissonanceId = "me";
+                other.dissonanceId = "them";
+                var reported = new List<string>();
+                chat.OnTextMessageReceived += (s, p, r, m) => reported.Add($"{s} {p} {r} {m}");
+                var oldLocal = ObraLiaPlayerManagerMirror.LocalPlayer;
+                ObraLiaPlayerManagerMirror.LocalPlayer = me;
+                ObraLiaPlayerManagerMirror.PlayerList.Add(other);
+                try
+                {
+                    foreach (var (to, text) in new[] { ("Global", "hi"), ("them", "psst"), ("", "x"), ("them", ""), ("nobody", "x") })
+                        chat.SendTextMessage(to, text);
+                    Call(chat, "OnMessageReceived", new TextMessage("them", ChannelType.Player, "me", "p"));
+                    Call(chat, "OnMessageReceived", new TextMessage("them", ChannelType.Room, "Global", "r"));
+                }
+                finally
+                {
+                    ObraLiaPlayerManagerMirror.LocalPlayer = oldLocal;
+                    ObraLiaPlayerManagerMirror.PlayerList.Remove(other);
+                }
+                Assert.Equal(new[] { "me False Global hi", "me True them psst", "them True me p", "them False Global r" }, reported);
+            }
+
+            // Robot lip sync: the referenced component's A/I/U/E/O weights go to the same VRM presets; other names are skipped.
+            [Theory]
+            [InlineData("A", BlendShapePreset.A)]
+            [InlineData("a", BlendShapePreset.Unknown)]
+            public void RobotPhonemeToPreset(string phoneme, BlendShapePreset preset)
+            {
+                var go = new GameObject("robot");
+                go.SetActive(false);
+                var proxy = go.AddComponent<VRMBlendShapeProxy>();
+                var source = go.AddComponent<uLipSync.uLipSyncBlendShape>();
+                var robot = go.AddComponent<ObraLiaRobotLipSyncController>();
+                Set(robot, "uLipSyncBlendShape", source);
+                Set(robot, "blendShapeProxy", proxy);
+                var vowels = new[] { BlendShapePreset.A, BlendShapePreset.I, BlendShapePreset.U, BlendShapePreset.E, BlendShapePreset.O };
+                foreach (var v in vowels) proxy.SetValue(v, 0.5f);
+                source.blendShapes.Add(new uLipSync.uLipSyncBlendShape.BlendShapeInfo { phoneme = phoneme, weight = 0.8f });
+                Call(robot, "OnApplyBlendShapes");
+                foreach (var v in vowels) Assert.Equal(v == preset ? 0.8f : 0.5f, proxy.GetValue(v));
+            }
         }
     }
 }

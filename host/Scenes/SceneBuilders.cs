@@ -50,7 +50,6 @@ namespace Host.Scenes
             Set(c, "avatarConfig", av);
             var room = new RoomConfig();
             Set(room, "maxPlayerCount", 4);
-            Set(room, "gameManagerPrefab", Prefab("GameManagerPrefab", g => SetMatchmaker(g.AddComponent<MatchUp.Matchmaker>())).GetComponent<MatchUp.Matchmaker>());
             Set(c, "roomConfig", room);
             return c;
         }
@@ -169,11 +168,11 @@ namespace Host.Scenes
             return r;
         }
 
-        /// <summary>Matchmaker address and port from MATCHUP_SERVER ("host:port"); loopback fallback for local runs.</summary>
+        /// <summary>Matchmaker address and port from MATCHUP_SERVER ("host:port"); unset keeps the Matchmaker's own 127.0.0.1:20205.</summary>
         static void SetMatchmaker(MatchUp.Matchmaker mm)
         {
             var env = Environment.GetEnvironmentVariable("MATCHUP_SERVER");
-            if (string.IsNullOrEmpty(env)) env = "127.0.0.1:20202";
+            if (string.IsNullOrEmpty(env)) return;
             int colon = env.LastIndexOf(':');
             mm.matchmakerURL = env.Substring(0, colon);
             mm.matchmakerPort = int.Parse(env.Substring(colon + 1));

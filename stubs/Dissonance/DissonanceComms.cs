@@ -26,11 +26,10 @@ namespace Dissonance
     {
         const float SpeakingThreshold = 0.01f;
         public string Name { get; }
-        public bool IsLocalPlayer { get; }
         public float Amplitude { get; internal set; }
         public bool IsSpeaking => Amplitude > SpeakingThreshold;
         internal float lastHeard;
-        internal VoicePlayerState(string name, bool local) { Name = name; IsLocalPlayer = local; }
+        internal VoicePlayerState(string name) { Name = name; }
     }
 
     public class TextChat
@@ -54,22 +53,17 @@ namespace Dissonance
     {
         const float RemoteTimeout = 3f;
         internal static DissonanceComms current;
-        string localName;
         VoicePlayerState local;
         string captureDevice;
         readonly Dictionary<string, VoicePlayerState> remote = new Dictionary<string, VoicePlayerState>();
         TextChat text;
 
-        public string LocalPlayerName
-        {
-            get => localName ??= Guid.NewGuid().ToString("N").Substring(0, 8);
-            set { localName = value; local = null; }
-        }
+        public string LocalPlayerName { get; } = Guid.NewGuid().ToString("N").Substring(0, 8);
         public bool IsMuted { get; set; }
         public string MicrophoneName { get; set; }
         public TextChat Text => text ??= new TextChat(this);
 
-        internal VoicePlayerState Local => local ??= new VoicePlayerState(LocalPlayerName, true);
+        internal VoicePlayerState Local => local ??= new VoicePlayerState(LocalPlayerName);
 
         // The level this player sends: silent while muted or without a working capture device.
         internal float CapturedLevel => !IsMuted && captureDevice != null ? Mathf.Clamp01(Microphone.hostLevel) : 0f;
@@ -116,7 +110,7 @@ namespace Dissonance
         internal void HeardPlayer(string name, float level, float now)
         {
             if (name == LocalPlayerName) return;
-            if (!remote.TryGetValue(name, out var state)) remote[name] = state = new VoicePlayerState(name, false);
+            if (!remote.TryGetValue(name, out var state)) remote[name] = state = new VoicePlayerState(name);
             state.Amplitude = level;
             state.lastHeard = now;
         }

@@ -53,8 +53,7 @@ namespace Server
             {
                 case "login.php": Reply(ctx, 200, "application/json", Login(JsonNode.Parse(body))); break;
                 case "enter.php": case "waiting.php": case "exit.php":
-                    JsonNode.Parse(body);
-                    Reply(ctx, 200, "application/json", "{\"success\":true}");
+                    Reply(ctx, 200, "application/json", new JsonObject { ["success"] = Accounts().Any(a => (string)a["user_id"] == (string)JsonNode.Parse(body)?["user_id"]) }.ToJsonString());
                     break;
                 default: Reply(ctx, 404, "text/plain", "not found"); break;
             }
@@ -64,8 +63,7 @@ namespace Server
         string Login(JsonNode request)
         {
             string id = (string)request?["id"], pwd = (string)request?["pwd"];
-            var accounts = JsonNode.Parse(File.ReadAllText(accountsFile)).AsArray();
-            var account = accounts.FirstOrDefault(a => (string)a["id"] == id);
+            var account = Accounts().FirstOrDefault(a => (string)a["id"] == id);
             var res = new JsonObject { ["success"] = false, ["reserved_date"] = "", ["room_id"] = "", ["is_staff"] = false, ["user_id"] = "", ["failed_reason"] = "" };
             if (string.IsNullOrEmpty(id) || account == null || (string)account["password"] != pwd)
             {
@@ -87,6 +85,8 @@ namespace Server
                 res["reserved_date"] = DateTime.Now.AddMinutes((double)minutes).ToString("yyyy-MM-dd HH:mm:ss");
             return res.ToJsonString();
         }
+
+        JsonArray Accounts() => JsonNode.Parse(File.ReadAllText(accountsFile)).AsArray();
 
         static void Reply(HttpListenerContext ctx, int status, string type, string text)
         {

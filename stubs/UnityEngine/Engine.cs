@@ -291,8 +291,6 @@ namespace UnityEngine
             foreach (var mb in Behaviours())
                 if (mb.enableCalled && !mb.destroyed) { if (!mb.started) Start(mb); if (mb.enableCalled) Call(mb, "Update"); }
             RunCoroutines();
-            foreach (var mb in Behaviours())
-                if (mb.enableCalled && mb.started && !mb.destroyed) Call(mb, "LateUpdate");
             Guard(LateFrame);
             GUI.BeginFrame();
             foreach (var mb in Behaviours())

@@ -85,11 +85,11 @@ namespace ObraLia
 
         /// <summary>
         /// Applied every frame of a facial blend so only the two presets being crossfaded are
-        /// nonzero; Neutral is held at 1 underneath.
+        /// nonzero.
         /// </summary>
         private Dictionary<BlendShapeKey, float> resetKeys = new Dictionary<BlendShapeKey, float>()
         {
-            { BlendShapeKey.CreateFromPreset(BlendShapePreset.Neutral), 1f },
+            { BlendShapeKey.CreateFromPreset(BlendShapePreset.Neutral), 0f },
             { BlendShapeKey.CreateFromPreset(BlendShapePreset.A), 0f },
             { BlendShapeKey.CreateFromPreset(BlendShapePreset.I), 0f },
             { BlendShapeKey.CreateFromPreset(BlendShapePreset.U), 0f },

@@ -22,7 +22,7 @@ namespace ObraLia
 
     public enum PerformanceOptions { High = 0, Middle = 1, Low = 2 }
 
-    /// <summary>リップシンク方式 (設定のドロップダウン順: 0 = 画像認識, 1 = 音声認識)</summary>
+    /// <summary>リップシンク設定の値のうち音声認識のプロファイル: Female = 1, Male = 2 (0 は画像認識)</summary>
     public enum LipSyncMethodOptions { Female = 1, Male = 2 }
 
     public enum AudioProfile { Male, Female }

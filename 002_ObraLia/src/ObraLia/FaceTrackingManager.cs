@@ -25,7 +25,7 @@ namespace ObraLia
         private VRMBlendShapeProxy proxy;
         private Vector3 lastPosition, calibPosition;
         private Quaternion lastRotation = Quaternion.identity, calibRotation = Quaternion.identity;
-        private bool hasPose, needCalibration = true, isMirror;
+        private bool needCalibration = true, isMirror;
         private float blink, mouth;
 
         // MediaPipe/ML Kit 468点メッシュの番号
@@ -40,20 +40,11 @@ namespace ObraLia
         }
 
         /// <summary>
-        /// 現在の顔の位置・向きを正面(基準)にする
+        /// 次に届く顔の位置・向きを正面(基準)にする
         /// </summary>
         public void Calibration()
         {
-            if (!hasPose)
-            {
-                needCalibration = true;
-                return;
-            }
-
-            calibPosition = lastPosition;
-            calibRotation = lastRotation;
-            needCalibration = false;
-            Debug.Log($"キャリブレーション pos={calibPosition} rot={calibRotation.eulerAngles}");
+            needCalibration = true;
         }
 
         public void SwitchMirror()
@@ -66,8 +57,13 @@ namespace ObraLia
         {
             lastPosition = tracked.localPosition;
             lastRotation = tracked.localRotation;
-            hasPose = true;
-            if (needCalibration) Calibration();
+            if (needCalibration)
+            {
+                calibPosition = lastPosition;
+                calibRotation = lastRotation;
+                needCalibration = false;
+                Debug.Log($"キャリブレーション pos={calibPosition} rot={calibRotation.eulerAngles}");
+            }
             if (headTarget == null) return;
 
             var pos = lastPosition - calibPosition;
@@ -107,14 +103,14 @@ namespace ObraLia
         }
 
         /// <summary>目の開き具合(縦/横) -> Blink 0..1</summary>
-        public float BlinkFromOpenness(float openness)
+        private float BlinkFromOpenness(float openness)
         {
             if (EyeOpenThreshold <= EyeCloseThreshold) return openness <= EyeCloseThreshold ? 1f : 0f;
             return 1f - Mathf.Clamp01((openness - EyeCloseThreshold) / (EyeOpenThreshold - EyeCloseThreshold));
         }
 
         /// <summary>口の開き具合(縦/横) -> A 0..1</summary>
-        public float MouthFromOpenness(float openness)
+        private float MouthFromOpenness(float openness)
         {
             if (MouthOpenThreshold <= MouthCloseThreshold) return openness >= MouthOpenThreshold ? 1f : 0f;
             return Mathf.Clamp01((openness - MouthCloseThreshold) / (MouthOpenThreshold - MouthCloseThreshold));

@@ -113,9 +113,7 @@ namespace ObraLia
         private void OnOpenSettingButtonClicked()
         {
 
-            // The flag is tracked separately from the panel, so anything else hiding the panel
-            // leaves it stale; the next click then only flips the flag back.
-            isSettingPanelShown = !isSettingPanelShown;
+            isSettingPanelShown = !settingPanel.activeSelf;
             settingPanel.SetActive(isSettingPanelShown);
             Debug.Log(isSettingPanelShown ? "Setting panel is shown" : "Setting panel is hidden");
         }

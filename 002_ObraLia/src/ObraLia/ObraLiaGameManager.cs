@@ -188,11 +188,8 @@ namespace ObraLia
         /// <summary>
         /// 現在表示中のダイアログを非表示にする
         /// </summary>
-        public async void HideDialog()
+        public void HideDialog()
         {
-            // Delays the hide slightly. Because this is async void, a ShowDialog issued right
-            // after may run first and then be hidden.
-            await Task.Delay(3);
             dialogUIManager.HideDialog();
         }
 

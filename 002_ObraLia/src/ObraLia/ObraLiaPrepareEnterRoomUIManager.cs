@@ -231,9 +231,8 @@ namespace ObraLia
                 if (button == null) continue;
 
                 var image = button.image;
-                // Visibility is decided only while the image is inactive; once shown it stays
-                // shown, so index 2 keeps its state from the first decision.
-                if (!image.gameObject.activeInHierarchy)
+                // Visibility is decided while the image is inactive, and each time for index 2.
+                if (!image.gameObject.activeInHierarchy || i == 2)
                 {
                     // ★背景選択のボタンはログインだとアクティブ化しない（アバター選択からの時のみ）
                     if (i == 2 && !TransitionToBackgroundSelect)

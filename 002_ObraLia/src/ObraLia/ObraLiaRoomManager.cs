@@ -211,6 +211,7 @@ namespace ObraLia
             if (MatchUp.currentMatch == null)
             {
                 Debug.LogError("現在のマッチがnull マッチデータ更新処理は実施できない");
+                _checkMatchExistenceAndRegisterCo = null;
                 yield break;
             }
 
@@ -916,9 +917,9 @@ namespace ObraLia
         public void JoinRoomWithMatch(Match match)
         {
             Debug.Log($"OnJoinedRoom roomId={match}");
-            // Only proceeds when the local client is running, so the host path does not run the
-            // entry handling a second time.
-            if (NetworkClient.active) // ホストの場合にする重複処理を回避するための対策
+            // Skipped when the local client is already running: the host's OnClientConnect has run
+            // the entry handling.
+            if (!NetworkClient.active) // ホストの場合にする重複処理を回避するための対策
             {
                 OnJoinedRoom();
             }

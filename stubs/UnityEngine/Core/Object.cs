@@ -33,7 +33,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
 
         public static void Destroy(Object obj) { if (!(obj is null)) Engine.QueueDestroy(obj); }
-        public static void DestroyImmediate(Object obj) { if (!(obj is null)) Engine.DestroyNow(obj); }
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null);
