@@ -122,12 +122,13 @@ namespace Tests
             Enter(u1, "client1", "pass2", "Ito", comment: "hi counselor");
             c.WaitFor("message=hi counselor");
 
-            // The client: one public message, one private one (to the host), then closes the panel.
+            // The client: one public message, one private one (to the host), then closes the panel once its three bubbles are built.
+            int mu = u1.Mark;
             u1.Do($"click {R}ChatButton");
             Send(u1, "hi all");
             u1.Do($"click {Chat}Private/Toggle");
             Send(u1, "secret");
-            int mu = u1.WaitFor("message=secret");
+            for (int i = 0; i < 3; i++) mu = u1.WaitFor("チャットログUI生成", mu);
             u1.Do($"click {R}ChatButton");
             u1.WaitFor("Chat panel is hidden", mu);
 
