@@ -198,7 +198,7 @@ namespace Host
                 foreach (var m in t.GetMethods(All | BindingFlags.DeclaredOnly)) yield return m;
         }
 
-        static FieldInfo Field(Type t, string name)
+        internal static FieldInfo Field(Type t, string name)
         {
             for (; t != null; t = t.BaseType)
                 if (t.GetField(name, All | BindingFlags.DeclaredOnly) is FieldInfo f) return f;

@@ -55,7 +55,6 @@ namespace Host
             TMP_InputField f => "input " + Q(f.text) + (f.interactable ? "" : " disabled"),
             TMP_Dropdown d => $"dropdown {d.value} [{string.Join("|", d.options.Select(o => o.text))}]",
             TMP_Text x => Q(x.text),
-            Text x => Q(x.text),
             Toggle x => "toggle " + (x.isOn ? "on" : "off") + (x.interactable ? "" : " disabled"),
             Button x => x.interactable ? "button" : "button disabled",
             Slider x => "slider " + F(x.value),

@@ -202,7 +202,7 @@ namespace Tests
                 foreach (var v in vowels) proxy.SetValue(v, 0.5f);
                 source.blendShapes.Add(new uLipSync.uLipSyncBlendShape.BlendShapeInfo { phoneme = phoneme, weight = 0.8f });
                 Call(robot, "OnApplyBlendShapes");
-                foreach (var v in vowels) Assert.Equal(v == preset ? 0.8f : 0.5f, proxy.GetValue(v));
+                foreach (var v in vowels) Assert.Equal(v == preset ? 0.8f : 0.5f, proxy.GetValues().Single(kv => kv.Key.Equals(BlendShapeKey.CreateFromPreset(v))).Value);
             }
         }
     }

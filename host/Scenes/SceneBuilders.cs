@@ -1,7 +1,6 @@
 // Scene builders: stand in for the Unity scenes and assets (Boot, Desktop, Mobile, Simple) the app's scripts expect.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using ObraLia;
 using TMPro;
 using UnityEngine;
@@ -77,16 +76,8 @@ namespace Host.Scenes
         static T UI<T>(string name, Transform parent) where T : Component => UI(name, parent).AddComponent<T>();
 
         /// <summary>Sets a serialized field (any visibility, base classes too) by reflection.</summary>
-        static void Set(object target, string field, object value)
-        {
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-                if (t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is FieldInfo f)
-                {
-                    f.SetValue(target, value);
-                    return;
-                }
-            throw new MissingFieldException(target.GetType().Name, field);
-        }
+        static void Set(object target, string field, object value) =>
+            (Commands.Field(target.GetType(), field) ?? throw new MissingFieldException(target.GetType().Name, field)).SetValue(target, value);
 
         /// <summary>Blank placeholder sprite on its own blank texture, named for `show`.</summary>
         static Sprite Blank(string name, int w = 4, int h = 4)

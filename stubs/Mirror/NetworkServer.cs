@@ -156,7 +156,7 @@ namespace Mirror
             ni.Bind();
         }
 
-        public static bool AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
+        public static void AddPlayerForConnection(NetworkConnectionToClient conn, GameObject player)
         {
             var ni = player.GetComponent<NetworkIdentity>(); // prepared by Instantiate (OnServerAddPlayer)
             conn.identity = ni;
@@ -173,7 +173,6 @@ namespace Mirror
                 }
             }
             foreach (var c in connections.Values.ToArray()) if (c.isReady && c.link != null) Routing.SendSpawn(c, ni);
-            return true;
         }
 
         internal static void DestroyPlayerForConnection(NetworkConnectionToClient conn)

@@ -226,8 +226,9 @@ namespace Mirror
         static void PollSyncVars(NetworkIdentity ni, int c)
         {
             var b = ni.behaviours[c];
+            if (b == null) return;
             var fs = Fields(b.GetType());
-            if (fs.Length == 0 || b == null) return;
+            if (fs.Length == 0) return;
             b.syncState ??= Snapshot(b);
             Dictionary<string, string> changed = null;
             for (int i = 0; i < fs.Length; i++)

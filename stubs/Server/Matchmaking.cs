@@ -1,7 +1,6 @@
 // Stand-in for the MatchUp matchmaking server: matches in memory, one thread per client, length-prefixed messages.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -14,7 +13,6 @@ namespace Server
     public sealed class Matchmaking
     {
         enum Command { GET_EXTERNAL_IP, CREATE_MATCH, GET_MATCH_LIST, JOIN_MATCH, LEAVE_MATCH, DESTROY_MATCH, SET_MATCH_DATA }
-        enum Op { EQUALS, NOT_EQUALS, LESS, GREATER }
 
         sealed class Value { public char Type; public string Text; }
         sealed class Match
@@ -97,7 +95,7 @@ namespace Server
                     long page = long.Parse(head[0]), count = long.Parse(head[1]);
                     int pos = bar + 1;
                     var filters = ParseEntries(payload, ref pos, true);
-                    var found = matches.Values.Where(x => filters.All(f => Passes(x, f.op, f.key, f.value))).Skip((int)Math.Min(int.MaxValue, page * count)).Take((int)Math.Min(int.MaxValue, count)).ToList();
+                    var found = matches.Values.Where(x => filters.All(f => x.Data.TryGetValue(f.key, out Value have) && have.Text == f.value.Text)).Skip((int)Math.Min(int.MaxValue, page * count)).Take((int)Math.Min(int.MaxValue, count)).ToList();
                     listed = found.Count;
                     return string.Join("\n", found.Select(x => Serialize(x, head[2] == "1")));
                 }
@@ -120,41 +118,24 @@ namespace Server
             return "";
         }
 
-        static bool Passes(Match m, Op op, string key, Value want)
-        {
-            if (!m.Data.TryGetValue(key, out Value have)) return false;
-            var inv = CultureInfo.InvariantCulture;
-            int cmp = have.Type != 's' && want.Type != 's'
-                ? double.Parse(have.Text, inv).CompareTo(double.Parse(want.Text, inv))
-                : string.CompareOrdinal(have.Text, want.Text);
-            switch (op)
-            {
-                case Op.NOT_EQUALS: return cmp != 0;
-                case Op.LESS: return cmp < 0;
-                case Op.GREATER: return cmp > 0;
-                default: return cmp == 0;
-            }
-        }
-
         static string Quote(string s) => "\"" + s.Replace("\"", "\\\"") + "\"";
 
         static string Serialize(Match m, bool withData) =>
             m.Id + "," + m.Owner + "|" + (withData ? string.Join(",", m.Data.Select(kv => Quote(kv.Key) + kv.Value.Type + Quote(kv.Value.Text))) : "");
 
-        // Entries "key"T"value" joined by commas; each prefixed by an operation number when they are filters.
-        static List<(Op op, string key, Value value)> ParseEntries(string text, ref int pos, bool withOp)
+        // Entries "key"T"value" joined by commas; filters are prefixed by their operation number (the app sends EQUALS only).
+        static List<(string key, Value value)> ParseEntries(string text, ref int pos, bool withOp)
         {
-            var list = new List<(Op, string, Value)>();
+            var list = new List<(string, Value)>();
             while (pos < text.Length)
             {
-                var op = Op.EQUALS;
-                if (withOp) { int q = text.IndexOf('"', pos); op = (Op)int.Parse(text.Substring(pos, q - pos)); pos = q; }
+                if (withOp) pos = text.IndexOf('"', pos);
                 if (pos >= text.Length || text[pos] != '"') break;
                 int end = 0;
                 string key = ParseQuoted(text, pos, ref end);
                 char type = text[end];
                 string value = ParseQuoted(text, end + 1, ref end);
-                list.Add((op, key, new Value { Type = type, Text = value }));
+                list.Add((key, new Value { Type = type, Text = value }));
                 pos = end;
                 if (pos < text.Length && text[pos] == ',') pos++; else break;
             }

@@ -133,19 +133,6 @@ namespace UnityEngine
                 DestroyTree(go);
                 go.tr.par?.children.Remove(go.tr);
             }
-            else if (obj is Transform) Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead.");
-            else if (obj is Component c)
-            {
-                if (c is MonoBehaviour mb)
-                {
-                    StopCoroutines(mb);
-                    if (mb.enableCalled) { mb.enableCalled = false; Call(mb, "OnDisable"); }
-                    if (mb.awoken) Call(mb, "OnDestroy");
-                }
-                c.go?.components.Remove(c);
-                c.destroyed = true;
-            }
-            else { Call(obj, "OnDisable"); Call(obj, "OnDestroy"); obj.destroyed = true; }
         }
         static void DestroyTree(GameObject go)
         {

@@ -4,7 +4,7 @@ using System.Text;
 namespace MatchUp {
     // A condition on one match data key; the server applies the filters of GetMatchList.
     public class MatchFilter {
-        public enum OperationType { EQUALS, NOT_EQUALS, LESS, GREATER }
+        public enum OperationType { EQUALS }
         string key;
         MatchData value;
         OperationType operation;

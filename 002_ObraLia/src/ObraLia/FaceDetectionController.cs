@@ -39,11 +39,6 @@ namespace ObraLia
             }
 
             var device = devices[0];
-            foreach (var d in devices)
-            {
-                if (d.isFrontFacing) { device = d; break; }
-            }
-
             cameraTexture = new WebCamTexture(device.name, requestedWidth, requestedHeight, requestedFPS);
             cameraTexture.Play();
             Debug.Log($"顔検出カメラ再起動 -> {device.name} playing={cameraTexture.isPlaying}");

@@ -37,7 +37,6 @@ namespace VRM
         void Set(BlendShapeKey key, float value) => Values[key] = Mathf.Clamp01(value);
         public void SetValue(BlendShapePreset preset, float value) => Set(BlendShapeKey.CreateFromPreset(preset), value);
         public void SetValues(IEnumerable<KeyValuePair<BlendShapeKey, float>> pairs) { foreach (var p in pairs) Set(p.Key, p.Value); }
-        public float GetValue(BlendShapePreset preset) => Values.TryGetValue(BlendShapeKey.CreateFromPreset(preset), out var v) ? v : 0f;
         public IEnumerable<KeyValuePair<BlendShapeKey, float>> GetValues() => Values;
     }
 

@@ -34,6 +34,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal bool done;
-        internal virtual bool IsDone => done;
+        internal bool IsDone => done;
     }
 }

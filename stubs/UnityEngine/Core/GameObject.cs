@@ -100,21 +100,7 @@ namespace UnityEngine
         }
         static object ConvertArg(object v, Type t) => v == null || t.IsInstanceOfType(v) ? v : Convert.ChangeType(v, t, System.Globalization.CultureInfo.InvariantCulture);
 
-        public static GameObject Find(string name)
-        {
-            if (name.Contains('/'))
-            {
-                var parts = name.TrimStart('/').Split(new[] { '/' }, 2);
-                foreach (var go in Engine.Live())
-                    if (go.tr.par == null && go.name == parts[0] && go.activeInHierarchy)
-                    {
-                        var t = parts.Length > 1 ? go.tr.Find(parts[1]) : go.tr;
-                        if (t != null && t.go.activeInHierarchy) return t.go;
-                    }
-                return null;
-            }
-            return Engine.Live().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
+        public static GameObject Find(string name) => Engine.Live().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         public static GameObject FindWithTag(string tag) => Engine.Live().FirstOrDefault(g => g._tag == tag && g.activeInHierarchy);
     }
 

@@ -120,7 +120,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
             }
-            set => this = Euler(value);
         }
         static float Wrap(float a) { a %= 360f; if (a < 0f) a += 360f; return a >= 359.9999f ? 0f : a; }
 
@@ -206,13 +205,11 @@ namespace UnityEngine
     {
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {
+            // "#rrggbb", the form the app passes.
             color = new Color(1, 1, 1, 1);
-            if (string.IsNullOrEmpty(htmlString) || htmlString[0] != '#') return false;
-            var h = htmlString.Substring(1);
-            if (h.Length == 3 || h.Length == 4) h = string.Concat(System.Linq.Enumerable.Select(h, c => new string(c, 2)));
-            if ((h.Length != 6 && h.Length != 8) || !uint.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (h.Length == 6) v = (v << 8) | 0xff;
-            color = new Color((v >> 24) / 255f, (v >> 16 & 255) / 255f, (v >> 8 & 255) / 255f, (v & 255) / 255f);
+            if (htmlString == null || htmlString.Length != 7 || htmlString[0] != '#'
+                || !uint.TryParse(htmlString.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            color = new Color((v >> 16) / 255f, (v >> 8 & 255) / 255f, (v & 255) / 255f, 1f);
             return true;
         }
     }

@@ -62,10 +62,7 @@ namespace UnityEngine
     {
         public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (T)Cloner.Create(typeof(T));
-            Engine.Call(so, "Awake");
-            Engine.Call(so, "OnEnable");
-            return so;
+            return (T)Cloner.Create(typeof(T));
         }
     }
 

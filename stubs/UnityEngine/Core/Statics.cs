@@ -122,8 +122,8 @@ namespace UnityEngine
             mouseNow = hostMouseHeld;
         }
         public static Vector3 mousePosition => hostMousePosition;
-        public static bool GetKey(KeyCode key) => key == KeyCode.Mouse0 ? mouseNow : now.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => key == KeyCode.Mouse0 ? GetMouseButtonDown(0) : now.Contains(key) && !before.Contains(key);
+        public static bool GetKey(KeyCode key) => now.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => now.Contains(key) && !before.Contains(key);
         public static bool GetMouseButton(int button) => button == 0 && mouseNow;
         public static bool GetMouseButtonDown(int button) => button == 0 && mouseNow && !mouseBefore;
         public static bool GetMouseButtonUp(int button) => button == 0 && !mouseNow && mouseBefore;

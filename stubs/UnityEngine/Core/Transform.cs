@@ -27,7 +27,7 @@ namespace UnityEngine
             get => par == null ? lr : par.rotation * lr;
             set => localRotation = par == null ? value : Quaternion.Inverse(par.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => par == null ? ls : Vector3.Scale(par.lossyScale, ls);
 
         public Vector3 TransformPoint(Vector3 p) { var v = lp + lr * Vector3.Scale(ls, p); return par == null ? v : par.TransformPoint(v); }

@@ -25,12 +25,6 @@ namespace UnityEngine.UI
         public Texture texture { get; set; }
     }
 
-    public class Text : MaskableGraphic
-    {
-        string m_Text = "";
-        public string text { get => m_Text; set => m_Text = value ?? ""; }
-    }
-
     public class Canvas : Behaviour
     {
         // No layout or rendering pass exists here: sizes and positions stay as the code set them.
