@@ -67,6 +67,7 @@ namespace Host
                 "blendshapes " + string.Join(" ", p.GetValues().Where(v => v.Value != 0).Select(v => v.Key + "=" + F(v.Value))),
             Image x when x.sprite != null || x.fillAmount < 1f =>
                 "image " + (x.sprite == null ? "none" : string.IsNullOrEmpty(x.sprite.name) ? F(x.sprite.rect.width) + "x" + F(x.sprite.rect.height) : x.sprite.name) + (x.fillAmount < 1f ? " fill " + F(x.fillAmount) : ""),
+            RectTransform x when x.pivot.x != 0.5f => "pivot x " + F(x.pivot.x), // e.g. a chat bubble anchored to its side
             _ => null,
         };
     }

@@ -161,7 +161,7 @@ namespace Tests
         public void J9_JoinFailuresShowDialogAndNotify_CancelStopsWaiting()
         {
             var accounts = Path.Combine(HostRun.TempDir(), "accounts.json");
-            File.WriteAllText(accounts, "[" + string.Join(",", new[] { "full", "invalid", "waits", "offline" }.Select((id, i) =>
+            File.WriteAllText(accounts, "[" + string.Join(",", new[] { "full", "invalid", "waits", "offline", "shut" }.Select((id, i) =>
                 $@"{{""id"":""{id}"",""password"":""p"",""user_id"":""U-{id}"",""is_staff"":false,""room_id"":""200{i}"",""reserve_minutes"":0}}")) + "]");
             using var server = new StubServer(accounts);
             using var lost = new StubServer(accounts);
@@ -169,8 +169,10 @@ namespace Tests
             var crowded = Room("2000", DeadPort(), At(0));
             crowded["PlayerCount"] = 4;
             peer.Create(crowded);
+            peer.Create(Room("2004", DeadPort(), At(0)), 1); // the matchmaker refuses to join: its one place is taken
             Live Run(string id, StubServer s, string then = Enter) => Start(s, Ready(id, "p", id, "c") + then);
             using var full = Run("full", server);
+            using var shut = Run("shut", server);
             using var invalid = Run("invalid", server);
             // The invalid room turns up while its client waits: the failure dialog replaces the waiting one.
             Until(() => server.Log.Contains(@"POST /api/waiting.php {""room_id"":""2001"",""reason"":""RoomNotFound"""), server.Log);
@@ -181,9 +183,11 @@ namespace Tests
             Until(() => offline.Out.Contains("フェーズ更新 -> [EnterRoom]"), offline.Out);
             lost.Dispose();
             offline.Do(Enter);
-            Until(() => full.Out.Contains("入室失敗通知に") && invalid.Out.Contains("入室失敗通知に") && offline.Out.Contains("入室失敗通知に"), server.Log);
+            Until(() => full.Out.Contains("入室失敗通知に") && invalid.Out.Contains("入室失敗通知に") && offline.Out.Contains("入室失敗通知に")
+                && shut.Out.Contains("入室失敗通知に"), server.Log);
             var log = server.Log;
-            foreach (var (host, room, reason, text) in new[] { (full, "2000", "System:RoomIsFull", "ルーム内人数が上限"), (invalid, "2001", "System:InvalidRoom", "ルームが無効") })
+            foreach (var (host, room, reason, text) in new[] { (full, "2000", "System:RoomIsFull", "ルーム内人数が上限"), (invalid, "2001", "System:InvalidRoom", "ルームが無効"),
+                (shut, "2004", "System:SystemError", "原因不明") })
             {
                 var shown = host.Show("wait 1");
                 Assert.Contains($"Body [\"入室に失敗:\\n{text}\"]", shown);

@@ -204,19 +204,26 @@ namespace Tests
             static T Field<T>(object target, string name) =>
                 (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
-            [Fact]
-            public void ChunkSplit_ReassemblyWithProgress_DecodesRealSize()
+            // A background manager with its image as the instance; the caller puts SAVED back.
+            static Image UseBackground(out ObraLiaBackgroundManager saved)
             {
-                var sharing = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
                 var bg = Engine.CreatePrefab("bg").AddComponent<ObraLiaBackgroundManager>();
                 var image = Engine.CreatePrefab("Image").AddComponent<Image>();
                 image.gameObject.AddComponent<AspectRatioFitter>();
                 typeof(ObraLiaBackgroundManager).GetField("backgroundImage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(bg, image);
+                saved = ObraLiaBackgroundManager.instance;
+                ObraLiaBackgroundManager.instance = bg;
+                return image;
+            }
+
+            [Fact]
+            public void ChunkSplit_ReassemblyWithProgress_DecodesRealSize()
+            {
+                var sharing = Engine.CreatePrefab("share").AddComponent<ObraLiaImageSharingManager>();
                 var progress = new List<float>();
                 sharing.OnImageReceived += progress.Add;
                 var png = Png(120, 80); // 38 KB: 5 chunks of 9000 bytes, the last one shorter
-                var saved = ObraLiaBackgroundManager.instance;
-                ObraLiaBackgroundManager.instance = bg;
+                var image = UseBackground(out var saved);
                 try
                 {
                     // Not networked here, so the Rpcs run on this copy: each step sends one chunk, then waits.
@@ -261,7 +268,10 @@ namespace Tests
                 Chunk(a, 8);
                 Call(m, "OnEndOfImageBytes", b, new EndOfImageBytesMessage());
                 Assert.Equal(20, Buffer().Count);
-                Call(m, "OnEndOfImageBytes", a, new EndOfImageBytesMessage());
+                var image = UseBackground(out var saved);
+                try { Call(m, "OnEndOfImageBytes", a, new EndOfImageBytesMessage()); }
+                finally { ObraLiaBackgroundManager.instance = saved; }
+                Assert.NotNull(image.sprite); // the uploaded image becomes the background
                 Assert.Empty(Buffer());
                 Assert.Equal(new[] { 4f / (10 << 20), 0.6f, 0.6f, 1f, 1f }, progress);
             }

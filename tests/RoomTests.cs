@@ -149,6 +149,9 @@ namespace Tests
             var expected = new[] { "R Ito: hi counselor (Satoに送信)", "R Ito: hi all", "R Ito: secret (Satoに送信)", "L Sato: only for you (Itoに送信)", "L Sato: hello all" };
             var open = u1.Show();
             Assert.Equal(expected.OrderBy(x => x), Bubbles(open).OrderBy(x => x));
+            // Own bubbles are anchored right, the others left.
+            Assert.Equal(3, Regex.Matches(open, @"Log/ChatLog\(Clone\)(\[\d+\])? \[pivot x 1\]").Count);
+            Assert.Equal(2, Regex.Matches(open, @"Log/ChatLog\(Clone\)(\[\d+\])? \[pivot x 0\]").Count);
             Assert.DoesNotContain(R + "ChatButton/Badge", open);
             var cb = Bubbles(c.Show());
             Assert.Equal(new[] { "L Ito: hi all", "L Ito: secret (Satoに送信)", "L Ito: hi counselor (Satoに送信)", "R Sato: only for you (Itoに送信)", "R Sato: hello all" }.OrderBy(x => x), cb.OrderBy(x => x));
@@ -188,8 +191,12 @@ namespace Tests
             c.WaitFor("ObraLiaNetworkManager.OnServerDisconnect()", mc);
             Assert.Contains("Left match", u.Out);
 
-            // It enters again; the counselor says goodbye and leaves: the client is kicked with its notice.
+            // It enters again (the counselor shows its name plate again); the counselor says goodbye and leaves: the client
+            // is kicked with its notice.
+            mc = c.Mark;
             Enter(u, "client1", "pass2", "Kato");
+            c.WaitFor("ユーザー名表示UIの名前を設定 -> [Kato]", mc);
+            Assert.Contains(R + "NamePlates/NamePlate(Clone)/Name [\"Kato\"]", c.Show());
             Assert.Contains(R + "Settings/", u.Show($"click {R}SettingButton\nwait 0.3")); // one click opens it again
             c.Do($"click {R}ChatButton");
             Send(c, "bye all");

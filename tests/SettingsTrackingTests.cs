@@ -52,6 +52,11 @@ namespace Tests
             foreach (var kept in new[] { "WindowSize [dropdown 0", "Camera [dropdown 1", "Resolution [dropdown 2", "FrameRate [dropdown 3", "Microphone [dropdown 1", "LipSync [dropdown 0" })
                 Assert.Contains(p + kept, run2);
             Assert.Contains("screen 800x450", run2);
+
+            // No microphone: the panel still starts, and closes.
+            var run3 = HostRun.Host(HostRun.TempDir(), $"wait 1\nclick Canvas/Prepare/SettingButton\nwait 0.3\nclick {p}CloseButton\nwait 0.2\nshow\nquit\n", "--mics \"\"", server);
+            Assert.DoesNotContain("Exception", run3);
+            Assert.DoesNotContain(p, After(run3, "> show"));
         }
 
         // A frontal face mesh in image pixels (ML Kit's 468 points), eye and mouth openness as height/width ratios.

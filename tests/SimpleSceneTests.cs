@@ -43,6 +43,8 @@ namespace Tests
             Assert.Contains("Player name changed from  to Alice", b);
             var aliceId = Regex.Match(a, "Player DissonanceId changed from  to (\\w+)").Groups[1].Value;
             Assert.Contains("Player DissonanceId changed from  to " + aliceId, b);
+            var bobId = Regex.Match(b, "Player DissonanceId changed from  to (?!" + aliceId + ")(\\w+)").Groups[1].Value;
+            Assert.Contains("Player DissonanceId changed from  to " + bobId + "\n", a); // a client's voice id reaches the others
             Assert.Matches("(?s)同じルームIDのマッチがあるためマッチ作成を中断.*Joined match: 4321 127.0.0.1:" + port, b);
             Assert.DoesNotContain("Host has started", b);
             Assert.Matches("(?s)Left match.*クライアントとして切断された", b);

@@ -22,12 +22,13 @@ namespace Tests
             Assert.Contains("Canvas/Prepare/Login/Version [\"v2.3.4\"]", o);
         }
 
-        // First start: cover, version saved, restart; resume restarts the restarted app; the third run hides the cover.
+        // First start: cover, version saved, restart; resume from the background restarts the restarted app; the third
+        // run hides the cover (the engine's OnApplicationPause(false) at start restarts nothing).
         // Each `wait 20` is cut short by the restart (the new process reads the next line).
         [Fact]
         public void FirstStartAndResumeRestartTheApp()
         {
-            var o = HostRun.Host(HostRun.TempDir(), "wait 0.3\nshow\nwait 20\nwait 1\nresume\nwait 20\nwait 10\nshow\nquit",
+            var o = HostRun.Host(HostRun.TempDir(), "wait 0.3\nshow\nwait 20\nwait 1\npause\nresume\nwait 20\nwait 10\nshow\nquit",
                 "--platform Android", timeoutSeconds: 90);
             var shows = Regex.Matches(o, @"\[show\] scene Mobile[^\n]*\n(.*?)\[show\] end", RegexOptions.Singleline);
             Assert.Equal(2, shows.Count);

@@ -94,7 +94,14 @@ public class MirrorPlayerTest : NetworkBehaviour
         // Despite the name this waits one second, giving Dissonance time to set its local player
         // name.
         yield return new WaitForSeconds(1.0f);
-        dissonanceId = DissonanceTextChat.instance.GetDissonanceName();
+        CmdSetDissonanceId(DissonanceTextChat.instance.GetDissonanceName());
+    }
+
+    // SyncVars change on the server, so the voice id reaches it through a Command.
+    [Command]
+    void CmdSetDissonanceId(string id)
+    {
+        dissonanceId = id;
     }
 
 

@@ -103,6 +103,7 @@ namespace UnityEngine
                 mb.awoken = true;
                 Call(mb, "Awake");
                 if (mb.destroyed || !mb.go.activeInHierarchy) return;
+                Call(mb, "OnApplicationPause", false); // as Unity does when an object starts, after Awake
             }
             if (mb.enabledValue && !mb.enableCalled) { mb.enableCalled = true; Call(mb, "OnEnable"); }
         }
@@ -133,6 +134,7 @@ namespace UnityEngine
                 DestroyTree(go);
                 go.tr.par?.children.Remove(go.tr);
             }
+            else obj.destroyed = true;
         }
         static void DestroyTree(GameObject go)
         {

@@ -13,9 +13,8 @@ namespace MatchUp {
         //CONSTRUCTOR-------------------------------
         public Match(long matchID = -1, Dictionary<string, MatchData> matchData = null) {
             id             = matchID;
-            // Passing null leaves matchData null, replacing the empty dictionary from the field
-            // initializer.
-            this.matchData = matchData;
+            // Passing null keeps an empty dictionary.
+            this.matchData = matchData ?? new Dictionary<string, MatchData>();
         }
  
 

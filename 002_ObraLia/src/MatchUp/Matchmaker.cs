@@ -195,7 +195,7 @@ namespace MatchUp {
                 var joined = string.IsNullOrEmpty(reply) ? null : ParseMatch(reply, ref pos);
                 if (joined != null)
                     currentMatch = joined;
-                onJoinMatch?.Invoke(joined != null, joined ?? match);
+                onJoinMatch?.Invoke(joined != null, joined);
             });
         }
 

@@ -19,6 +19,7 @@ namespace ObraLia
         [SerializeField] private TMP_Text privateText;
 
         private bool _reactivateFlag;
+        private bool _isMine;
 
         public void SetLog(string senderNickName, string message, bool isMine, string recipientNickName)
         {
@@ -28,8 +29,10 @@ namespace ObraLia
             //単語の途中で折り返さないように手動で文字列を挿入
             messageText.text = InsertLineBreaks(message, 13);
             background.sprite = isMine ? myBackgroundSprite : otherBackgroundSprite;
+            _isMine = isMine;
 
-            // Waits a frame so layout has sized the rect before the pivot changes side.
+            // Waits a frame so layout has sized the rect before the pivot changes side; the
+            // reactivation in Update stops it and starts it again.
             StartCoroutine(CoFixPivotPosition(isMine));
 
             // An empty recipient means a public message and hides the private label.
@@ -97,6 +100,7 @@ namespace ObraLia
                 gameObject.SetActive(false);
                 gameObject.SetActive(true);
                 _reactivateFlag = false;
+                StartCoroutine(CoFixPivotPosition(_isMine));
             }
         }
     }

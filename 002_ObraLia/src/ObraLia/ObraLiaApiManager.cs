@@ -54,7 +54,18 @@ namespace ObraLia
             else
             {
                 Debug.Log("Endpoint=[" + url + "] への応答 : \n" + request.downloadHandler.text);
-                var response = JsonUtility.FromJson<U>(request.downloadHandler.text);
+                U response;
+                try
+                {
+                    response = JsonUtility.FromJson<U>(request.downloadHandler.text);
+                }
+                catch (Exception e)
+                {
+                    // An answer that is not JSON is a failed request.
+                    onError?.Invoke(ErrorType.Unknown, e.Message);
+                    request.Dispose();
+                    yield break;
+                }
                 onSuccess?.Invoke(response);
             }
             

@@ -96,7 +96,8 @@ namespace ObraLia
                 var destroyToken = this.GetCancellationTokenOnDestroy();
                 
                 // タイムアウトトークンを連結する
-                var linkedToken = CancellationTokenSource.CreateLinkedTokenSource(timeoutToken, destroyToken).Token;
+                using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(timeoutToken, destroyToken);
+                var linkedToken = linkedTokenSource.Token;
                                 
                 await WaitForObjectToBeCreated(linkedToken);
                 timeoutController.Reset();
@@ -107,6 +108,8 @@ namespace ObraLia
                 {
                     Debug.LogError("プレイヤーを円形に並べる処理がタイムアウト");
                 }
+                // タイムアウト時も破棄時も並べ替えを中断
+                return;
             }
 
             var count = ObraLiaPlayerManagerMirror.PlayerList.Count;
@@ -117,8 +120,12 @@ namespace ObraLia
                 await UniTask.Yield();
             }
 
+            timer = 0f;
             while (ObraLiaPlayerManagerMirror.PlayerList.Count != playerSpawnParent.childCount)
             {
+                // Gives up like the wait above: after ten seconds or once this object is destroyed.
+                timer += Time.deltaTime;
+                if (timer >= 10f || this == null) return;
                 await UniTask.Yield();
             }
 

@@ -267,7 +267,8 @@ namespace ObraLia
                 if (player == null)
                 {
                     Debug.LogError($"ニックネーム[{nickaName}]でプレイヤーの特定に失敗");
-                    // On a failed lookup the previous recipient id is kept.
+                    // On a failed lookup the dropdown goes back to everyone, which clears the recipient.
+                    sendTargetDropdown.value = 0;
                     return;
                 }
 
@@ -416,6 +417,7 @@ namespace ObraLia
 
         private void OnDestroy()
         {
+            if (ObraLiaGameManager.Instance != null) ObraLiaGameManager.Instance.RoomManager.OnPlayerListUpdated -= OnPlayerListUpdated;
             ObraLiaChatManager.instance.OnGetMessage -= UpdateChatLog;
             ObraLiaChatManager.instance.OnChatDisconnected -= RemoveChatLogs;
         }

@@ -61,7 +61,7 @@ namespace ObraLia
 
         private void UpdatePreviewImageSclae_Debug()
         {
-            if (!ObraLiaGameManager.Instance.Config.DebugMode)
+            if (ObraLiaGameManager.Instance == null || !ObraLiaGameManager.Instance.Config.DebugMode)
             {
                 return;
             }

@@ -34,22 +34,22 @@ namespace ObraLia
         private void Initialize()
         {
             baseElement.SetActive(false);
-            // Listeners are added once in Awake; each button runs its stored action first, then
-            // hides, so an action that opens a new dialog gets hidden.
+            // Listeners are added once in Awake; each button hides first, then runs its stored
+            // action, so an action that opens a new dialog keeps it shown.
             okButton1.onClick.AddListener(() =>
             {
-                okAction1?.Invoke();
                 HideDialog();
+                okAction1?.Invoke();
             });
             okButton2.onClick.AddListener(() =>
             {
-                okAction2?.Invoke();
                 HideDialog();
+                okAction2?.Invoke();
             });
             cancelButton.onClick.AddListener(() =>
             {
-                cancelAction?.Invoke();
                 HideDialog();
+                cancelAction?.Invoke();
             });
         }
 

@@ -114,6 +114,11 @@ namespace ObraLia
                     Config.UpdateIsDisplayDetailedDebugItems(toBool);
                 }
             }
+            else
+            {
+                // Only one unbroken press counts.
+                _detailedDebugItemsTimer = 0f;
+            }
         }
 
         /// <summary>

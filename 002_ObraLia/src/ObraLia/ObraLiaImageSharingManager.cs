@@ -187,8 +187,8 @@ namespace ObraLia
         [TargetRpc]
         public void RpcStartImageBytes(NetworkConnection target, int totalBytes)
         {
-            // Unlike the broadcast version, this does not clear receivedBytes, so it relies on the
-            // buffer having been emptied by the previous end message.
+            // Like the broadcast version, a new start clears any partial image already buffered.
+            receivedBytes.Clear();
             receiveProgress = 0;
             totalReceiveBytes = totalBytes;
         }
@@ -272,7 +272,7 @@ namespace ObraLia
             }
 
             Debug.Log("EndOfImageBytes");
-            ConvertBytesToSprite(receivedBytes.ToArray());
+            ObraLiaBackgroundManager.instance.UpdateBackground(ConvertBytesToSprite(receivedBytes.ToArray()));
             receivedBytes.Clear();
             receiveProgress = 0;
             totalReceiveBytes = 0;
@@ -317,7 +317,9 @@ namespace ObraLia
                 int newWidth = Mathf.FloorToInt(originalTexture.width * resizeFactor);
                 int newHeight = Mathf.FloorToInt(originalTexture.height * resizeFactor);
 
-                resizedImageBytes = ResizeTexture(originalTexture, newWidth, newHeight).EncodeToPNG();
+                Texture2D resizedTexture = ResizeTexture(originalTexture, newWidth, newHeight);
+                resizedImageBytes = resizedTexture.EncodeToPNG();
+                Destroy(resizedTexture);
                 resizeFactor *= RESIZE_STEP;
 
                 attempts++;
@@ -325,6 +327,7 @@ namespace ObraLia
                     $"After resize iteration, new size: {resizedImageBytes.Length / (1024.0f * 1024.0f):F2} MB");
             }
 
+            Destroy(originalTexture);
             Debug.Log($"Finished image resize. New size: {resizedImageBytes.Length / (1024.0f * 1024.0f):F2} MB");
             return resizedImageBytes;
         }

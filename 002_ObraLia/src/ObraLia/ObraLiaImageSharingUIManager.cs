@@ -16,6 +16,7 @@ namespace ObraLia
 
         Dictionary<string, ImageSharingUI> sendUIDictionary = new Dictionary<string, ImageSharingUI>();
         ImageSharingUI _receiveUI = null;
+        Coroutine _destroyReceiveUICo;
 
         private void Start()
         {
@@ -72,12 +73,19 @@ namespace ObraLia
                 _receiveUI.Init(ImageSharingMode.Receive);
             }
 
+            // A new receive keeps the UI that the last one was about to destroy.
+            if (_destroyReceiveUICo != null)
+            {
+                StopCoroutine(_destroyReceiveUICo);
+                _destroyReceiveUICo = null;
+            }
+
             _receiveUI.UpdateProgress(progress);
 
             if (progress >= 1)
             {
                 Debug.Log($"Receive Progress withcompleted.");
-                StartCoroutine(DestroyReceiveUIAfterDelay(1.0f));
+                _destroyReceiveUICo = StartCoroutine(DestroyReceiveUIAfterDelay(1.0f));
             }
         }
 

@@ -16,9 +16,9 @@ namespace ObraLia
         /// </summary>
         private NetworkIdentity NetworkIdentity => _networkIdentity ?? (_networkIdentity = this.transform.parent.GetComponent<NetworkIdentity>());
 
-        private void Awake()
+        private void Start()
         {
-            // Runs in Awake, so isLocalPlayer has to be correct by the time this component wakes.
+            // Runs in Start: isLocalPlayer is set only after the spawned object has woken.
             if (this.NetworkIdentity.isLocalPlayer)
             {
                 if (ObraLiaAvatarSpawnManager.Instance.initialCamera != null)

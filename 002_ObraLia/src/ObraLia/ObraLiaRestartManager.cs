@@ -15,6 +15,8 @@ namespace ObraLia
 
         [SerializeField] private GameObject restartCover = default;
 
+        private bool isPaused;
+
         private IEnumerator Start()
         {
             // The cover hides the screen until it is known whether a restart is needed.
@@ -43,15 +45,17 @@ namespace ObraLia
         }
 
         /// <summary>
-        /// Restarts every time the app returns from the background, not only after an update.
+        /// Restarts every time the app returns from the background, not only after an update. The
+        /// call with false at startup is no return from the background.
         /// </summary>
         void OnApplicationPause(bool pause)
         {
-            if (pause == false)
+            if (pause == false && isPaused)
             {
                 Debug.LogWarning("バックグラウンドから復帰時のアプリ再起動");
                 Restart();
             }
+            isPaused = pause;
         }
 
         private void Restart()

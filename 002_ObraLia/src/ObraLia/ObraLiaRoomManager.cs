@@ -160,7 +160,7 @@ namespace ObraLia
                     // no join is being watched.
                     if (_enteringRoomProcessTimer <= 0)
                     {
-                        if (!NetworkClient.active)
+                        if (!NetworkClient.isConnected)
                         {
                             Debug.LogWarning($"入室処理実行後{EnteringRoomProcessTimeLimit}秒待機したが入室完了しなかったのでタイムアウトとする");
                             OnJoinRoomFailed(JoinRoomFailedReason.Timeout);
@@ -499,6 +499,12 @@ namespace ObraLia
             });
             while (!completed)
                 yield return null;
+
+            if (matchToJoin == null)
+            {
+                OnJoinRoomFailed(JoinRoomFailedReason.Unknown);
+                yield break;
+            }
 
             var dict = matchToJoin.matchData;
             ObraLiaNetworkManager.instance.networkAddress = (string)dict[MatchKeyHostAddress];
@@ -852,11 +858,12 @@ namespace ObraLia
         private void OnFatalError()
         {
             Debug.LogWarning("FatalErorr(高確率でサーバーからの切断）が発生したので退室処理をする");
-            // The leave handling runs first, then an entry still in progress is also reported as
-            // failed.
+            // The leave handling runs first (it clears the flag), then an entry that was in progress
+            // is also reported as failed.
+            var wasEnteringRoom = _isEnteringRoom;
             OnLeftRoom();
 
-            if (_isEnteringRoom)
+            if (wasEnteringRoom)
             {
                 OnJoinRoomFailed(JoinRoomFailedReason.Unknown);
             }

@@ -97,6 +97,14 @@ namespace ObraLia
             SyncDropdowns();
         }
 
+        void OnDestroy()
+        {
+            OSFManager.OnChangedCameraResolution -= UpdateTrackingResolutionDropDown;
+            OSFManager.OnChangedCameraFPS -= UpdateTrackingFrameRateDropDown;
+            OSFManager.OnChangedCameraDevice -= UpdateCameraDeviceDropDown;
+            OnChangedMicrophoneDevice -= UpdateMicrophoneDeviceDropDown;
+        }
+
         /// <summary>
         /// Runs once at startup with no instance. It skips everything if the game manager does not
         /// exist yet.
@@ -110,9 +118,8 @@ namespace ObraLia
                 return;
             }
 
-            // devices[0] is evaluated even when a saved device exists, so this needs at least one
-            // microphone present.
-            selectedMicrophone = PlayerPrefs.GetString(MicDeviceKey, Microphone.devices[0]);
+            // With no microphone present there is no first device, and none is chosen.
+            selectedMicrophone = PlayerPrefs.GetString(MicDeviceKey, Microphone.devices.FirstOrDefault());
             ObraLiaMicManager.ChangeAudioDevice(selectedMicrophone);
 
             var lipSyncMethodKey = PlayerPrefs.GetInt(LipSyncMethodKey, 0);
@@ -235,7 +242,7 @@ namespace ObraLia
             string[] deviceList = WebCamTexture.devices.Select(device => device.name).ToArray();
             cameraDeviceDropdown.ClearOptions();
             cameraDeviceDropdown.AddOptions(deviceList.ToList());
-            selectedCamera = PlayerPrefs.GetString(MicDeviceKey, deviceList[0]);
+            selectedCamera = PlayerPrefs.GetString(OpenSeeFaceManager.CameraKey, deviceList[0]);
             cameraDeviceDropdown.value = deviceList.ToList().IndexOf(selectedCamera);
 
             cameraDeviceDropdown.onValueChanged.AddListener(OnCameraDeviceDropDownValueChanged);
@@ -257,13 +264,13 @@ namespace ObraLia
 
             microphoneDropdown.ClearOptions();
             microphoneDropdown.AddOptions(deviceList);
-            selectedMicrophone = PlayerPrefs.GetString(MicDeviceKey, deviceList[0]);
+            selectedMicrophone = PlayerPrefs.GetString(MicDeviceKey, deviceList.FirstOrDefault());
             microphoneDropdown.value = deviceList.IndexOf(selectedMicrophone);
 
             microphoneDropdown.onValueChanged.AddListener(OnMicrophoneDeviceDropDownValueChanged);
             // Setting value above happened before AddListener and raised no event. This call
-            // pushes the chosen device to the mic manager at startup.
-            OnMicrophoneDeviceDropDownValueChanged(microphoneDropdown.value);
+            // pushes the chosen device to the mic manager at startup, when there is one.
+            if (deviceList.Count > 0) OnMicrophoneDeviceDropDownValueChanged(microphoneDropdown.value);
 
             microphoneRestartButton.onClick.AddListener(OnRestartMicrophoneButtonClicked);
 

@@ -50,7 +50,7 @@ namespace ObraLia
             var extra = System.Text.Encoding.UTF8.GetBytes(json_data);
 
             // リクエスト
-            var www = new WWW(url, extra, header);
+            using var www = new WWW(url, extra, header);
             // The coroutine resumes once the request finishes. The result is only logged and never
             // retried.
             yield return www;

@@ -145,7 +145,8 @@ namespace ObraLia
             currentPage = Mathf.RoundToInt((currentSwipe) / (currentPageWidth + spacing));
 
             // Back to normalized form: 1 * 410 + 10 * 1 = 420, and 420 / 840 = 0.5.
-            var targetSwipe = (currentPage * currentPageWidth + spacing * currentPage) / (contentWidth - viewportWidth);
+            // A single page leaves nothing to scroll: the target stays at 0.
+            var targetSwipe = contentWidth > viewportWidth ? (currentPage * currentPageWidth + spacing * currentPage) / (contentWidth - viewportWidth) : 0;
 
             UpdatePage();
 
@@ -231,8 +232,8 @@ namespace ObraLia
             currentPage = selectedIndex / thumbnailsPerPage;
             UpdatePage();
             // Pages are evenly spaced, so page k sits at k / (pages - 1). selectedIndex 7 with 5
-            // per page is page 1 of 3, which gives 0.5.
-            scrollRect.horizontalNormalizedPosition = (float)currentPage / (pages.Count - 1);
+            // per page is page 1 of 3, which gives 0.5. A single page sits at 0.
+            scrollRect.horizontalNormalizedPosition = pages.Count > 1 ? (float)currentPage / (pages.Count - 1) : 0;
         }
 
         private void SwitchPage(int direction)

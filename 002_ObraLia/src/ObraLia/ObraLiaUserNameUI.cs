@@ -100,6 +100,12 @@ namespace ObraLia
 
                 var worldPosition = playerHeadTransform.position;
                 var screenPosition = Camera.main.WorldToScreenPoint(worldPosition);
+                // A head behind the camera projects to a mirrored point; its plate goes off screen.
+                if (screenPosition.z < 0)
+                {
+                    transform.position = new Vector3(-Screen.width, -Screen.height, 0);
+                    return;
+                }
 
                 var aspect = Camera.main.aspect;
 

@@ -34,6 +34,8 @@ namespace ObraLia
         private void UpdatePlayerNameUIList(List<ObraLiaPlayerManagerMirror> players)
         {
             var notLocal = players.Where(o => !o.isLocalPlayer).ToList();
+            // Plates that destroyed themselves with their player leave the pool.
+            nameUIList.RemoveAll(nameUi => nameUi == null);
 
             foreach (ObraLiaUserNameUI nameUi in nameUIList)
             {

@@ -60,8 +60,8 @@ namespace ObraLia
 
         private void OnEnable()
         {
-            // ミュート表示の初期化
-            isMuted = false;
+            // ミュート表示の初期化 (Dissonanceのミュート状態に合わせる)
+            isMuted = ObraLiaDissonanceManager.instance != null && MyDissonanceComms.IsMuted;
             UpdateMicIndicatorMute();
         }
 
@@ -121,7 +121,8 @@ namespace ObraLia
         public void OnDisconnected()
         {
             isMuted = false;
-            muteButton.image.sprite = micNormalSprite;
+            MyDissonanceComms.IsMuted = isMuted;
+            UpdateMicIndicatorMute();
         }
     }
 }

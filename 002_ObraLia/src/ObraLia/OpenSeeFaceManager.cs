@@ -32,7 +32,7 @@ namespace ObraLia
         private static readonly Vector2Int[] Resolutions = { new Vector2Int(320, 240), new Vector2Int(640, 480), new Vector2Int(1280, 720) };
         private static readonly int[] FrameRates = { 15, 30, 45, 60 };
 
-        private const string CameraKey = "OpenSeeCamera";
+        public const string CameraKey = "OpenSeeCamera";
         private const string ResolutionKey = "OpenSeeResolution";
         private const string FPSKey = "OpenSeeFPS";
 

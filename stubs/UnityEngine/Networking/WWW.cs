@@ -5,8 +5,9 @@ using UnityEngine.Networking;
 
 namespace UnityEngine
 {
-    public class WWW : CustomYieldInstruction
+    public class WWW : CustomYieldInstruction, System.IDisposable
     {
+        readonly CancellationTokenSource cts = new CancellationTokenSource();
         bool done;
         public string error { get; private set; }
         public override bool keepWaiting => !done;
@@ -14,7 +15,10 @@ namespace UnityEngine
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
             WebTransport.Send(postData == null ? "GET" : "POST", url, headers ?? new Dictionary<string, string>(), postData,
-                CancellationToken.None, reply => { error = reply.error; done = true; });
+                cts.Token, reply => { error = reply.error; done = true; });
         }
+
+        // Aborts a request still in flight, as Unity's does.
+        public void Dispose() => cts.Cancel();
     }
 }
