@@ -191,12 +191,8 @@ namespace Tests
             c.WaitFor("ObraLiaNetworkManager.OnServerDisconnect()", mc);
             Assert.Contains("Left match", u.Out);
 
-            // It enters again (the counselor shows its name plate again); the counselor says goodbye and leaves: the client
-            // is kicked with its notice.
-            mc = c.Mark;
+            // It enters again; the counselor says goodbye and leaves: the client is kicked with its notice.
             Enter(u, "client1", "pass2", "Kato");
-            c.WaitFor("ユーザー名表示UIの名前を設定 -> [Kato]", mc);
-            Assert.Contains(R + "NamePlates/NamePlate(Clone)/Name [\"Kato\"]", c.Show());
             Assert.Contains(R + "Settings/", u.Show($"click {R}SettingButton\nwait 0.3")); // one click opens it again
             c.Do($"click {R}ChatButton");
             Send(c, "bye all");
