@@ -1,4 +1,4 @@
-// Issue 9: debug mode (J20), editor menu items (J21) and the rules they rest on.
+// Debug mode, editor menu items and the rules they rest on.
 using System;
 using System.IO;
 using System.Linq;
@@ -25,7 +25,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J20_DebugMode()
+        public void DebugMode()
         {
             using var server = new StubServer();
             string dataC = HostRun.TempDir(), dataU = HostRun.TempDir();
@@ -86,7 +86,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J21_EditorMenuItems()
+        public void EditorMenuItems()
         {
             using var server = new StubServer();
             string dataC = HostRun.TempDir(), dataU = HostRun.TempDir(), outDir = HostRun.TempDir();

@@ -1,4 +1,4 @@
-// Issue 5: entering the room (J7 counselor hosts, J8 client joins, J9 client waits and join failures), and the rules under them.
+// Entering the room (counselor hosts, client joins, client waits and join failures), and the rules under them.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -78,7 +78,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_CounselorHostsPublishesAndRefreshesMatch()
+        public void CounselorHostsPublishesAndRefreshesMatch()
         {
             using var server = new StubServer();
             using var c = Start(server, Counselor);
@@ -110,7 +110,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_ClientFindsNewestValidRoomJoinsAndSendsCommentToHost()
+        public void ClientFindsNewestValidRoomJoinsAndSendsCommentToHost()
         {
             using var server = new StubServer();
             int dead = DeadPort();
@@ -135,7 +135,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_ClientWaitsNotifyingEachMissThenEnters()
+        public void ClientWaitsNotifyingEachMissThenEnters()
         {
             using var server = new StubServer();
             const string wait = @"POST /api/waiting.php {""room_id"":""1234"",""reason"":""RoomNotFound"",""user_id"":""U-K001""}";
@@ -158,7 +158,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_JoinFailuresShowDialogAndNotify_CancelStopsWaiting()
+        public void JoinFailuresShowDialogAndNotify_CancelStopsWaiting()
         {
             var accounts = Path.Combine(HostRun.TempDir(), "accounts.json");
             File.WriteAllText(accounts, "[" + string.Join(",", new[] { "full", "invalid", "waits", "offline", "shut" }.Select((id, i) =>

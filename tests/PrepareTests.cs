@@ -1,4 +1,4 @@
-// Issue 4: login (J3), avatar selection (J4), background selection (J5), enter-room screen (J6) and the rules they rest on.
+// Login, avatar selection, background selection, enter-room screen and the rules they rest on.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,7 +26,7 @@ namespace Tests
             $"type {L}IdInput {id}\ntype {L}PasswordInput {pwd}\nclick {L}LoginButton\nwait 2\n";
 
         [Fact]
-        public void J3_Login_EachOutcomeShowsItsDialog_AndRememberRefills()
+        public void Login_EachOutcomeShowsItsDialog_AndRememberRefills()
         {
             using var server = new StubServer();
             var data = HostRun.TempDir();
@@ -62,7 +62,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_AvatarSelection_PagesFlickPreviewDecide_Preselected()
+        public void AvatarSelection_PagesFlickPreviewDecide_Preselected()
         {
             using var server = new StubServer();
             var data = HostRun.TempDir();
@@ -104,7 +104,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_BackgroundSelection_LocalFilesAddNumberedCopyDecide_Preselected()
+        public void BackgroundSelection_LocalFilesAddNumberedCopyDecide_Preselected()
         {
             using var server = new StubServer();
             var data = HostRun.TempDir();
@@ -151,7 +151,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_EnterRoomScreen_NicknameRequired_LabelWhileEntering()
+        public void EnterRoomScreen_NicknameRequired_LabelWhileEntering()
         {
             using var server = new StubServer();
             var script = "wait 0.5\n" + Login("client1", "pass2") + $"click {A}DecideButton\nwait 0.3\nshow\n"

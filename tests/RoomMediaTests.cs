@@ -1,4 +1,4 @@
-// Issue 6: background in the room (J13), avatars in the room (J14), facial expressions (J15), and the rules under them.
+// Background in the room, avatars in the room, facial expressions, and the rules under them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -68,7 +68,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_PresetBackground_ReachesJoiningClient()
+        public void PresetBackground_ReachesJoiningClient()
         {
             using var server = new StubServer();
             using var c = Start(server);
@@ -87,7 +87,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J13_LocalImageBackground_SentInChunks_WithProgress_AndResizedShare()
+        public void LocalImageBackground_SentInChunks_WithProgress_AndResizedShare()
         {
             using var server = new StubServer();
             string dataC = HostRun.TempDir(), big = Path.Combine(dataC, "big.png"), dir = Path.Combine(dataC, "StreamingAssets", "background");
@@ -134,7 +134,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J14_ChosenAvatarsShownOnOthers_OfflineAvatarBackOnLeaving()
+        public void ChosenAvatarsShownOnOthers_OfflineAvatarBackOnLeaving()
         {
             using var server = new StubServer();
             using var c = Start(server);
@@ -167,7 +167,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J15_FacialExpressions_CrossFade_Zoom_BackToNeutral()
+        public void FacialExpressions_CrossFade_Zoom_BackToNeutral()
         {
             using var server = new StubServer();
             using var c = Start(server);

@@ -1,4 +1,4 @@
-// Issue 11: players (J10), text chat (J11), leaving and kicks (J16) across host processes, and the rules under them.
+// Players, text chat, leaving and kicks across host processes, and the rules under them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -57,7 +57,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J10_Players_UniqueNames_Plates_Sounds_Circle_Camera_SameUserKick()
+        public void Players_UniqueNames_Plates_Sounds_Circle_Camera_SameUserKick()
         {
             using var server = new StubServer();
             using var c = new Live(server);
@@ -112,7 +112,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_TextChat_PublicPrivate_Bubbles_Badge_FirstComment_LateJoiner()
+        public void TextChat_PublicPrivate_Bubbles_Badge_FirstComment_LateJoiner()
         {
             using var server = new StubServer();
             using var c = new Live(server);
@@ -169,7 +169,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J16_Leaving_ClientAlone_HostKicksAll_ExitNotices_SecondEntry()
+        public void Leaving_ClientAlone_HostKicksAll_ExitNotices_SecondEntry()
         {
             using var server = new StubServer();
             using var c = new Live(server);

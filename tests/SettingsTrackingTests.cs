@@ -11,7 +11,7 @@ using static Tests.HostRun;
 
 namespace Tests
 {
-    // J17 desktop settings, J19 mobile tracking and performance, and the rules under them.
+    // Desktop settings, mobile tracking and performance, and the rules under them.
     public class SettingsTrackingTests
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -24,7 +24,7 @@ namespace Tests
         static string After(string output, string marker) => output.Substring(output.IndexOf(marker, StringComparison.Ordinal));
 
         [Fact]
-        public void J17_desktop_settings_apply_sync_both_panels_and_are_kept()
+        public void Desktop_settings_apply_sync_both_panels_and_are_kept()
         {
             using var server = new StubServer();
             var data = HostRun.TempDir();
@@ -76,7 +76,7 @@ namespace Tests
             "send ExecFromMLKitPlugin ReceiveAllVertex " + string.Join(":", Mesh(eye, mouth, dx).Select(p => FormattableString.Invariant($"{p.x},{p.y},{p.z}"))) + ":\n";
 
         [Fact]
-        public void J19_mobile_plugin_calls_tracking_ui_and_performance()
+        public void Mobile_plugin_calls_tracking_ui_and_performance()
         {
             using var server = new StubServer();
             var data = HostRun.TempDir();

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J22: the simple multiplayer sample scene (--scene Simple) and the rules under it.
+    // The simple multiplayer sample scene (--scene Simple) and the rules under it.
     public class SimpleSceneTests
     {
         static string Show(string o, int n) =>

@@ -4,7 +4,7 @@ using static Tests.HostRun;
 
 namespace Tests
 {
-    // J1 Boot and J2 Restart, each run by the built host on a fresh data folder.
+    // Boot and restart, each run by the built host on a fresh data folder.
     public class StartTests
     {
         // Boot picks the scene from the platform; a simulated platform wins only in debug mode.

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    // J12 voice, J18 lip sync, J11's DissonanceTextChat.
+    // Voice, lip sync, DissonanceTextChat.
     public class VoiceTests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
@@ -42,7 +42,7 @@ namespace Tests
         static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
 
         [Fact]
-        public void J12_MuteMeterAndSpeakingPlates()
+        public void MuteMeterAndSpeakingPlates()
         {
             using var server = new StubServer();
             var simple = Task.Run(() => HostRun.Host(HostRun.TempDir(), "wait 0.5\ngui ミュート：オフ\nwait 0.2\nshow\nquit", "--scene Simple"));
@@ -72,7 +72,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J18_AudioLipSyncDrivesVowelPresets()
+        public void AudioLipSyncDrivesVowelPresets()
         {
             using var server = new StubServer();
             using var c = Start(server, "wait 0.5\ntype Canvas/Prepare/Login/IdInput counselor1\ntype Canvas/Prepare/Login/PasswordInput pass1\nclick Canvas/Prepare/Login/LoginButton");
@@ -94,7 +94,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_DissonanceTextChat()
+        public void DissonanceTextChat_SendsWhispersAndReportsMessages()
         {
             using var server = new StubServer();
             const string send = "call Dissonance DissonanceTextChat SendTextMessage ";

@@ -1,4 +1,4 @@
-// Scene builders: stand in for the Unity sample scene of the simple multiplayer test (OnGUI rooms, J22).
+// Scene builders: stand in for the Unity sample scene of the simple multiplayer test (OnGUI rooms).
 using Mirror;
 using UnityEngine;
 
