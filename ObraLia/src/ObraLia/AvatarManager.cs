@@ -434,8 +434,8 @@ namespace ObraLia
 
             VRIK vrIK = avatarObj.GetComponent<VRIK>();
 
-            Vector3 HeadBoneTransform = avatarObj.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Head).position;
-            HeadPosObject.transform.position = HeadBoneTransform;
+            Vector3 HeadBonePosition = avatarObj.GetComponent<Animator>().GetBoneTransform(HumanBodyBones.Head).position;
+            HeadPosObject.transform.position = HeadBonePosition;
             // Markers are reparented to vrmRoot so their local y values are heights in that space.
             HeadPosObject.transform.parent = vrmRoot;
             HeadPosObject.transform.localRotation = Quaternion.identity;

@@ -24,18 +24,18 @@ namespace ObraLia
         {
             int valueIndex = position.IndexOf("(") + 1;
 
-            int x_Index = position.IndexOf(",") + 2;
+            int y_Index = position.IndexOf(",") + 2;
             int z_Index = position.LastIndexOf(",") + 2;
-            string _OnChangeBoundingBoxBoundingBox_x = position.Substring(valueIndex, position.IndexOf(",") - valueIndex);
-            string _OnChangeBoundingBoxBoundingBox_y = position.Substring(x_Index, position.IndexOf(" - ") - x_Index);
-            string _OnChangeBoundingBoxBoundingBox_z =
+            string xText = position.Substring(valueIndex, position.IndexOf(",") - valueIndex);
+            string yText = position.Substring(y_Index, position.IndexOf(" - ") - y_Index);
+            string zText =
                 position.Substring(z_Index, position.IndexOf(")") - z_Index);
 
 
             // Plugin units scaled by 1/200; y is flipped and raised by 1.5, so 100 becomes 1.0.
-            boudingBox.x = float.Parse(_OnChangeBoundingBoxBoundingBox_x) / 200;
-            boudingBox.y = (float.Parse(_OnChangeBoundingBoxBoundingBox_y) / 200) * (-1) + 1.5f;
-            boudingBox.z = float.Parse(_OnChangeBoundingBoxBoundingBox_z) / 200;
+            boudingBox.x = float.Parse(xText) / 200;
+            boudingBox.y = (float.Parse(yText) / 200) * (-1) + 1.5f;
+            boudingBox.z = float.Parse(zText) / 200;
         }
 
         public void ReceiveAllVertex(string allVertData)
@@ -45,26 +45,26 @@ namespace ObraLia
 
             string[] rows = allVertData.Split(':');
 
-            List<Vector3> list_ReceiveAllVertex_Vertexs = new List<Vector3>();
+            List<Vector3> vertices = new List<Vector3>();
 
             foreach (string row in rows)
             {
                 var cols = row.Split(',').Select(s => float.Parse(s)).ToArray();
-                list_ReceiveAllVertex_Vertexs.Add(new Vector3(cols[0], cols[1], cols[2]));
+                vertices.Add(new Vector3(cols[0], cols[1], cols[2]));
             }
 
             // Only logged; indices up to 454 below throw if fewer vertices came in.
-            if (list_ReceiveAllVertex_Vertexs.Count != 468)
+            if (vertices.Count != 468)
             {
                 Debug.LogError("頂点情報が正しく取得できていない");
             }
             
             var avatarTransform = transform;
-            avatarTransform.localPosition = GetPosition(list_ReceiveAllVertex_Vertexs);
-            avatarTransform.localEulerAngles = GetRotation(list_ReceiveAllVertex_Vertexs);
+            avatarTransform.localPosition = GetPosition(vertices);
+            avatarTransform.localEulerAngles = GetRotation(vertices);
 
             faceTrackingManager.UpdateAvatarTransform(avatarTransform);
-            faceTrackingManager.UpdateBlendShape(list_ReceiveAllVertex_Vertexs, null);
+            faceTrackingManager.UpdateBlendShape(vertices, null);
 
             if (trackingUIManager.FailedFaceDetection)
             {

@@ -90,13 +90,13 @@ namespace ObraLia
 
         private void Update()
         {
-            UpdatePreviewImageSclae_Debug();
+            UpdateDetailedDebugItems_Debug();
         }
 
         /// <summary>
         /// デバッグモード時、スペースキー超長押しを検知したら詳細デバッグアイテム表示 非表示を切り替える
         /// </summary>
-        private void UpdatePreviewImageSclae_Debug()
+        private void UpdateDetailedDebugItems_Debug()
         {
             if (!Config.DebugMode)
             {
@@ -210,10 +210,10 @@ namespace ObraLia
                 {
                     Debug.LogWarning("ログインAPIの返却値がnull ログイン失敗扱い");
                     // No connection shows its own dialog; any other failed request is an unknown failure.
-                    var loginFedSigFailedType = errorType == ErrorType.NoInternetConnection
+                    var loginFailedType = errorType == ErrorType.NoInternetConnection
                         ? LoginResultEnum.Failed_NoInternetConnection
                         : LoginResultEnum.Failed_Unknown;
-                    callback(loginFedSigFailedType, errorType.ToString());
+                    callback(loginFailedType, errorType.ToString());
                     return;
                 }
 

@@ -122,8 +122,8 @@ namespace ObraLia
             selectedMicrophone = PlayerPrefs.GetString(MicDeviceKey, Microphone.devices.FirstOrDefault());
             ObraLiaMicManager.ChangeAudioDevice(selectedMicrophone);
 
-            var lipSyncMethodKey = PlayerPrefs.GetInt(LipSyncMethodKey, 0);
-            ObraLiaMicManager.ChangeLipSyncMethod(lipSyncMethodKey);
+            var lipSyncMethod = PlayerPrefs.GetInt(LipSyncMethodKey, 0);
+            ObraLiaMicManager.ChangeLipSyncMethod(lipSyncMethod);
         }
 
         

@@ -52,14 +52,14 @@ namespace ObraLia
 
             // Width over height of the sprite. For 200x100 the ratio is 2 and X is scaled by 2.
             // For 100x200 it is 0.5 and Y is scaled by 1 / 0.5 = 2.
-            var siteSizeWithCurrentAnchors = sprite.rect.width / sprite.rect.height;
-            if (siteSizeWithCurrentAnchors > 1f)
+            var aspectRatio = sprite.rect.width / sprite.rect.height;
+            if (aspectRatio > 1f)
             { // 横向き
-                mainImage.rectTransform.localScale = new Vector3(1f * siteSizeWithCurrentAnchors, 1, 1);
+                mainImage.rectTransform.localScale = new Vector3(1f * aspectRatio, 1, 1);
             }
             else
             { // 縦向き
-                mainImage.rectTransform.localScale = new Vector3(1f, 1f / siteSizeWithCurrentAnchors, 1);
+                mainImage.rectTransform.localScale = new Vector3(1f, 1f / aspectRatio, 1);
             }
         }
     }
