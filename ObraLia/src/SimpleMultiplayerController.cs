@@ -99,10 +99,9 @@ public class SimpleMultiplayerController : MonoBehaviour
 
     private void HostAMatch()
     {
-        string roomId = _roomId;
         // The parameter is what the search callback captures, so editing the field during the
         // search does not change the check.
-        TryCreateMatch( roomId );
+        TryCreateMatch( _roomId );
     }
 
     //Matchの新規作成を試みる.

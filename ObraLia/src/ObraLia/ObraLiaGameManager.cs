@@ -264,8 +264,7 @@ namespace ObraLia
                     if (allowLoginRes == LoginResultEnum.Failed_TooEarlyToEnterRoom)
                     {
                         // 日付文字列のフォーマット変換
-                        var inputStr = res.reserved_date;
-                        reservedDateStr = ConvertDateFormat(inputStr);
+                        reservedDateStr = ConvertDateFormat(res.reserved_date);
                     }
 
                     callback(allowLoginRes, reservedDateStr);

@@ -77,7 +77,6 @@ namespace ObraLia
             }
 
 
-            string productName = Application.productName;
             string version = Application.version;
             versionLabel.text = "v" + version;
 

@@ -290,7 +290,6 @@ namespace ObraLia
             lipSyncTypeDropdown.RefreshShownValue();
             lipSyncTypeDropdown.onValueChanged.AddListener(OnLipSyncTypeDropDownValueChanged);
 
-            var lipSyncMethodPref = PlayerPrefs.GetInt(LipSyncMethodKey, 1);
             lipSyncTypeDropdown.value = PlayerPrefs.GetInt(LipSyncMethodKey, 1);
         }
 
