@@ -237,11 +237,11 @@ namespace ObraLia
                     var feedRes = LoginResultEnum.Failed_InvalidInput;
                     // An empty reason, "Login_Failed" and any unrecognised reason all map to
                     // InvalidInput. Only "Unknown" maps to Failed_Unknown.
-                    if (string.IsNullOrEmpty(reason) || reason == "Login_Failed")
+                    if (string.IsNullOrEmpty(reason) || reason == LoginResponse.FailedReason_Login_Failed)
                     {
                         feedRes = LoginResultEnum.Failed_InvalidInput;
                     }
-                    else if (reason == "Unknown")
+                    else if (reason == LoginResponse.FailedReason_Unknown)
                     {
                         feedRes = LoginResultEnum.Failed_Unknown;
                     }

@@ -36,7 +36,7 @@ namespace ObraLia
             middleButton.onClick.AddListener(() => SetPerformanceOption(PerformanceOptions.Middle));
             lowBotton.onClick.AddListener(() => SetPerformanceOption(PerformanceOptions.Low));
 
-            var savedPerformance = (PerformanceOptions)PlayerPrefs.GetInt(PerformanceOptionKey, 1);
+            var savedPerformance = (PerformanceOptions)PlayerPrefs.GetInt(PerformanceOptionKey, (int)PerformanceOptions.Middle);
 
             SetPerformanceOption(savedPerformance);
         }

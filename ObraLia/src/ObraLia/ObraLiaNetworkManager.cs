@@ -151,13 +151,13 @@ namespace ObraLia
             _hostPort = hostPort;
 
             // Local time with a fixed format, for example 03/07/2024 14:05:09.
-            string dateString = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
+            string dateString = DateTime.Now.ToString(ObraLiaRoomManager.CreatedAtFormat);
             Dictionary<string, MatchData> matchData = new Dictionary<string, MatchData>
             {
-                {"HostAddress", hostAddress},
-                {"HostPort", (int)hostPort},
-                {"RoomId", ObraLiaGameManager.Instance.RoomId},
-                {"CreatedAt", dateString}
+                {ObraLiaRoomManager.MatchKeyHostAddress, hostAddress},
+                {ObraLiaRoomManager.MatchKeyHostPort, (int)hostPort},
+                {ObraLiaRoomManager.MatchKeyRoomId, ObraLiaGameManager.Instance.RoomId},
+                {ObraLiaRoomManager.MatchKeyCreatedAt, dateString}
             };
             
             // One slot above maxConnections, for example 5 when maxConnections is 4.
@@ -177,13 +177,13 @@ namespace ObraLia
         /// </summary>
         public void RequestCreateOnlyMatch(Dictionary<string, MatchData> matchDataDic, Action<bool, Match> callback)
         {
-            string dateString = DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss");
+            string dateString = DateTime.Now.ToString(ObraLiaRoomManager.CreatedAtFormat);
             Dictionary<string, MatchData> matchDataStandard = new Dictionary<string, MatchData>
             {
-                {"HostAddress", _hostAddress},
-                {"HostPort", (int)_hostPort},
-                {"RoomId", ObraLiaGameManager.Instance.RoomId},
-                {"CreatedAt", dateString}
+                {ObraLiaRoomManager.MatchKeyHostAddress, _hostAddress},
+                {ObraLiaRoomManager.MatchKeyHostPort, (int)_hostPort},
+                {ObraLiaRoomManager.MatchKeyRoomId, ObraLiaGameManager.Instance.RoomId},
+                {ObraLiaRoomManager.MatchKeyCreatedAt, dateString}
             };
 
             // Caller values are applied last, so they win over the standard HostAddress, HostPort,

@@ -34,7 +34,7 @@ namespace ObraLia
         public const string MatchKeyCreatedAt = "CreatedAt";
         public const string MatchKeyUpdatedAt = "UpdatedAt";
         public const string MatchKeyPlayerCount = "PlayerCount";
-        private const string CreatedAtFormat = "MM/dd/yyyy HH:mm:ss";
+        internal const string CreatedAtFormat = "MM/dd/yyyy HH:mm:ss";
         #endregion
         /// <summary>
         /// 入室に成功した際に発火するイベント
