@@ -1,5 +1,6 @@
 // Stand-in for the code Mirror's weaver generates (Mirror networking library): [Command]/[ClientRpc]/[TargetRpc] methods are
-// routed by Lib.Harmony prefixes, [SyncVar]s and NetworkTransforms are polled and sent, arguments cross as JSON.
+// routed and [Server] methods guarded by Lib.Harmony prefixes, [SyncVar]s and NetworkTransforms are polled and sent,
+// arguments cross as JSON.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -60,6 +61,9 @@ namespace Mirror
                 if (asm.IsDynamic || (asm != mirror && !asm.GetReferencedAssemblies().Any(a => a.Name == mirror.GetName().Name))) continue;
                 Type[] types;
                 try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (var mi in types.Where(t => !t.ContainsGenericParameters).SelectMany(t => t.GetMethods(All))
+                             .Where(m => !m.IsAbstract && m.IsDefined(typeof(ServerAttribute))))
+                    harmony.Patch(mi, prefix: new HarmonyMethod(typeof(Routing).GetMethod(nameof(ServerOnly), BindingFlags.Static | BindingFlags.NonPublic)));
                 foreach (var t in types.Where(t => t.IsSubclassOf(typeof(NetworkBehaviour)) && !t.ContainsGenericParameters))
                     foreach (var mi in t.GetMethods(All).Where(m => !m.IsAbstract))
                     {
@@ -71,6 +75,15 @@ namespace Mirror
                         harmony.Patch(mi, prefix: prefix);
                     }
             }
+        }
+
+        // [Server]: outside an active server the body is skipped with the weaver's warning.
+        static bool ServerOnly(MethodBase __originalMethod)
+        {
+            if (NetworkServer.active) return true;
+            var m = (MethodInfo)__originalMethod;
+            Debug.LogWarning($"[Server] function '{m.ReturnType.FullName} {m.DeclaringType.FullName}::{m.Name}({string.Join(",", m.GetParameters().Select(p => p.ParameterType.FullName))})' called when server was not active");
+            return false;
         }
 
         static string Key(MethodBase m) => $"{m.DeclaringType.FullName}.{m.Name}({string.Join(",", m.GetParameters().Select(p => p.ParameterType.FullName))})";

@@ -343,8 +343,6 @@ namespace ObraLia
         [Server]
         public void KickAllPlayersExceptHost()
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void ObraLia.ObraLiaRoomManager::KickAllPlayersExceptHost()' called when server was not active"); return; }
-
             Debug.Log("ホスト専用：他の全プレイヤーをキック");
             foreach (ObraLiaPlayerManagerMirror player in ObraLiaPlayerManagerMirror.PlayerList)
             {
@@ -358,8 +356,6 @@ namespace ObraLia
         [Server]
         public void KickPlayer(ObraLiaPlayerManagerMirror player, KickReason reason)
         {
-            if (!NetworkServer.active) { Debug.LogWarning("[Server] function 'System.Void ObraLia.ObraLiaRoomManager::KickPlayer(ObraLia.ObraLiaPlayerManagerMirror,ObraLia.KickReason)' called when server was not active"); return; }
-
             Debug.Log("ホスト専用：指定のプレイヤーをキック");
             player.RpcKickWithReason(reason);
         }
