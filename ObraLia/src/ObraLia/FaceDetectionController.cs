@@ -26,7 +26,7 @@ namespace ObraLia
         }
 
         /// <summary>
-        /// カメラを止めて、前面カメラ（なければ先頭）で開き直す
+        /// カメラを止めて、先頭のカメラで開き直す
         /// </summary>
         public void Restart()
         {
