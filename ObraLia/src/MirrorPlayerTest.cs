@@ -85,14 +85,13 @@ public class MirrorPlayerTest : NetworkBehaviour
         base.OnStartLocalPlayer();
         // Needs the SimpleMultiplayerController instance; the nickname comes from its text field.
         SetPlayerName(SimpleMultiplayerController.instance.MyNickName);
-        StartCoroutine(DelayOneFrame());
+        StartCoroutine(DelayOneSecond());
     }
 
 
-    private IEnumerator DelayOneFrame()
+    private IEnumerator DelayOneSecond()
     {
-        // Despite the name this waits one second, giving Dissonance time to set its local player
-        // name.
+        // Gives Dissonance time to set its local player name.
         yield return new WaitForSeconds(1.0f);
         CmdSetDissonanceId(DissonanceTextChat.instance.GetDissonanceName());
     }

@@ -234,24 +234,24 @@ namespace ObraLia
                 {
                     Debug.Log("ログインAPIレスポンスの成否判定値がfalse ログイン失敗扱い");
                     var reason = res.failed_reason;
-                    var feedRes = LoginResultEnum.Failed_InvalidInput;
+                    var failedResult = LoginResultEnum.Failed_InvalidInput;
                     // An empty reason, "Login_Failed" and any unrecognised reason all map to
                     // InvalidInput. Only "Unknown" maps to Failed_Unknown.
                     if (string.IsNullOrEmpty(reason) || reason == LoginResponse.FailedReason_Login_Failed)
                     {
-                        feedRes = LoginResultEnum.Failed_InvalidInput;
+                        failedResult = LoginResultEnum.Failed_InvalidInput;
                     }
                     else if (reason == LoginResponse.FailedReason_Unknown)
                     {
-                        feedRes = LoginResultEnum.Failed_Unknown;
+                        failedResult = LoginResultEnum.Failed_Unknown;
                     }
                     else
                     {
                         Debug.LogWarning("ログイン失敗理由の判定に失敗 reason=" + reason);
-                        feedRes = LoginResultEnum.Failed_InvalidInput;
+                        failedResult = LoginResultEnum.Failed_InvalidInput;
                     }
 
-                    callback(feedRes, reason);
+                    callback(failedResult, reason);
                     return;
                 }
 
