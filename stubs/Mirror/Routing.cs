@@ -55,6 +55,7 @@ namespace Mirror
             Engine.NetworkUpdate += Tick;
             var harmony = new Harmony("Mirror.StandIn");
             var prefix = new HarmonyMethod(typeof(Routing).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic));
+            var serverOnly = new HarmonyMethod(typeof(Routing).GetMethod(nameof(ServerOnly), BindingFlags.Static | BindingFlags.NonPublic));
             var mirror = typeof(NetworkBehaviour).Assembly;
             foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
             {
@@ -63,7 +64,7 @@ namespace Mirror
                 try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 foreach (var mi in types.Where(t => !t.ContainsGenericParameters).SelectMany(t => t.GetMethods(All))
                              .Where(m => !m.IsAbstract && m.IsDefined(typeof(ServerAttribute))))
-                    harmony.Patch(mi, prefix: new HarmonyMethod(typeof(Routing).GetMethod(nameof(ServerOnly), BindingFlags.Static | BindingFlags.NonPublic)));
+                    harmony.Patch(mi, prefix: serverOnly);
                 foreach (var t in types.Where(t => t.IsSubclassOf(typeof(NetworkBehaviour)) && !t.ContainsGenericParameters))
                     foreach (var mi in t.GetMethods(All).Where(m => !m.IsAbstract))
                     {
@@ -82,11 +83,12 @@ namespace Mirror
         {
             if (NetworkServer.active) return true;
             var m = (MethodInfo)__originalMethod;
-            Debug.LogWarning($"[Server] function '{m.ReturnType.FullName} {m.DeclaringType.FullName}::{m.Name}({string.Join(",", m.GetParameters().Select(p => p.ParameterType.FullName))})' called when server was not active");
+            Debug.LogWarning($"[Server] function '{m.ReturnType.FullName} {m.DeclaringType.FullName}::{m.Name}({Params(m)})' called when server was not active");
             return false;
         }
 
-        static string Key(MethodBase m) => $"{m.DeclaringType.FullName}.{m.Name}({string.Join(",", m.GetParameters().Select(p => p.ParameterType.FullName))})";
+        static string Key(MethodBase m) => $"{m.DeclaringType.FullName}.{m.Name}({Params(m)})";
+        static string Params(MethodBase m) => string.Join(",", m.GetParameters().Select(p => p.ParameterType.FullName));
 
         // Returns true when the original body must run here: host's own Command, host client's Rpc copy, a received call.
         static bool Prefix(NetworkBehaviour __instance, MethodBase __originalMethod, object[] __args)
